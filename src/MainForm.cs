@@ -90,7 +90,7 @@ namespace VelriNia
                 Lang.Current = current;
                 // The choice is saved before the restart so the new process starts in the chosen
                 // language; a failed save is ignored and only loses the preference.
-                try { string dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "TalmeNia", "ICOM VPN Relay"); Directory.CreateDirectory(dir); File.WriteAllText(Path.Combine(dir, "language.txt"), Lang.Current); } catch { }
+                Lang.Save(Lang.Current);
                 // Every text is built once in the constructor through Lang.T, so a language change
                 // takes effect only by starting a new instance and exiting this one.
                 try { System.Diagnostics.Process.Start(Application.ExecutablePath); Application.Exit(); } catch { }
