@@ -1493,7 +1493,7 @@ namespace VelriNia
             string keyPattern =
                 @"(?im)^(?!\s*;)\s*" +
                 Regex.Escape(key) +
-                @"\s*=.*$";
+                @"\s*=[^\r\n]*";
 
             Match keyMatch = Regex.Match(body, keyPattern);
 

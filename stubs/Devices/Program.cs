@@ -93,7 +93,7 @@ namespace VelriNia.Stubs
 
         private static void StartIcom(string ip)
         {
-            var unicast = new UdpClient(new IPEndPoint(IPAddress.Parse(ip), 427));
+            var unicast = Bound(ip, 427);
             var group = IPAddress.Parse("239.255.255.253");
             var multicast = new UdpClient();
             multicast.ExclusiveAddressUse = false;
@@ -372,8 +372,20 @@ namespace VelriNia.Stubs
 
         private static void Udp(string ip, int port, Func<byte[], bool, byte[]> answer)
         {
-            var rx = new UdpClient(new IPEndPoint(IPAddress.Parse(ip), port));
+            var rx = Bound(ip, port);
             Serve(rx, rx, false, answer);
+        }
+
+        /// <summary>
+        /// ReuseAddress lets the engines under test bind the same port on 0.0.0.0 beside the
+        /// device's own address, as they would on a PC where the device is another host.
+        /// </summary>
+        private static UdpClient Bound(string ip, int port)
+        {
+            var u = new UdpClient();
+            u.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            u.Client.Bind(new IPEndPoint(IPAddress.Parse(ip), port));
+            return u;
         }
 
         private static void Serve(UdpClient rx, UdpClient tx, bool multicast, Func<byte[], bool, byte[]> answer)
