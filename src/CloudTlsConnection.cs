@@ -32,7 +32,7 @@ namespace VelriNia
         {
             tcp = new TcpClient();
             tcp.NoDelay = true;
-            if (!tcp.ConnectAsync(host, port).Wait(15000)) throw new TimeoutException("Keine Verbindung zu " + host + ":" + port + ".");
+            tcp.Connect(host, port);
             ssl = new SslStream(tcp.GetStream(), false);
             ssl.AuthenticateAsClient(host, null, SslProtocols.Tls12, true);
         }

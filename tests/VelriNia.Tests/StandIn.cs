@@ -44,3 +44,59 @@ namespace VelriNia.Tests
         }
     }
 }
+
+namespace VelriNia.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reflection;
+    using System.Windows.Forms;
+    using Xunit;
+
+    /// <summary>
+    /// The device stand-ins (ICOM 127.0.0.2, ENET car 127.0.0.3, DoIP car 127.0.0.4) and the
+    /// relay stand-in on 127.0.0.1:7443, started once for the tests that need them.
+    /// </summary>
+    public sealed class StandInsFixture : IDisposable
+    {
+        public readonly StandIn Devices = StandIn.Start("Devices");
+        public readonly StandIn Relay = StandIn.Start("CloudRelay", "7443 \"\" 2");
+
+        public void Dispose() { Devices.Dispose(); Relay.Dispose(); }
+    }
+
+    [CollectionDefinition("stand-ins")]
+    public class StandInsCollection : ICollectionFixture<StandInsFixture> { }
+
+    /// <summary>
+    /// Reaches a window's private parts as its own handlers do, and answers the message boxes it
+    /// shows, keeping their texts.
+    /// </summary>
+    public static class Ui
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+        public static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
+
+        public static object Call(object o, string method, params object[] args) { return o.GetType().GetMethod(method, Any).Invoke(o, args); }
+
+        public static List<string> Dialogs(Action action)
+        {
+            var texts = new List<string>();
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += delegate
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    var text = f.GetType().GetField("msgbox_text", Any);
+                    if (text == null) continue;
+                    texts.Add((string)text.GetValue(f));
+                    f.Close();
+                }
+            };
+            timer.Start();
+            try { action(); } finally { timer.Stop(); timer.Dispose(); }
+            return texts;
+        }
+    }
+}
