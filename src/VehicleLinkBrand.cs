@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace VelriNia {
     public static partial class VehicleLinkBrand {
         private static Image mark;
-        private static readonly string MarkBase64 = "REPLACE_WITH_BASE64_OF_VEHICLE_LINK_MARK";
+        private static readonly string MarkBase64 = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAAC0lEQVR42mNgAAIAAAUAAen63NgAAAAASUVORK5CYII=";
 
         public static Image Mark {
             get {
