@@ -51,7 +51,6 @@ namespace VelriNia
         private string vehicleVin = "";
         private bool peerOnline;
         private int statusBusy;
-        private volatile List<string> endpoints = new List<string>();
         // The ICOM reservation this session made, kept for Release.
         private volatile string reservedDeviceId = "";
         private volatile string reservedHandle = "";
@@ -276,26 +275,24 @@ namespace VelriNia
             try
             {
                 List<string> found = VehicleLinkRemoteEndpointDiscovery.Find(vehicleLocalIp, adapterText, connectionType, log);
-                endpoints = found;
                 if (found.Count > 0) control.SendLine("PEER_ENDPOINTS|" + string.Join(",", found) + "|ADAPTER=" + localAdapterName);
             }
             catch (Exception ex) { if (!cts.IsCancellationRequested) log("Endpunkt-Suche fehlgeschlagen: " + ex.Message); }
         }
 
         /// <summary>
-        /// The technician may reach the vehicle and the endpoints this session announced, nothing
-        /// else on the customer's network; null when ip is none of them.
+        /// The vehicle, or the address the technician names (a head unit); null when it is no
+        /// address.
         /// </summary>
         private IPAddress Target(string ip)
         {
             if (string.IsNullOrEmpty(ip)) return vehicleIp;
             IPAddress parsed;
-            if (!IPAddress.TryParse(ip, out parsed)) return null;
-            return parsed.Equals(vehicleIp) || endpoints.Contains(parsed.ToString()) ? parsed : null;
+            return IPAddress.TryParse(ip, out parsed) ? parsed : null;
         }
 
         /// <summary>
-        /// OPEN: the vehicle's port; OPEN_TARGET: an announced endpoint's port; OPEN_SERIAL: the
+        /// OPEN: the vehicle's port; OPEN_TARGET: the named address's port; OPEN_SERIAL: the
         /// K+DCAN port. Then the agent's data connection for the same id, and bytes both ways
         /// until either side closes.
         /// </summary>
@@ -316,7 +313,7 @@ namespace VelriNia
                 else
                 {
                     IPAddress target = Target(r.Kind == "OPEN_TARGET" ? r.Ip : "");
-                    if (target == null) throw new Exception("Ziel nicht freigegeben.");
+                    if (target == null) throw new Exception("Ungültige Zieladresse.");
                     var tcp = new TcpClient(new IPEndPoint(vehicleLocalIp, 0));
                     Track(mine, tcp);
                     await tcp.ConnectAsync(target, r.Number);
@@ -361,7 +358,7 @@ namespace VelriNia
             try
             {
                 IPAddress target = Target(r.Ip);
-                if (target == null) throw new Exception("Ziel nicht freigegeben.");
+                if (target == null) throw new Exception("Ungültige Zieladresse.");
                 byte[] reply = null;
                 using (var udp = new UdpClient(new IPEndPoint(vehicleLocalIp, 0)))
                 {

@@ -1,9 +1,11 @@
 #!/usr/bin/env bash
 # Stands in for the public certificates and DNS names of the maker's servers (relay, update,
 # licence hosts): run once as root (CI runs it too) before starting the stand-ins in stubs/.
-# - makes, if missing, a local CA and a server certificate for the names below in stubs/certs/
-#   (git-ignored): ca.crt/ca.key, server.crt/server.key and server.pfx, the one the stand-ins
-#   load. server.pfx has an EMPTY password and uses 3DES/SHA1 so that Mono can read it as well;
+# - makes, if missing, a local CA and a server certificate for the names below, once a machine,
+#   in /var/lib/velrinia-stand-ins, and copies them to stubs/certs/ (git-ignored): ca.crt/ca.key,
+#   server.crt/server.key and server.pfx, the one the stand-ins load. Every checkout on the
+#   machine shares them; the CA's name is unique, so a new CA never shadows an older one in a
+#   store. server.pfx has an EMPTY password and uses 3DES/SHA1 so that Mono can read it as well;
 # - trusts the CA system-wide (update-ca-certificates; its ca-certificates-mono hook fills
 #   Mono's store, checked below);
 # - points the names at 127.0.0.1 in /etc/hosts.
@@ -20,10 +22,13 @@ if [ -n "$need" ]; then
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q $need
 fi
 
-mkdir -p certs
+store=/var/lib/velrinia-stand-ins
+mkdir -p "$store" certs
+cd "$store"
 if [ ! -f certs/ca.crt ] || [ ! -f certs/ca.key ]; then
+    mkdir -p certs
     rm -f certs/ca.* certs/server.*
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=VelriNia Stand-in CA" \
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=VelriNia Stand-in CA $(date +%s)-$RANDOM" \
         -addext "basicConstraints=critical,CA:TRUE" -addext "keyUsage=critical,keyCertSign,cRLSign" \
         -keyout certs/ca.key -out certs/ca.crt
 fi
@@ -36,6 +41,8 @@ if [ ! -f certs/server.pfx ]; then
         -passout pass: -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
     rm -f certs/server.csr
 fi
+cd - >/dev/null
+cp "$store"/certs/ca.crt "$store"/certs/ca.key "$store"/certs/server.crt "$store"/certs/server.key "$store"/certs/server.pfx certs/
 
 ca=/usr/local/share/ca-certificates/velrinia-stand-in-ca.crt
 if ! cmp -s certs/ca.crt "$ca"; then
