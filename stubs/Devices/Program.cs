@@ -374,6 +374,9 @@ namespace VelriNia.Stubs
         {
             var rx = Bound(ip, port);
             Serve(rx, rx, false, answer);
+            // Identification requests go to the broadcast address of loopback's subnet; they are
+            // answered from the device's own address.
+            Serve(Bound("127.255.255.255", port), rx, true, answer);
         }
 
         /// <summary>
