@@ -359,7 +359,7 @@ namespace VelriNia
             try{if(slpRx!=null){lock(slpRx){slpRx.Send(data,data.Length,target);}return;}}catch{}
             try{using(var u=new UdpClient(new IPEndPoint(localIp,0))){u.Send(data,data.Length,target);}}catch(Exception ex){log("Cloud SLP Antwort: "+ex.Message);}            
         }
-        private static async Task PumpBoth(Stream a,Stream b)
+        internal static async Task PumpBoth(Stream a,Stream b)
         {
             var t=new[]{Pump(a,b),Pump(b,a)};
             // Either direction ending closes the tunnel, because the caller then closes both the

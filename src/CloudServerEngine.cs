@@ -73,7 +73,7 @@ namespace VelriNia
                 string ack = data.ReadLine();
                 if (ack != "OK") throw new Exception("Datentunnel abgelehnt: " + ack);
                 log("Cloud TCP Hetzner → ICOM " + icomIp + ":" + port + " verbunden");
-                await Task.WhenAny(Pump(icom.GetStream(), data.Stream), Pump(data.Stream, icom.GetStream()));
+                await CloudClientEngine.PumpBoth(icom.GetStream(), data.Stream);
             }
             catch (Exception ex) { if (!cts.IsCancellationRequested) log("Cloud Server TCP " + port + ": " + ex.Message); }
             finally
@@ -106,12 +106,6 @@ namespace VelriNia
                 }
             }
             catch (Exception ex) { if (!cts.IsCancellationRequested) log("Cloud UDP " + port + " → ICOM: " + ex.Message); }
-        }
-
-        private static async Task Pump(Stream src, Stream dst)
-        {
-            var b = new byte[65536];
-            try { while (true) { int n = await src.ReadAsync(b, 0, b.Length); if (n <= 0) break; await dst.WriteAsync(b, 0, n); await dst.FlushAsync(); } } catch { }
         }
 
         public void Dispose()

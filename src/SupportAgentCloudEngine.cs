@@ -326,7 +326,7 @@ namespace VelriNia
                 data.SendLine("V6|AGENT_DATA|" + SessionId + "|" + token + "|" + r.Id);
                 string ack = data.ReadLine();
                 if (ack != "OK") throw new Exception("Datentunnel abgelehnt: " + ack);
-                await PumpBoth(vehicle, data.Stream);
+                await CloudClientEngine.PumpBoth(vehicle, data.Stream);
             }
             catch (Exception ex)
             {
@@ -439,28 +439,6 @@ namespace VelriNia
         private static string B64(string text)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? ""));
-        }
-
-        private static async Task PumpBoth(Stream a, Stream b)
-        {
-            // Either direction ending closes the tunnel: the caller then closes both sides.
-            await Task.WhenAny(Pump(a, b), Pump(b, a));
-        }
-
-        private static async Task Pump(Stream src, Stream dst)
-        {
-            byte[] buf = new byte[65536];
-            try
-            {
-                while (true)
-                {
-                    int n = await src.ReadAsync(buf, 0, buf.Length);
-                    if (n <= 0) break;
-                    await dst.WriteAsync(buf, 0, n);
-                    await dst.FlushAsync();
-                }
-            }
-            catch { }
         }
 
         /// <summary>

@@ -20,7 +20,10 @@ namespace VelriNia.Tests
 
         private void Log(string s) { lock (log) log.Add(s); }
 
-        internal static byte[] AttrRequest()
+        /// <summary>
+        /// An attribute (6) or service (1) request for service:bmw-vci in scope DEFAULT.
+        /// </summary>
+        internal static byte[] SlpRequest(int function)
         {
             var body = new List<byte>();
             byte[] url = Encoding.ASCII.GetBytes("service:bmw-vci"), scope = Encoding.ASCII.GetBytes("DEFAULT");
@@ -28,18 +31,7 @@ namespace VelriNia.Tests
             NetUtil.PutU16(body, url.Length); body.AddRange(url);
             NetUtil.PutU16(body, scope.Length); body.AddRange(scope);
             NetUtil.PutU16(body, 0); NetUtil.PutU16(body, 0);
-            return NetUtil.BuildSlp(6, 7, "en", body.ToArray());
-        }
-
-        internal static byte[] ServiceRequest()
-        {
-            var body = new List<byte>();
-            byte[] type = Encoding.ASCII.GetBytes("service:bmw-vci"), scope = Encoding.ASCII.GetBytes("DEFAULT");
-            NetUtil.PutU16(body, 0);
-            NetUtil.PutU16(body, type.Length); body.AddRange(type);
-            NetUtil.PutU16(body, scope.Length); body.AddRange(scope);
-            NetUtil.PutU16(body, 0); NetUtil.PutU16(body, 0);
-            return NetUtil.BuildSlp(1, 8, "en", body.ToArray());
+            return NetUtil.BuildSlp(function, 7, "en", body.ToArray());
         }
 
         internal static string Ask(string from, string to, int port, byte[] request)
@@ -75,10 +67,10 @@ namespace VelriNia.Tests
             using (var server = new ServerEngine(IPAddress.Parse("127.0.0.10"), IPAddress.Loopback, "127.0.0.2", IcomPorts, Log))
             {
                 server.Start();
-                string reply = Ask("127.0.0.20", "127.0.0.10", 427, ServiceRequest());
+                string reply = Ask("127.0.0.20", "127.0.0.10", 427, SlpRequest(1));
                 Assert.Contains("service:bmw-vci://127.0.0.10", reply);
                 Assert.DoesNotContain("127.0.0.2", reply.Replace("127.0.0.20", "").Replace("127.0.0.10", ""));
-                Assert.Contains("ICOM_NEXT", Ask("127.0.0.20", "127.0.0.10", 427, AttrRequest()));
+                Assert.Contains("ICOM_NEXT", Ask("127.0.0.20", "127.0.0.10", 427, SlpRequest(6)));
                 Assert.Equal("diagnose", Echo("127.0.0.10", 6801, "diagnose"));
             }
         }
@@ -91,7 +83,7 @@ namespace VelriNia.Tests
             {
                 server.Start();
                 client.Start();
-                string reply = Ask("127.0.0.11", "127.0.0.11", 427, ServiceRequest());
+                string reply = Ask("127.0.0.11", "127.0.0.11", 427, SlpRequest(1));
                 Assert.Contains("service:bmw-vci://127.0.0.10", reply);
                 Assert.Contains(log, l => l.StartsWith("AutoSearch fn=1 → 127.0.0.10"));
             }
@@ -108,7 +100,7 @@ namespace VelriNia.Tests
                 vehicle.Start();
                 remote.Start();
                 Assert.Equal("over the relay", Echo("127.0.0.12", 6801, "over the relay"));
-                string reply = Ask("127.0.0.12", "127.0.0.12", 427, ServiceRequest());
+                string reply = Ask("127.0.0.12", "127.0.0.12", 427, SlpRequest(1));
                 Assert.Contains("service:bmw-vci://127.0.0.12", reply);
 
                 // STOP at the vehicle closes the remote PC's tunnels; starting again works.
