@@ -5,7 +5,6 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace VelriNia
@@ -43,9 +42,17 @@ namespace VelriNia
             lock (writeLock) { ssl.Write(data, 0, data.Length); ssl.Flush(); }
         }
 
+        /// <summary>
+        /// Reads on the caller's thread, after a line that a timed-out ReadLineWithTimeout left on
+        /// its way.
+        /// </summary>
         public string ReadLine()
         {
-            return Read(Timeout.Infinite);
+            Task<string> pending;
+            lock (readLock) { pending = pendingRead; pendingRead = null; }
+            if (pending == null) return ReadLineCore();
+            try { return pending.Result; }
+            catch (AggregateException ex) { throw ex.InnerException; }
         }
 
         /// <summary>
@@ -53,19 +60,6 @@ namespace VelriNia
         /// next read.
         /// </summary>
         public string ReadLineWithTimeout(int ms)
-        {
-            return Read(ms);
-        }
-
-        /// <summary>
-        /// Applies to each blocking read of the socket; 0 waits without end.
-        /// </summary>
-        public void SetReadTimeout(int ms)
-        {
-            tcp.ReceiveTimeout = ms;
-        }
-
-        private string Read(int ms)
         {
             Task<string> task;
             lock (readLock) { if (pendingRead == null) pendingRead = Task.Run(() => ReadLineCore()); task = pendingRead; }
@@ -80,6 +74,14 @@ namespace VelriNia
             }
             lock (readLock) pendingRead = null;
             return task.Result;
+        }
+
+        /// <summary>
+        /// Applies to each blocking read of the socket; 0 waits without end.
+        /// </summary>
+        public void SetReadTimeout(int ms)
+        {
+            tcp.ReceiveTimeout = ms;
         }
 
         private string ReadLineCore()

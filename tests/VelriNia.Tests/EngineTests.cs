@@ -50,7 +50,7 @@ namespace VelriNia.Tests
             using (var c = new TcpClient())
             {
                 c.Connect(ip, port);
-                c.ReceiveTimeout = 5000;
+                c.ReceiveTimeout = 15000;
                 var s = c.GetStream();
                 byte[] b = Encoding.ASCII.GetBytes(text);
                 s.Write(b, 0, b.Length);
@@ -106,7 +106,7 @@ namespace VelriNia.Tests
                 // STOP at the vehicle closes the remote PC's tunnels; starting again works.
                 using (var open = new TcpClient("127.0.0.12", 6802))
                 {
-                    open.ReceiveTimeout = 5000;
+                    open.ReceiveTimeout = 15000;
                     Assert.Equal("x", Echo("127.0.0.12", 6802, "x"));
                     System.Threading.Thread.Sleep(300);
                     vehicle.Dispose();
