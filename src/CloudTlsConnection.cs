@@ -33,7 +33,7 @@ namespace VelriNia
             tcp.NoDelay = true;
             tcp.Connect(host, port);
             ssl = new SslStream(tcp.GetStream(), false);
-            ssl.AuthenticateAsClient(host, null, SslProtocols.Tls12, true);
+            ssl.AuthenticateAsClient(host, null, SslProtocols.Tls12, false);
         }
 
         public void SendLine(string line)

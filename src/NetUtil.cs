@@ -17,12 +17,12 @@ namespace VelriNia
     /// </summary>
     public static class NetUtil
     {
-        private static readonly string[] VpnWords = { "vpn", "radmin", "teamviewer", "hamachi", "zerotier", "wireguard", "openvpn", "tap-windows", "tunnel" };
+        private static readonly string[] VpnWords = { "vpn", "radmin", "teamviewer", "tunnel" };
 
         /// <summary>
         /// Every IPv4 address of every adapter that is up, the loopback adapter last. An adapter
-        /// counts as VPN by its name or description, or by the ranges Radmin (26.x), Hamachi
-        /// (25.x) and TeamViewer VPN (7.x) hand out.
+        /// counts as VPN by its name or description, or by the ranges Radmin (26.x) and
+        /// TeamViewer VPN (7.x) hand out.
         /// </summary>
         public static List<AdapterInfo> GetAdapters()
         {
@@ -45,7 +45,7 @@ namespace VelriNia
                             Name = ni.Name,
                             Address = ua.Address,
                             Mask = mask,
-                            IsVpn = !loopback && (VpnWords.Any(text.Contains) || first == 26 || first == 25 || first == 7)
+                            IsVpn = !loopback && (VpnWords.Any(text.Contains) || first == 26 || first == 7)
                         });
                     }
                 }

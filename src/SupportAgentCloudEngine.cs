@@ -397,7 +397,8 @@ namespace VelriNia
         }
 
         /// <summary>
-        /// Reserve keeps the device id and handle for Release; a reboot ends the reservation.
+        /// Reserve keeps the device id and handle for Release; a reboot ends the reservation and,
+        /// once accepted, is answered a second time when the ICOM is back.
         /// </summary>
         private void AnswerIcomAction(Request r)
         {
@@ -432,8 +433,32 @@ namespace VelriNia
                 }
                 if (!ok) log(reply + ": " + message);
                 control.SendLine(reply + "|" + (ok ? "OK" : "ERROR") + "|" + B64(message));
+                if (ok && r.Kind == "ICOM_REBOOT_REQ") AwaitIcomBack();
             }
             catch (Exception ex) { if (!cts.IsCancellationRequested) log("ICOM " + r.Kind + " fehlgeschlagen: " + ex.Message); }
+        }
+
+        /// <summary>
+        /// Watches the ICOM's status until it has gone away and answers again (at most two
+        /// minutes, while the session lasts), then tells the technician that it is "wieder
+        /// online", which renews the reservation there.
+        /// </summary>
+        private void AwaitIcomBack()
+        {
+            bool gone = false;
+            DateTime until = DateTime.UtcNow.AddMinutes(2);
+            while (!cts.IsCancellationRequested && DateTime.UtcNow < until)
+            {
+                bool up = IcomControlProtocol.QueryStatus(vehicleLocalIp, adapterText, null).Available;
+                if (gone && up)
+                {
+                    log("ICOM nach Neustart wieder online.");
+                    control.SendLine("ICOM_REBOOT_REPLY|OK|" + B64("ICOM ist wieder online."));
+                    return;
+                }
+                gone |= !up;
+                cts.Token.WaitHandle.WaitOne(1000);
+            }
         }
 
         private static string B64(string text)

@@ -65,7 +65,7 @@ namespace VelriNia
             "169.254.199.99", "169.254.199.119"
         };
 
-        private static readonly int[] HeadunitTcpPorts = new[] {
+        internal static readonly int[] HeadunitTcpPorts = new[] {
             21, 22, 23, 80, 443, 2222, 6801, 6802, 8080, 8443
         };
         private readonly object remoteEndpointLock = new object();

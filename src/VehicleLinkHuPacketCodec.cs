@@ -57,8 +57,8 @@ namespace VelriNia
             if (frame == null || length < EthHeader + ArpLength || length > frame.Length) return false;
             // EtherType 0x0806, hardware type 1 (Ethernet), protocol 0x0800 (IPv4), sizes 6 and 4,
             // operation 1 (request).
-            if (U16(frame, 12) != 0x0806 || U16(frame, 14) != 1 || U16(frame, 16) != 0x0800 ||
-                frame[18] != 6 || frame[19] != 4 || U16(frame, 20) != 1) return false;
+            if (NetUtil.U16(frame, 12) != 0x0806 || NetUtil.U16(frame, 14) != 1 || NetUtil.U16(frame, 16) != 0x0800 ||
+                frame[18] != 6 || frame[19] != 4 || NetUtil.U16(frame, 20) != 1) return false;
             byte[] tpa = new byte[4];
             Buffer.BlockCopy(frame, 38, tpa, 0, 4);
             target = new IPAddress(tpa);
@@ -96,9 +96,9 @@ namespace VelriNia
         public static byte[] ExtractIpv4(byte[] frame, int length)
         {
             if (frame == null || length < EthHeader + 20 || length > frame.Length) return null;
-            if (U16(frame, 12) != 0x0800 || (frame[EthHeader] >> 4) != 4) return null;
+            if (NetUtil.U16(frame, 12) != 0x0800 || (frame[EthHeader] >> 4) != 4) return null;
             int ihl = (frame[EthHeader] & 0xf) * 4;
-            int total = U16(frame, EthHeader + 2);
+            int total = NetUtil.U16(frame, EthHeader + 2);
             if (ihl < 20 || total < ihl || total > length - EthHeader) return null;
             byte[] ip = new byte[total];
             Buffer.BlockCopy(frame, EthHeader, ip, 0, total);
@@ -156,7 +156,7 @@ namespace VelriNia
                 int proto = ip[9];
                 if ((proto == 6 || proto == 17) && ihl >= 20 && ip.Length >= ihl + (proto == 6 ? 14 : 8))
                 {
-                    string text = (proto == 6 ? "TCP " : "UDP ") + src + ":" + U16(ip, ihl) + " → " + dst + ":" + U16(ip, ihl + 2);
+                    string text = (proto == 6 ? "TCP " : "UDP ") + src + ":" + NetUtil.U16(ip, ihl) + " → " + dst + ":" + NetUtil.U16(ip, ihl + 2);
                     if (proto == 6)
                     {
                         int fl = ip[ihl + 13];
@@ -224,7 +224,7 @@ namespace VelriNia
             Buffer.BlockCopy(payload, 0, p, 28, payload.Length);
             // Pseudo-header: source, destination, protocol 17 and UDP length; a computed 0 is sent
             // as 0xFFFF because 0 means "no checksum".
-            uint pseudo = (uint)(U16(s, 0) + U16(s, 2) + U16(d, 0) + U16(d, 2) + 17 + udpLen);
+            uint pseudo = (uint)(NetUtil.U16(s, 0) + NetUtil.U16(s, 2) + NetUtil.U16(d, 0) + NetUtil.U16(d, 2) + 17 + udpLen);
             int udpSum = Checksum(p, 20, udpLen, pseudo);
             Put16(p, 26, udpSum == 0 ? 0xFFFF : udpSum);
             return p;
@@ -235,7 +235,7 @@ namespace VelriNia
         private static int Checksum(byte[] b, int offset, int count, uint sum)
         {
             int i = 0;
-            for (; i + 1 < count; i += 2) sum += (uint)U16(b, offset + i);
+            for (; i + 1 < count; i += 2) sum += (uint)NetUtil.U16(b, offset + i);
             if (i < count) sum += (uint)(b[offset + i] << 8);
             while ((sum >> 16) != 0) sum = (sum & 0xFFFF) + (sum >> 16);
             return (int)(~sum & 0xFFFF);
@@ -249,11 +249,6 @@ namespace VelriNia
         private static bool IsEntryEvo(byte[] b, int at)
         {
             return b[at] == 169 && b[at + 1] == 254 && b[at + 2] == 1;
-        }
-
-        private static int U16(byte[] b, int at)
-        {
-            return (b[at] << 8) | b[at + 1];
         }
 
         private static void Put16(byte[] b, int at, int v)

@@ -70,10 +70,6 @@ namespace VelriNia
             return result;
         }
         /// <summary>
-        /// The head unit ports the technician bridges (TechnicianCloudEngine.HeadunitTcpPorts).
-        /// </summary>
-        private static readonly int[] ProbePorts = { 21, 22, 23, 80, 443, 2222, 6801, 6802, 8080, 8443 };
-        /// <summary>
         /// Further addresses beside the vehicle (primaryIp) on a car's Ethernet link, such as the
         /// head unit: ARP neighbours that accept TCP on one of the ports the technician bridges.
         /// </summary>
@@ -84,7 +80,7 @@ namespace VelriNia
             // USB cable's route adapter sits on a workshop or home network, which is not probed.
             if (connectionType != "ENET" && connectionType != "DOIP") return found;
             foreach (IPAddress ip in ArpCandidates(lanIp))
-                if (ip.ToString() != primaryIp && ProbePorts.Any(port => TcpReachable(lanIp, ip, port, 250))) found.Add(ip.ToString());
+                if (ip.ToString() != primaryIp && TechnicianCloudEngine.HeadunitTcpPorts.Any(port => TcpReachable(lanIp, ip, port, 250))) found.Add(ip.ToString());
             if (found.Count > 0 && log != null) log("Weitere Fahrzeug-Endpunkte: " + string.Join(",", found));
             return found;
         }

@@ -14,16 +14,16 @@ namespace VelriNia
             Lang.LoadOrDetect();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            // Without a valid licence the activation comes first; the window opens either way and
+            // An EDIABAS configuration left switched by an interrupted session is put back first.
+            EdiabasConfigManager.RecoverStaleBackup(null);
+            VehicleLinkEdiabasLibDcan.RecoverStaleBackup(null);
+            // Without a valid licence the activation comes next; the window opens either way and
             // shows the licence state.
             if (!LicenseManager.ValidateCurrent().Valid)
             {
                 using (var activation = new ActivationForm()) activation.ShowDialog();
             }
             VehicleLinkSubscription.StartBackgroundRefresh();
-            // An EDIABAS configuration left switched by an interrupted session is put back first.
-            EdiabasConfigManager.RecoverStaleBackup(null);
-            VehicleLinkEdiabasLibDcan.RecoverStaleBackup(null);
             Application.Run(new TechnicianForm());
         }
     }

@@ -1,7 +1,7 @@
 // STAND-IN: this is not the maker's server. It stands in for the VehicleLink cloud relay
 // (relay-cloud.example / product.example, TLS port 7443) so the engines in src/ can be run
-// against something on this machine. It speaks the relay protocol as the code in src/ does
-// (PROTOCOL.md): V2 for real (token check, CLIENT/SERVER pairing, line passing, data pairing),
+// against something on this machine. It speaks the relay protocol as the code in src/ does:
+// V2 for real (token check, CLIENT/SERVER pairing, line passing, data pairing),
 // the V6 agent login (session assignment, PEER_OFFLINE), and it refuses every request that
 // carries a licence with ERROR|LICENSE_REVOKED: a stand-in for a licence server never accepts.
 //

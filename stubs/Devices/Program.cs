@@ -5,7 +5,8 @@
 // - ICOM (default 127.0.0.2): SLPv2 on UDP 427, unicast and the multicast group
 //   239.255.255.253 joined on the loopback interface (service types, attributes, service URLs);
 //   TCP 5302 the connector's SOAP reserve/release and the nVm reboot over HTTP, anything else
-//   echoed; TCP 6801, 6802, 13400, 50160, 50161, 52410, 52411, 58000 echo.
+//   echoed; TCP 6801, 6802, 13400, 50160, 50161, 52410, 52411, 58000 echo. After a reboot it
+//   answers on none of these for RebootSeconds, as a restarting device.
 // - ENET car (default 127.0.0.3): HSFZ vehicle identification on UDP 6811, HSFZ diagnosis on
 //   TCP 6801 (ECUs 0x10, 0x12, 0x40; the DME 0x12 answers OBD 01 42 with the battery voltage).
 // - DoIP car (default 127.0.0.4): DoIP vehicle identification on UDP 13400, TCP 13400 echoes,
@@ -43,6 +44,11 @@ namespace VelriNia.Stubs
         private static string owner = "", handle = "";
         private static int nextHandle = 1;
         private static string icomIp;
+        private const int RebootSeconds = 4;
+        // Until then the ICOM is restarting and answers nothing.
+        private static DateTime downUntil;
+
+        private static bool Rebooting { get { lock (gate) return DateTime.UtcNow < downUntil; } }
 
         public static async Task Main(string[] args)
         {
@@ -104,8 +110,10 @@ namespace VelriNia.Stubs
             // Requests to the group are answered from the unicast socket, so the reply comes from
             // the ICOM's own address.
             Serve(multicast, unicast, true, SlpAnswer);
-            Tcp(ip, 5302, Connector);
-            foreach (int port in new[] { 6801, 6802, 13400, 50160, 50161, 52410, 52411, 58000 }) Tcp(ip, port, c => Echo(c, null, 0));
+            // A restarting ICOM drops every connection at once.
+            Func<Func<TcpClient, Task>, Func<TcpClient, Task>> whileUp = handle => c => { if (!Rebooting) return handle(c); c.Close(); return Task.CompletedTask; };
+            Tcp(ip, 5302, whileUp(Connector));
+            foreach (int port in new[] { 6801, 6802, 13400, 50160, 50161, 52410, 52411, 58000 }) Tcp(ip, port, whileUp(c => Echo(c, null, 0)));
         }
 
         // ---- SLP (RFC 2608) ----
@@ -122,7 +130,7 @@ namespace VelriNia.Stubs
 
         private static byte[] SlpAnswer(byte[] q, bool multicast)
         {
-            if (q.Length < 14 || q[0] != 2) return null;
+            if (q.Length < 14 || q[0] != 2 || Rebooting) return null;
             int fn = q[1];
             ushort xid = U16(q, 10);
             int o = 14 + U16(q, 12);
@@ -210,6 +218,8 @@ namespace VelriNia.Stubs
             var buf = new byte[65536];
             int n = await s.ReadAsync(buf);
             if (n <= 0) { c.Close(); return; }
+            var raw = new MemoryStream();
+            raw.Write(buf, 0, n);
             string text = Latin1.GetString(buf, 0, n);
             if (!text.StartsWith("POST ") && !text.StartsWith("GET ")) { await Echo(c, buf, n); return; }
             int end;
@@ -217,21 +227,23 @@ namespace VelriNia.Stubs
             {
                 n = await s.ReadAsync(buf);
                 if (n <= 0) { c.Close(); return; }
+                raw.Write(buf, 0, n);
                 text += Latin1.GetString(buf, 0, n);
             }
             string head = text.Substring(0, end);
             var lengthMatch = Regex.Match(head, @"(?im)^Content-Length:\s*(\d+)");
             int length = lengthMatch.Success ? int.Parse(lengthMatch.Groups[1].Value) : 0;
-            string body = text.Substring(end + 4);
             // HttpWebRequest asks with "Expect: 100-continue" before it sends the body.
-            if (body.Length < length && Regex.IsMatch(head, @"(?im)^Expect:\s*100-continue"))
+            if (raw.Length - end - 4 < length && Regex.IsMatch(head, @"(?im)^Expect:\s*100-continue"))
                 await s.WriteAsync(Latin1.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
-            while (body.Length < length)
+            while (raw.Length - end - 4 < length)
             {
                 n = await s.ReadAsync(buf);
                 if (n <= 0) break;
-                body += Latin1.GetString(buf, 0, n);
+                raw.Write(buf, 0, n);
             }
+            // The body is UTF-8, as the client sends it.
+            string body = Encoding.UTF8.GetString(raw.GetBuffer(), end + 4, (int)raw.Length - end - 4);
             string path = head.Split(' ')[1];
             string answer = path == "/ivm/services/ConnectorService" ? Soap(body) : path == "/nVm" ? Nvm(body) : null;
             byte[] data = Encoding.UTF8.GetBytes(answer ?? "");
@@ -285,8 +297,8 @@ namespace VelriNia.Stubs
             // The multipart field FunctionName: its headers, a blank line, then the name.
             string function = Regex.Match(body, "name=\"FunctionName\"[^\r\n]*\r\n(?:[^\r\n]+\r\n)*\r\n([^\r\n]*)").Groups[1].Value;
             if (function != "nvmRebootDevice") return null;
-            // A reboot ends the reservation.
-            lock (gate) owner = handle = "";
+            // A reboot ends the reservation; the ICOM goes away for a few seconds.
+            lock (gate) { owner = handle = ""; downUntil = DateTime.UtcNow.AddSeconds(RebootSeconds); }
             Console.WriteLine("ICOM nvmRebootDevice");
             return "<?xml version='1.0'?><wddxPacket version='1.0'><header/><data><struct>" +
                 "<var name='function'><string>nvmRebootDevice</string></var><var name='code'><number>0</number></var>" +

@@ -183,6 +183,12 @@ namespace VelriNia.Tests
                     // Release takes the handle that the reservation kept.
                     control.Send("ICOM_RELEASE_REQ");
                     Assert.StartsWith("ICOM_RELEASE_REPLY|OK|", control.Expect("ICOM_RELEASE_REPLY|"));
+                    // A reboot is answered at once, and again once the ICOM has been away and is back.
+                    control.Send("ICOM_REBOOT_REQ");
+                    Assert.Equal("nVm nvmRebootDevice akzeptiert", Decode(control.Expect("ICOM_REBOOT_REPLY|OK|")));
+                    Assert.False(IcomControlProtocol.QueryStatus(IPAddress.Loopback, "127.0.0.2", Log).Available);
+                    Assert.Equal("ICOM ist wieder online.", Decode(control.Expect("ICOM_REBOOT_REPLY|OK|")));
+                    Assert.True(IcomControlProtocol.QueryStatus(IPAddress.Loopback, "127.0.0.2", Log).Available);
                 }
                 finally { engine.Dispose(); }
                 Assert.True(control.Ends());
