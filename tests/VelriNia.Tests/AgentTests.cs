@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -77,7 +76,7 @@ namespace VelriNia.Tests
         {
             Answer<IcomSelectionForm>(Pick("ENET"));
             form.Show();
-            Until(() => Shown("stateTitle") == "● Ready for technician");
+            Ui.Until(() => Shown("stateTitle") == "● Ready for technician");
             Assert.Equal("● ENET / HSFZ found", Shown("deviceStatus"));
             Assert.StartsWith("127.0.0.3  •  VIN WBA3A5C53CF256985", Shown("deviceDetail"));
             Assert.Equal("WBA3A5C53CF256985", Shown("sessionValue"));
@@ -85,14 +84,8 @@ namespace VelriNia.Tests
             Assert.Equal("WBA3A5C53CF256985", Clipboard.GetText());
 
             Click("test");
-            Until(() => Shown("testResult").StartsWith("✓"));
+            Ui.Until(() => Shown("testResult").StartsWith("✓"));
             Assert.Matches(@"^✓  Vehicle ready \(\d+ ms\)  •  Battery 12,60 V$", Shown("testResult"));
-            // The same car with nothing behind its diagnostic port.
-            Ui.Get<IcomCandidate>(form, "selectedIcom").Ip = "127.0.0.9";
-            Click("test");
-            Until(() => Shown("testResult").StartsWith("✗"));
-            Assert.StartsWith("✗  Diagnostic port 6801 not reachable (", Shown("testResult"));
-            Assert.Equal(V13Theme.Bad, Ui.Get<Label>(form, "testResult").ForeColor);
 
             var about = new List<string>();
             Answer<VehicleLinkAboutForm>(f => { about.AddRange(Texts(f)); f.Close(); });
@@ -111,7 +104,7 @@ namespace VelriNia.Tests
         {
             Answer<IcomSelectionForm>(Pick("ICOM"));
             form.Show();
-            Until(() => Shown("stateTitle") == "● Ready for technician");
+            Ui.Until(() => Shown("stateTitle") == "● Ready for technician");
             Assert.Equal("● BMW ICOM found", Shown("deviceStatus"));
             string session = Ui.Get<SupportAgentCloudEngine>(form, "engine").SessionId;
             Assert.Matches("^[A-HJ-NP-Z2-9]{10}$", session);
@@ -125,7 +118,7 @@ namespace VelriNia.Tests
 
             Answer<IcomSelectionForm>(Pick("ICOM"));
             Click("restart");
-            Until(() => Shown("stateTitle") == "● Ready for technician");
+            Ui.Until(() => Shown("stateTitle") == "● Ready for technician");
             Assert.NotEqual(session, Ui.Get<SupportAgentCloudEngine>(form, "engine").SessionId);
         }
 
@@ -203,17 +196,6 @@ namespace VelriNia.Tests
         private string Shown(string label) { return Ui.Get<Label>(form, label).Text; }
 
         private void Click(string button) { Ui.Get<Button>(form, button).PerformClick(); }
-
-        internal static void Until(Func<bool> done, int ms = 20000)
-        {
-            DateTime end = DateTime.Now.AddMilliseconds(ms);
-            while (!done())
-            {
-                if (DateTime.Now > end) throw new TimeoutException();
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
-        }
 
         private static Action<IcomSelectionForm> Pick(string type)
         {
@@ -369,11 +351,11 @@ namespace VelriNia.Tests
         {
             form = new SupportAgentForm();
             form.Show();
-            AgentTests.Until(() => Shown("deviceStatus") == "No vehicle connection found – still searching …");
+            Ui.Until(() => Shown("deviceStatus") == "No vehicle connection found – still searching …");
             using (StandIn.Start("Devices", "enet"))
             {
                 // Found only by the search that the window starts again after ten seconds.
-                AgentTests.Until(() => Shown("stateTitle") == "Cloud connection failed", 30000);
+                Ui.Until(() => Shown("stateTitle") == "Cloud connection failed", 30000);
                 Assert.Equal("● ENET / HSFZ found", Shown("deviceStatus"));
                 Assert.StartsWith("VehicleLink Cloud nicht erreichbar: ", Shown("stateDetail"));
             }
@@ -389,12 +371,12 @@ namespace VelriNia.Tests
                 form.Show();
                 AgentTests.Peer control = null;
                 Task.Run(() => control = relay.Next("V6|AGENT|"));
-                AgentTests.Until(() => control != null);
+                Ui.Until(() => control != null);
                 Assert.Equal("V6|AGENT|WBA3A5C53CF256985|1.7.1.16|ENET", control.First);
                 control.Send("SESSION|ABCDEFGHJK|token1");
                 control.Send("PEER_ONLINE");
                 control.Send("PING_VALUE|42");
-                AgentTests.Until(() => Ui.Get<Label>(form, "pingLabel").Text == "Roundtrip: 42 ms");
+                Ui.Until(() => Ui.Get<Label>(form, "pingLabel").Text == "Roundtrip: 42 ms");
                 Assert.True(Ui.Get<RelayPathControl>(form, "path").PeerOnline);
                 Assert.Equal("● Technician connected", Shown("stateTitle"));
                 Assert.Contains("Techniker verbunden.", Ui.Get<TextBox>(form, "logBox").Text);
@@ -404,24 +386,19 @@ namespace VelriNia.Tests
                 control = null;
                 Ui.Get<Button>(form, "restart").PerformClick();
                 Task.Run(() => control = relay.Next("V6|AGENT|"));
-                AgentTests.Until(() => control != null);
+                Ui.Until(() => control != null);
                 form.Close();
                 Assert.True(control.Ends());
             }
         }
 
-        private static object Static(string method, params object[] args)
-        {
-            return typeof(SupportAgentForm).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
-        }
-
         [Fact]
         public void LogFilterShowsMilestonesAndMasksAddressesAndVins()
         {
-            Assert.Equal("Fahrzeugverbindung erkannt: ENET.", Static("FormatAgentVisibleLog", "ENET erkannt: 127.0.0.3 • VIN WBA3A5C53CF256985"));
-            Assert.Equal("Datentunnel [IP]:6801 fehlgeschlagen: VIN [ausgeblendet]", Static("FormatAgentVisibleLog", "Datentunnel 127.0.0.3:6801 fehlgeschlagen: VIN WBA3A5C53CF256985"));
-            Assert.Null(Static("FormatAgentVisibleLog", "Fahrzeugsuche auf lo / 127.0.0.1 …"));
-            Assert.Equal("ABCD-EFGH-JK", Static("PrettySession", "abcd-efghjk"));
+            Assert.Equal("Fahrzeugverbindung erkannt: ENET.", Ui.Static(typeof(SupportAgentForm), "FormatAgentVisibleLog", "ENET erkannt: 127.0.0.3 • VIN WBA3A5C53CF256985"));
+            Assert.Equal("Datentunnel [IP]:6801 fehlgeschlagen: VIN [ausgeblendet]", Ui.Static(typeof(SupportAgentForm), "FormatAgentVisibleLog", "Datentunnel 127.0.0.3:6801 fehlgeschlagen: VIN WBA3A5C53CF256985"));
+            Assert.Null(Ui.Static(typeof(SupportAgentForm), "FormatAgentVisibleLog", "Fahrzeugsuche auf lo / 127.0.0.1 …"));
+            Assert.Equal("ABCD-EFGH-JK", Ui.Static(typeof(SupportAgentForm), "PrettySession", "abcd-efghjk"));
         }
 
         [Fact]

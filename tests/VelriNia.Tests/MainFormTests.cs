@@ -43,7 +43,9 @@ namespace VelriNia.Tests
             string before = File.Exists(file) ? File.ReadAllText(file) : null;
             try
             {
-                Lang.Save("TR");
+                // In the header: the window saves the choice, then starts itself again and closes.
+                using (var first = new MainForm())
+                    first.Controls[0].Controls.OfType<ComboBox>().Single().SelectedItem = "Türkçe";
                 Lang.Current = "DE";
                 Lang.LoadOrDetect();
                 using (var restarted = new MainForm())

@@ -5,10 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
-using System.Runtime.ExceptionServices;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -51,23 +48,12 @@ namespace VelriNia.Tests
 
         public void Dispose() { Lang.Current = "DE"; }
 
-        private static object Static(Type type, string method, params object[] args)
-        {
-            try { return type.GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args); }
-            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-        }
-
-        private static void Until(Func<bool> done)
-        {
-            for (var end = DateTime.UtcNow.AddSeconds(20); !done() && DateTime.UtcNow < end; Thread.Sleep(20)) Application.DoEvents();
-        }
-
         /// <summary>The activation window once its prices have loaded or failed.</summary>
         private static ActivationForm Shown()
         {
             var form = new ActivationForm();
             form.Show();
-            Until(() => Ui.Get<Label>(form, "subInfo").Text != "Loading prices …");
+            Ui.Until(() => Ui.Get<Label>(form, "subInfo").Text != "Loading prices …");
             return form;
         }
 
@@ -134,7 +120,7 @@ namespace VelriNia.Tests
             Environment.CurrentDirectory = dir;
             try { VehicleLinkSubscription.OpenPortal(); }
             finally { Environment.CurrentDirectory = cwd; }
-            Until(() => File.Exists(seen) && File.ReadAllText(seen).Length > 0);
+            Ui.Until(() => File.Exists(seen) && File.ReadAllText(seen).Length > 0);
             Assert.EndsWith("/https://product.example/stand-in/portal\n", File.ReadAllText(seen));
         }
 
@@ -157,11 +143,15 @@ namespace VelriNia.Tests
                 Assert.Null(VehicleLinkSubscription.InstallIfNewer(paid));
                 Assert.False(File.Exists(LicenseManager.LicensePath));
 
-                // The Technician's six-hourly refresh keeps the subscription licence in place as it is.
+                // The Technician's six-hourly refresh asks the server again and refuses its unsigned
+                // answer: the subscription licence stays as it is.
                 string mine = "LICENSE_ID=L-1\nTYPE=SUBSCRIPTION\nEXPIRY=2000-01-01\nMACHINE=" + LicenseManager.GetMachineId() + "\nSIGNATURE=AAAA\n";
                 Directory.CreateDirectory(Path.GetDirectoryName(LicenseManager.LicensePath));
                 File.WriteAllText(LicenseManager.LicensePath, mine);
+                const string asked = "POST product.example/api/license -> 200";
+                int before = fixture.Server.Printed(asked);
                 VehicleLinkSubscription.TryRefreshInstalled(15000);
+                Ui.Until(() => fixture.Server.Printed(asked) == before + 1);
                 Assert.Equal(mine, File.ReadAllText(LicenseManager.LicensePath));
             }
             finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config); }
@@ -175,7 +165,7 @@ namespace VelriNia.Tests
         public void UpdateCheckFindsNoManifestAndRefusesAnUnsignedNewerOne()
         {
             Func<bool> notCancelled = () => false;
-            var none = Assert.Throws<WebException>(() => Static(typeof(VehicleLinkUpdater), "CheckAndDownload", notCancelled, null, null));
+            var none = Assert.Throws<WebException>(() => Ui.Static(typeof(VehicleLinkUpdater), "CheckAndDownload", notCancelled, null, null));
             Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)none.Response).StatusCode);
 
             string manifest = Path.Combine(fixture.Updates, "manifest.txt"), sig = Path.Combine(fixture.Updates, "manifest.sig");
@@ -183,7 +173,7 @@ namespace VelriNia.Tests
             File.WriteAllText(sig, Convert.ToBase64String(new byte[384]));
             try
             {
-                var refused = Assert.Throws<InvalidDataException>(() => Static(typeof(VehicleLinkUpdater), "CheckAndDownload", notCancelled, null, null));
+                var refused = Assert.Throws<InvalidDataException>(() => Ui.Static(typeof(VehicleLinkUpdater), "CheckAndDownload", notCancelled, null, null));
                 Assert.Equal("Update-Manifest: Signatur ungültig - Update wird ignoriert.", refused.Message);
             }
             finally { File.Delete(manifest); File.Delete(sig); }
@@ -215,11 +205,11 @@ namespace VelriNia.Tests
         [Fact]
         public void AnswersKeepEveryPlanLineAndTheirErrorCodesBecomeMessages()
         {
-            var d = (Dictionary<string, string>)Static(typeof(VehicleLinkSubscription), "ParseLines", "PLAN=a|1\r\nURL=x\n=y\nnothing\nURL=https://a/?b=c\nPLAN=b|2");
+            var d = (Dictionary<string, string>)Ui.Static(typeof(VehicleLinkSubscription), "ParseLines", "PLAN=a|1\r\nURL=x\n=y\nnothing\nURL=https://a/?b=c\nPLAN=b|2");
             Assert.Equal(new Dictionary<string, string> { { "PLAN", "a|1\nb|2" }, { "URL", "https://a/?b=c" } }, d);
 
-            Func<string, string> text = code => (string)Static(typeof(VehicleLinkSubscription), "ErrorText", new Dictionary<string, string> { { "ERROR", code } });
-            Assert.Equal("", (string)Static(typeof(VehicleLinkSubscription), "ErrorText", d));
+            Func<string, string> text = code => (string)Ui.Static(typeof(VehicleLinkSubscription), "ErrorText", new Dictionary<string, string> { { "ERROR", code } });
+            Assert.Equal("", (string)Ui.Static(typeof(VehicleLinkSubscription), "ErrorText", d));
             Assert.Equal("No subscription found for this PC.", text("NO_SUBSCRIPTION"));
             Assert.StartsWith("This PC already has a subscription.", text("ALREADY_ACTIVE"));
             Assert.StartsWith("Payment provider currently unavailable.", text("STRIPE"));
@@ -230,21 +220,21 @@ namespace VelriNia.Tests
         public void ManifestEntriesAreCheckedBeforeAnyDownload()
         {
             string notes = Convert.ToBase64String(Encoding.UTF8.GetBytes("Neu"));
-            var m = (Dictionary<string, string>)Static(typeof(VehicleLinkUpdater), "ParseManifest", Encoding.UTF8.GetBytes(
+            var m = (Dictionary<string, string>)Ui.Static(typeof(VehicleLinkUpdater), "ParseManifest", Encoding.UTF8.GetBytes(
                 "# comment\r\nagent.version = 2.0\r\nAGENT.FILE=a.exe\nAGENT.SIZE=3\nAGENT.SHA256=" + Hash + "\nAGENT.MANDATORY=1\nAGENT.NOTES=" + notes + "\nno pair\nAGENT.VERSION=2.1\n"));
-            var info = (VehicleLinkUpdater.UpdateInfo)Static(typeof(VehicleLinkUpdater), "ReadComponent", m, "AGENT");
+            var info = (VehicleLinkUpdater.UpdateInfo)Ui.Static(typeof(VehicleLinkUpdater), "ReadComponent", m, "AGENT");
             Assert.Equal(new Version(2, 1), info.Version);
             Assert.Equal(Hash.ToLowerInvariant(), info.Sha256);
             Assert.True(info.Mandatory);
             Assert.Equal("Neu", info.Notes);
-            Assert.Null(Static(typeof(VehicleLinkUpdater), "ReadComponent", m, "TECHNICIAN"));
+            Assert.Null(Ui.Static(typeof(VehicleLinkUpdater), "ReadComponent", m, "TECHNICIAN"));
             foreach (string bad in new[] { "AGENT.FILE=../a.exe", "AGENT.FILE=a.dll", "AGENT.SHA256=abc", "AGENT.SIZE=0" })
             {
                 var changed = new Dictionary<string, string>(m, StringComparer.OrdinalIgnoreCase);
                 changed[bad.Split('=')[0]] = bad.Split('=')[1];
-                Assert.Throws<InvalidDataException>(() => Static(typeof(VehicleLinkUpdater), "ReadComponent", changed, "AGENT"));
+                Assert.Throws<InvalidDataException>(() => Ui.Static(typeof(VehicleLinkUpdater), "ReadComponent", changed, "AGENT"));
             }
-            Assert.False((bool)Static(typeof(VehicleLinkUpdater), "VerifySignature", Encoding.UTF8.GetBytes("FORMAT=VL-UPDATE-1"), new byte[384]));
+            Assert.False((bool)Ui.Static(typeof(VehicleLinkUpdater), "VerifySignature", Encoding.UTF8.GetBytes("FORMAT=VL-UPDATE-1"), new byte[384]));
         }
     }
 }

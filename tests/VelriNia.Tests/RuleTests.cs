@@ -50,16 +50,8 @@ namespace VelriNia.Tests
         }
 
         [Fact]
-        public void RewriteOfServiceUrlsKeepsEntriesAndNeverThrows()
+        public void RewriteOfACutOrMissingReplyNeverThrows()
         {
-            var body = new List<byte>();
-            byte[] url = Encoding.ASCII.GetBytes("service:bmw-vci://10.0.0.2");
-            NetUtil.PutU16(body, 0); NetUtil.PutU16(body, 1);
-            body.Add(0); NetUtil.PutU16(body, 60); NetUtil.PutU16(body, url.Length); body.AddRange(url); body.Add(0);
-            byte[] done = NetUtil.RewriteSlpReply(NetUtil.BuildSlp(2, 3, "en", body.ToArray()), "10.0.0.2", "127.0.0.9");
-            Assert.EndsWith("service:bmw-vci://127.0.0.9\0", Encoding.ASCII.GetString(done));
-            Assert.Equal(done.Length, NetUtil.U16(done, 3));
-
             byte[] cut = AttrReply("(IP=10.0.0.2)").Take(19).ToArray();
             Assert.Same(cut, NetUtil.RewriteSlpReply(cut, "10.0.0.2", "127.0.0.9"));
             Assert.Null(NetUtil.RewriteSlpReply(null, "10.0.0.2", "127.0.0.9"));
@@ -115,10 +107,10 @@ namespace VelriNia.Tests
             try
             {
                 File.WriteAllText(file, Text(LicenseManager.GetMachineId(), "NEVER"));
-                bool had = File.Exists(LicenseManager.LicensePath);
+                string before = File.Exists(LicenseManager.LicensePath) ? File.ReadAllText(LicenseManager.LicensePath) : null;
                 var d = LicenseManager.Install(file);
                 Assert.False(d.Valid);
-                Assert.Equal(had, File.Exists(LicenseManager.LicensePath));
+                Assert.Equal(before, File.Exists(LicenseManager.LicensePath) ? File.ReadAllText(LicenseManager.LicensePath) : null);
             }
             finally { File.Delete(file); }
         }

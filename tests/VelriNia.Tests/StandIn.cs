@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace VelriNia.Tests
@@ -12,8 +14,12 @@ namespace VelriNia.Tests
     public sealed class StandIn : IDisposable
     {
         private readonly Process process;
+        private readonly List<string> output;
 
-        private StandIn(Process process) { this.process = process; }
+        private StandIn(Process process, List<string> output) { this.process = process; this.output = output; }
+
+        /// <summary>How many lines the stand-in has printed that are exactly line.</summary>
+        public int Printed(string line) { lock (output) return output.Count(l => l == line); }
 
         public static string Root
         {
@@ -31,11 +37,17 @@ namespace VelriNia.Tests
             var psi = new ProcessStartInfo("dotnet", "\"" + dll + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
             var p = Process.Start(psi);
             var ready = new ManualResetEventSlim();
-            p.OutputDataReceived += (s, e) => { if (e.Data != null && e.Data.Contains("READY")) ready.Set(); };
+            var output = new List<string>();
+            p.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data == null) return;
+                lock (output) output.Add(e.Data);
+                if (e.Data.Contains("READY")) ready.Set();
+            };
             p.ErrorDataReceived += (s, e) => { };
             p.BeginOutputReadLine(); p.BeginErrorReadLine();
             if (!ready.Wait(20000)) { try { p.Kill(); } catch { } throw new TimeoutException(name + " did not start"); }
-            return new StandIn(p);
+            return new StandIn(p, output);
         }
 
         public void Dispose()
@@ -47,9 +59,8 @@ namespace VelriNia.Tests
 
 namespace VelriNia.Tests
 {
-    using System.Collections.Generic;
-    using System.Linq;
     using System.Reflection;
+    using System.Runtime.ExceptionServices;
     using System.Windows.Forms;
     using Xunit;
 
@@ -79,6 +90,25 @@ namespace VelriNia.Tests
         public static T Get<T>(object o, string field) { return (T)o.GetType().GetField(field, Any).GetValue(o); }
 
         public static object Call(object o, string method, params object[] args) { return o.GetType().GetMethod(method, Any).Invoke(o, args); }
+
+        /// <summary>A static method of type, public or not; its own exception comes out as it is.</summary>
+        public static object Static(Type type, string method, params object[] args)
+        {
+            try { return type.GetMethod(method, Any).Invoke(null, args); }
+            catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
+        }
+
+        /// <summary>Waits for done, keeping the windows' messages going; throws after ms.</summary>
+        public static void Until(Func<bool> done, int ms = 20000)
+        {
+            DateTime end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!done())
+            {
+                if (DateTime.UtcNow > end) throw new TimeoutException();
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+        }
 
         public static List<string> Dialogs(Action action)
         {

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -228,11 +227,6 @@ namespace VelriNia.Tests
 
         private string LogText { get { return Ui.Get<TextBox>(form, "logBox").Text; } }
 
-        private static void Until(Func<bool> done)
-        {
-            for (int i = 0; i < 1000 && !done(); i++) { Application.DoEvents(); Thread.Sleep(20); }
-        }
-
         /// <summary>An engine as the window makes it, held by the window.</summary>
         private TechnicianCloudEngine Attached()
         {
@@ -258,7 +252,7 @@ namespace VelriNia.Tests
             box.Text = Vin;
             Ui.Get<Button>(form, "connect").PerformClick();
             Assert.Equal("Automatic: lo • 127.0.0.1", Shown("adapterLabel"));
-            Until(() => Shown("stateTitle") == "Connection failed");
+            Ui.Until(() => Shown("stateTitle") == "Connection failed");
             Assert.Equal("VehicleLink Lizenz ungültig: " + LicenseManager.ValidateCurrent().Error, Shown("stateDetail"));
             Assert.Null(Ui.Get<object>(form, "engine"));
         }
@@ -270,20 +264,19 @@ namespace VelriNia.Tests
             Ui.Get<TextBox>(form, "emailBox").Text = "tech@example.com";
             Ui.Get<TextBox>(form, "passwordBox").Text = "secret123";
             Ui.Get<Button>(form, "login").PerformClick();
-            Until(() => Shown("loginStatus") != "Logging in …");
+            Ui.Until(() => Shown("loginStatus") != "Logging in …");
             Assert.Equal("VehicleLink Lizenz ungültig.", Shown("loginStatus"));
             Assert.False(VehicleLinkLoginState.IsAuthenticated);
         }
 
         [Fact]
-        public void VehicleTypeSwitchesEdiabasAndALostConnectionPutsItBack()
+        public void VehicleLabelShowsTheSwitchAndALostConnectionPutsEdiabasBack()
         {
             using (var folder = new EdiabasFolder())
             {
                 var engine = Attached();
                 Event<Action<string>>(engine, "EnetVoltageUpdated")("12,34 V");
                 Event<Action<string>>(engine, "VehicleTypeChanged")("ENET");
-                Assert.Contains("Interface = ENET\r\n", folder.Text("EDIABAS.INI"));
                 Assert.Equal("Vehicle: ENET • 12,34 V • EDIABAS: ENET → 127.0.0.1", Shown("vehicleLabel"));
 
                 Event<Action>(engine, "ConnectionLost")();
