@@ -94,9 +94,10 @@ namespace VelriNia
             {
                 // VPN adapters are skipped, so requests are captured only on local networks.
                 if (adapter.IsVpn) continue;
+                System.Net.Sockets.Socket s = null;
                 try
                 {
-                    System.Net.Sockets.Socket s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
+                    s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
                     s.Bind(new IPEndPoint(adapter.Address, 0));
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
                     // The 1 passed to the IOControl code turns on receive-all mode. This needs
@@ -110,7 +111,7 @@ namespace VelriNia
                     // Each adapter gets its own loop and captures its own copy of s and adapter.
                     Task.Run(() => RawLoop(s, adapter));
                 }
-                catch (Exception ex) { log("RAW auf " + adapter.Name + " nicht möglich: " + ex.Message); }
+                catch (Exception ex) { if (s != null) s.Close(); log("RAW auf " + adapter.Name + " nicht möglich: " + ex.Message); }
             }
             if (bound == 0) throw new Exception("Windows-7-Fallback konnte auf keinem lokalen Netzwerkadapter gestartet werden. Programm bitte als Administrator starten.");
         }

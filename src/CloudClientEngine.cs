@@ -123,9 +123,10 @@ namespace VelriNia
         {
             foreach(int port in udpControlPorts)
             {
+                UdpClient u=null;
                 try
                 {
-                    var u=new UdpClient();
+                    u=new UdpClient();
                     u.ExclusiveAddressUse=false;
                     u.Client.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReuseAddress,true);
                     u.EnableBroadcast=true;
@@ -137,6 +138,7 @@ namespace VelriNia
                 }
                 catch(SocketException ex)
                 {
+                    if(u!=null)u.Close();
                     log("Cloud UDP "+port+" konnte nicht direkt gebunden werden: "+ex.SocketErrorCode+" / "+ex.Message+" • RAW-Capture übernimmt diesen Port falls verfügbar.");
                 }
             }
@@ -184,8 +186,7 @@ namespace VelriNia
                     try{u.Close();}catch{}
                     u=new UdpClient(new IPEndPoint(localIp,0));
                 }
-                u.Send(data,data.Length,target);
-                u.Close();
+                try{u.Send(data,data.Length,target);}finally{u.Close();}
                 log("Cloud UDP Reply "+sourcePort+" → "+target.Address+":"+target.Port);
             }catch(Exception ex){log("Cloud UDP Antwort "+sourcePort+": "+ex.Message);}
         }
@@ -227,9 +228,10 @@ namespace VelriNia
             int active=0;
             foreach(var a in NetUtil.GetAdapters())
             {
+                Socket s=null;
                 try
                 {
-                    var s=new Socket(AddressFamily.InterNetwork,SocketType.Raw,ProtocolType.IP);
+                    s=new Socket(AddressFamily.InterNetwork,SocketType.Raw,ProtocolType.IP);
                     s.Bind(new IPEndPoint(a.Address,0));
                     // The raw socket must be bound to a concrete adapter address before
                     // receive-all can be enabled, which is why one socket is created per adapter.
@@ -240,7 +242,7 @@ namespace VelriNia
                     s.IOControl(unchecked((int)0x98000001),input,output);
                     rawSockets.Add(s);active++;
                     NetUtil.Forget(Task.Run(()=>RawLoop(s)));
-                }catch{}
+                }catch{if(s!=null)s.Close();}
             }
             // Throwing here propagates out of StartSlpCapture and Start, so a host where neither
             // UDP 427 nor any raw socket is available fails startup.
@@ -285,7 +287,8 @@ namespace VelriNia
                                 if(payLen<16 || !NetUtil.IsSlpRequest(payload)) continue;
                                 ForwardSlp(payload,new IPEndPoint(src,sp));
                             }
-                            else
+                            // A port that a direct listener holds is forwarded by that listener alone.
+                            else if(!udpListeners.ToArray().Any(l=>((IPEndPoint)l.Client.LocalEndPoint).Port==dp))
                             {
                                 ForwardUdpControl(payload,new IPEndPoint(src,sp),dp);
                             }

@@ -1137,10 +1137,11 @@ namespace VelriNia
 
                     // Either a backup or the "missing" marker must exist before the copy further
                     // down overwrites or creates the Windows OBD.INI. Otherwise restore could not
-                    // tell which to do.
+                    // tell which to do. With the marker there, the file is this program's own copy
+                    // from an earlier apply and is not backed up.
                     if (File.Exists(WindowsObdIniPath))
                     {
-                        if (!File.Exists(WindowsObdBackupPath))
+                        if (!File.Exists(WindowsObdBackupPath) && !File.Exists(WindowsObdMissingMarker))
                             File.Copy(WindowsObdIniPath, WindowsObdBackupPath, false);
                     }
                     else if (!File.Exists(WindowsObdMissingMarker))

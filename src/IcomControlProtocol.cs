@@ -544,6 +544,13 @@ namespace VelriNia
                     error = "ICOM Force-Release hat keine gültige Antwort geliefert.";
                     return false;
                 }
+                // As for the reservation: a non-zero code, e.g. another owner, is a refusal.
+                var codeMatch = Regex.Match(response, @"<var\s+name=[""']code[""'][^>]*>\s*<number>(-?\d+)</number>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                if (codeMatch.Success && codeMatch.Groups[1].Value != "0")
+                {
+                    error = "ICOM Force-Release Fehler " + codeMatch.Groups[1].Value + ".";
+                    return false;
+                }
                 return true;
             }
             catch (Exception ex)

@@ -488,6 +488,9 @@ return;
         stateTitle.ForeColor = V13Theme.Text;
 
         string adapterText = string.Equals(candidate.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase) ? candidate.SerialPortName : candidate.Ip;
+        // A search started before NEW may still end here after the newer one; its engine is
+        // ended before the field takes the new one.
+        StopSession();
         engine = new SupportAgentCloudEngine(Host, Port, vehicleLocalIp, adapterText, candidate.ConnectionType, candidate.LocalAdapterName, Log);
         engine.SetIcomIfhAttributes(candidate.RawAttrs);
         // An empty VIN is passed in session-code mode, so the engine does not use the VIN as the
@@ -570,15 +573,19 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
         };
 
         // Start runs on a pool thread because it connects over the network. A failure is logged
-        // and its message is shown in the connection card.
+        // and its message is shown in the connection card. It starts this engine, even if the
+        // field has been cleared or replaced by then.
+        SupportAgentCloudEngine starting = engine;
         NetUtil.Forget(Task.Run(delegate
         {
-            try { engine.Start(); }
+            try { starting.Start(); }
             catch (Exception ex)
             {
                 Log("Cloud-Startfehler: " + ex.Message);
                 SafeUi(delegate
                 {
+                    // An engine ended or replaced meanwhile is not the session on show.
+                    if (!object.ReferenceEquals(engine, starting)) return;
                     stateTitle.Text = Lang.T("Cloud-Verbindung fehlgeschlagen", "Cloud connection failed", "Bulut bağlantısı başarısız");
                     stateTitle.ForeColor = V13Theme.Bad;
                     stateDetail.Text = ex.Message;

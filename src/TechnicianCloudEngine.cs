@@ -931,9 +931,10 @@ namespace VelriNia
         {
             foreach (int controlPort in udpControlPorts)
             {
+                UdpClient udp = null;
                 try
                 {
-                    UdpClient udp = new UdpClient();
+                    udp = new UdpClient();
                     udp.ExclusiveAddressUse = false;
                     udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                     udp.EnableBroadcast = true;
@@ -944,6 +945,7 @@ namespace VelriNia
                 }
                 catch (SocketException ex)
                 {
+                    if (udp != null) udp.Close();
                     // The port is marked for raw capture even when raw start fails, so a later raw
                     // start also covers it.
                     rawUdpPorts.Add(controlPort);
@@ -1023,9 +1025,10 @@ namespace VelriNia
             int started = 0;
             foreach (AdapterInfo adapter in NetUtil.GetAdapters())
             {
+                Socket s = null;
                 try
                 {
-                    Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
+                    s = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
                     s.Bind(new IPEndPoint(adapter.Address, 0));
                     s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, true);
                     byte[] inValue = BitConverter.GetBytes(1);
@@ -1035,7 +1038,7 @@ namespace VelriNia
                     started++;
                     NetUtil.Forget(Task.Run(delegate { RawLoop(s); }));
                 }
-                catch { }
+                catch { if (s != null) s.Close(); }
             }
             if (started == 0) throw new Exception("RAW-SLP-Fallback konnte nicht gestartet werden.");
         }
@@ -1918,9 +1921,12 @@ namespace VelriNia
                     try { udp.Close(); } catch { }
                     udp = new UdpClient(new IPEndPoint(sourceIp, 0));
                 }
-                udp.Send(data, data.Length, target);
-                if (!sourceIp.Equals(localIp) && featureInstallerTrace != null) FiTraceLog("[HU UDP] ENET 6811 Antwort lokal gespiegelt • Quelle " + sourceIp + ":" + sourcePort + " → " + target);
-                udp.Close();
+                try
+                {
+                    udp.Send(data, data.Length, target);
+                    if (!sourceIp.Equals(localIp) && featureInstallerTrace != null) FiTraceLog("[HU UDP] ENET 6811 Antwort lokal gespiegelt • Quelle " + sourceIp + ":" + sourcePort + " → " + target);
+                }
+                finally { udp.Close(); }
             }
             catch { }
         }

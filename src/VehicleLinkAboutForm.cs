@@ -41,7 +41,7 @@ namespace VelriNia
             Label title = V13Theme.Label("VehicleLink", 25f, true, V13Theme.Text);
             title.Location = new Point(96, 24);
             Controls.Add(title);
-            Label version = V13Theme.Label("Version 1.7.1.16", 10f, true, V13Theme.Accent);
+            Label version = V13Theme.Label("Version " + VehicleLinkProduct.Version, 10f, true, V13Theme.Accent);
             version.Location = new Point(99, 70);
             Controls.Add(version);
 

@@ -65,8 +65,9 @@ namespace VelriNia
                         CreatePipeSecurity());
                     // The pending pipe is recorded so that Dispose can close it and unblock
                     // WaitForConnection. The loop then ends through the ObjectDisposedException
-                    // handler.
-                    lock (acceptLock) { currentAccept = pipe; }
+                    // handler. A Dispose that came before the record found nothing to close, so
+                    // the loop ends here and finally closes the pipe.
+                    lock (acceptLock) { currentAccept = pipe; if (cts.IsCancellationRequested) break; }
                     pipe.WaitForConnection();
                     // Clear the field only if it still refers to this pipe, so a newer pipe is
                     // never forgotten.

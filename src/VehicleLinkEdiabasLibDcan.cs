@@ -23,6 +23,7 @@ namespace VelriNia
         private static bool active;
         private static bool lastRestoreBlockedByFileLock;
         private static int deferredRestoreWorkerRunning;
+        private static bool payloadExtracted;
 
         /// <summary>
         /// All state lives under CommonApplicationData, so the markers and backups survive restarts
@@ -316,6 +317,9 @@ namespace VelriNia
 
         private static void QueueDeferredRestore(Action<string> log)
         {
+            // A pending restore counts as inactive, so a later Apply runs in full rather than
+            // taking its shortcut, and the worker below stops once such an Apply has succeeded.
+            active = false;
             // Only one retry worker runs at a time. Later callers return immediately while the
             // flag is 1.
             if (Interlocked.CompareExchange(ref deferredRestoreWorkerRunning, 1, 0) != 0)
@@ -337,6 +341,9 @@ namespace VelriNia
                         // and Restore are not blocked between attempts.
                         lock (Sync)
                         {
+                            // An Apply since then has swapped EdiabasLib in again on purpose, and
+                            // its marker and backups are not undone.
+                            if (active) return;
                             // Another caller may have finished the restore in the meantime. That
                             // case also counts as completed.
                             if (!HasPendingRestore())
@@ -402,9 +409,10 @@ namespace VelriNia
 
         private static bool EnsurePayload(Action<string> log, out string apiSourceDir, out string status)
         {
-            // Any existing extract folder with api32.dll next to EdiabasLib.config is trusted
-            // without checking the zip hash again.
-            apiSourceDir = FindApiSourceDir();
+            // An extract folder with api32.dll next to EdiabasLib.config is used as it is only when
+            // this process unpacked it from the checked zip. One found from before may have been
+            // placed in the shared folder by someone else, so it is unpacked again.
+            apiSourceDir = payloadExtracted ? FindApiSourceDir() : "";
             if (!String.IsNullOrWhiteSpace(apiSourceDir))
             {
                 status = "EdiabasLib Payload lokal vorhanden";
@@ -454,6 +462,7 @@ namespace VelriNia
                 status = "EdiabasLib Api32 Payload wurde nach dem Entpacken nicht gefunden.";
                 return false;
             }
+            payloadExtracted = true;
             if (log != null) log("EdiabasLib Payload bereit • " + apiSourceDir);
             status = "EdiabasLib Payload bereit";
             return true;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace VelriNia
 {
@@ -50,9 +51,11 @@ namespace VelriNia
                 {
                     // Both pipes are read to the end before the timeout wait, so the timeout only
                     // applies once the child has closed its output; a child that keeps stdout open
-                    // blocks here regardless of timeoutMs.
+                    // blocks here regardless of timeoutMs. Standard error is read alongside, so a
+                    // full error pipe cannot stall the child.
+                    Task<string> stderrRead = process.StandardError.ReadToEndAsync();
                     string stdout = process.StandardOutput.ReadToEnd();
-                    string stderr = process.StandardError.ReadToEnd();
+                    string stderr = stderrRead.Result;
                     // Exit code -2 marks a timeout and -1 marks a start failure, so neither can be
                     // mistaken for the child's own exit code of 0.
                     if (!process.WaitForExit(timeoutMs))

@@ -46,12 +46,17 @@ namespace VelriNia
         {
             if (lease == null || lease.AddressFamily != AddressFamily.InterNetwork) return;
             if (huLeaseIp != null && huLeaseIp.Equals(lease)) return;
+            IPAddress previous = huLeaseIp;
             huLeaseIp = lease;
             // The lease is still stored after cancellation so Dispose can see it, but no route is
             // created once shutdown has begun.
             if (cts.IsCancellationRequested) return;
             try
             {
+                // The route of an earlier address goes first, since Dispose removes only the
+                // latest one.
+                if (leaseRouteAdded && previous != null)
+                    Netsh(string.Concat("interface ipv4 delete route prefix=", previous, "/32 interface=", tapIfIndex));
                 // Any existing host route for the address is deleted first so the add does not
                 // fail on a duplicate; netsh errors are read and discarded, so a failing netsh
                 // command does not raise here.

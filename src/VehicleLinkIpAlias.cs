@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace VelriNia
@@ -21,7 +22,8 @@ namespace VelriNia
             try
             {
                 string output = CloudPortProxy.Run("netsh interface ipv4 show addresses name=" + Q(adapterName));
-                return output.IndexOf(address ?? "", StringComparison.OrdinalIgnoreCase) >= 0;
+                // The whole address: 10.0.0.5 is not found inside 10.0.0.50.
+                return Regex.IsMatch(output, @"(?<![\d.])" + Regex.Escape(address ?? "") + @"(?![\d.])");
             }
             catch { return false; }
         }

@@ -27,7 +27,7 @@ namespace VelriNia
         const string ManifestFormat = "VL-UPDATE-1";
         const int ManifestMaxBytes = 64 * 1024;
         const long FileMaxBytes = 300L * 1024 * 1024;
-        const string CurrentVersion = "1.7.1.16";
+        const string CurrentVersion = VehicleLinkProduct.Version;
         const string PrimaryUpdateHost = "update1.example";
         const string SecondaryUpdateHost = "update2.example";
 

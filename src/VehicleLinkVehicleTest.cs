@@ -72,15 +72,17 @@ namespace VelriNia
                     // Latency covers only the TCP connect.
                     r.LatencyMs = (int)sw.ElapsedMilliseconds;
                     // Diagnoseversuch nur bei ENET
-                    if (r.ConnectionType != "ENET") return r;
-                    cli.NoDelay = true;
-                    cli.ReceiveTimeout = 2500;
-                    cli.SendTimeout = 2500;
-                    NetworkStream ns = cli.GetStream();
-                    foreach (int target in Targets)
+                    if (r.ConnectionType == "ENET")
                     {
-                        int v = TryTarget(ns, target, r, log);
-                        if (v >= 0) { r.VoltageMv = v; break; }
+                        cli.NoDelay = true;
+                        cli.ReceiveTimeout = 2500;
+                        cli.SendTimeout = 2500;
+                        NetworkStream ns = cli.GetStream();
+                        foreach (int target in Targets)
+                        {
+                            int v = TryTarget(ns, target, r, log);
+                            if (v >= 0) { r.VoltageMv = v; break; }
+                        }
                     }
                 }
             }

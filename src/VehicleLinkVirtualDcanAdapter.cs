@@ -97,6 +97,7 @@ namespace VelriNia
         private static readonly object Sync = new object();
         private static int ownedInterfaceIndex = -1;
         private static string ownedTapctl = "";
+        private static bool tapPayloadExtracted;
 
         // V1.2.1: separater virtueller Headunit TAP.
         // Lokal wird 169.254.199.1 benutzt; die HU-IPs sind Zielwerte auf diesem Adapter.
@@ -641,9 +642,10 @@ namespace VelriNia
         }
 
         /// <summary>
-        /// The payload counts as ready only when tapctl, inf, cat and sys all exist. If any is
-        /// missing, the whole payload folder is deleted and rebuilt from the MSI, so files from
-        /// different extractions are never mixed.
+        /// The payload counts as ready only when this process extracted it and tapctl, inf, cat and
+        /// sys all exist. Otherwise the whole payload folder is deleted and rebuilt from the MSI, so
+        /// files from different extractions, or placed in the shared folder by someone else, are
+        /// never used.
         /// </summary>
         private static bool EnsureTapPayload(Action<string> log, out string tapctl, out string inf, out string error)
         {
@@ -651,7 +653,7 @@ namespace VelriNia
             inf = Path.Combine(PayloadRoot, "OemVista.inf");
             string cat = Path.Combine(PayloadRoot, "tap0901.cat");
             string sys = Path.Combine(PayloadRoot, "tap0901.sys");
-            if (File.Exists(tapctl) && File.Exists(inf) && File.Exists(cat) && File.Exists(sys))
+            if (tapPayloadExtracted && File.Exists(tapctl) && File.Exists(inf) && File.Exists(cat) && File.Exists(sys))
             {
                 error = "";
                 return true;
@@ -685,6 +687,7 @@ namespace VelriNia
                 error = "TAP-Payload wurde extrahiert, ist danach aber unvollständig.";
                 return false;
             }
+            tapPayloadExtracted = true;
             return true;
         }
 
@@ -950,10 +953,12 @@ namespace VelriNia
             // before checking once more for the log line.
             while (sw.ElapsedMilliseconds < 6000 && FindOwned(out still, out desc))
                 Thread.Sleep(250);
-            if (!FindOwned(out still, out desc) && log != null)
+            bool gone = !FindOwned(out still, out desc);
+            if (gone && log != null)
                 log.Invoke("Temporärer VehicleLink TAP-D-CAN Adapter entfernt.");
-            // The marker is deleted even if the adapter still exists after the wait.
-            try { if (File.Exists(MarkerPath)) File.Delete(MarkerPath); } catch { }
+            // The marker stays while the adapter still exists, so a later cleanup knows it as its
+            // own and removes it.
+            try { if (gone && File.Exists(MarkerPath)) File.Delete(MarkerPath); } catch { }
         }
 
         /// <summary>
@@ -975,7 +980,7 @@ namespace VelriNia
                 }
 
                 string tapctl = Path.Combine(PayloadRoot, "tapctl.exe");
-                if (!File.Exists(tapctl))
+                if (!tapPayloadExtracted || !File.Exists(tapctl))
                 {
                     string e;
                     string inf;
@@ -1346,9 +1351,10 @@ namespace VelriNia
             Stopwatch sw = Stopwatch.StartNew();
             while (sw.ElapsedMilliseconds < 6000 && FindNamedTap(HuFriendlyName, out still, out desc))
                 Thread.Sleep(250);
-            if (!FindNamedTap(HuFriendlyName, out still, out desc) && log != null)
+            bool gone = !FindNamedTap(HuFriendlyName, out still, out desc);
+            if (gone && log != null)
                 log.Invoke("Temporärer VehicleLink Headunit TAP entfernt.");
-            try { if (File.Exists(HuMarkerPath)) File.Delete(HuMarkerPath); } catch { }
+            try { if (gone && File.Exists(HuMarkerPath)) File.Delete(HuMarkerPath); } catch { }
         }
 
         /// <summary>
@@ -1369,7 +1375,7 @@ namespace VelriNia
                     return;
                 }
                 string tapctl = Path.Combine(PayloadRoot, "tapctl.exe");
-                if (!File.Exists(tapctl))
+                if (!tapPayloadExtracted || !File.Exists(tapctl))
                 {
                     string e;
                     string inf;

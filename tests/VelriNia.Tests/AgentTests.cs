@@ -197,7 +197,7 @@ namespace VelriNia.Tests
 
         private void Click(string button) { Ui.Get<Button>(form, button).PerformClick(); }
 
-        private static Action<IcomSelectionForm> Pick(string type)
+        internal static Action<IcomSelectionForm> Pick(string type)
         {
             return f =>
             {
@@ -383,12 +383,43 @@ namespace VelriNia.Tests
 
                 Ui.Get<Button>(form, "stop").PerformClick();
                 Assert.True(control.Ends());
-                control = null;
-                Ui.Get<Button>(form, "restart").PerformClick();
-                Task.Run(() => control = relay.Next("V6|AGENT|"));
-                Ui.Until(() => control != null);
-                form.Close();
-                Assert.True(control.Ends());
+                // NEW, and NEW again while that search runs, with a DoIP car beside: each search
+                // asks which car and may start a session; only the newest session stays.
+                using (StandIn.Start("Devices", "doip"))
+                using (var answer = new System.Windows.Forms.Timer { Interval = 50 })
+                {
+                    // Every open dialog is answered by a message of its own, again on each tick while
+                    // it stays open: a second dialog may open over the first, which then can't take
+                    // the click until the second has closed.
+                    var asked = new HashSet<IcomSelectionForm>();
+                    answer.Tick += delegate
+                    {
+                        foreach (IcomSelectionForm choose in Application.OpenForms.OfType<IcomSelectionForm>().Where(f => f.Visible).ToList())
+                        {
+                            asked.Add(choose);
+                            form.BeginInvoke(new Action(() => { if (choose.Visible) AgentTests.Pick("ENET")(choose); }));
+                        }
+                    };
+                    answer.Start();
+                    var logins = new List<(AgentTests.Peer Peer, string Session)>();
+                    Task.Run(() =>
+                    {
+                        for (int i = 0; ; i++)
+                        {
+                            var login = (Peer: relay.Next("V6|AGENT|"), Session: "ABCDEFGHJ" + "KLMNPQRSTU"[i]);
+                            lock (logins) logins.Add(login);
+                            login.Peer.Send("SESSION|" + login.Session + "|token" + i);
+                        }
+                    });
+                    Ui.Get<Button>(form, "restart").PerformClick();
+                    Ui.Get<Button>(form, "restart").PerformClick();
+                    Ui.Until(() => asked.Count == 2 && asked.All(f => !f.Visible));
+                    Ui.Until(() => Ui.Get<SupportAgentCloudEngine>(form, "engine").SessionId.Length > 0);
+                    string live = Ui.Get<SupportAgentCloudEngine>(form, "engine").SessionId;
+                    lock (logins) Assert.All(logins.Where(l => l.Session != live), l => Assert.True(l.Peer.Ends()));
+                    form.Close();
+                    lock (logins) Assert.True(logins.Single(l => l.Session == live).Peer.Ends());
+                }
             }
         }
 

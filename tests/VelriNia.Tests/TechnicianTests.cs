@@ -97,6 +97,8 @@ namespace VelriNia.Tests
                 Assert.Contains("Interface = STD:OBD\r\n", folder.Text("EDIABAS.INI"));
                 Assert.Contains("Port = COM7\r\nHardware = OBD\r\n", folder.Text("OBD.INI"));
                 Assert.True(File.Exists(EdiabasConfigManager.WindowsObdIniPath));
+                // Again before any restore: the Windows OBD.INI is then the program's own copy.
+                Assert.True(EdiabasConfigManager.ApplyDcanProfile("com8", null, out status), status);
                 folder.AssertCrlf();
                 Assert.True(EdiabasConfigManager.Restore(null, out status), status);
                 folder.AssertRestored();
@@ -105,24 +107,22 @@ namespace VelriNia.Tests
         }
 
         [Fact]
-        public void DcanWlanSwapsInEdiabasLibAndRestoreGivesTheFilesBack()
+        public void DcanWlanTakesNoEdiabasLibThatItDidNotUnpackFromTheCheckedPackage()
         {
             using (var folder = new EdiabasFolder())
             {
-                // The EdiabasLib release as it lies unpacked in the program's cache; one that is
-                // there already is used as it is.
+                // An unpacked release in the shared cache folder that this process did not unpack,
+                // as anyone could have put it there. The checked package can't be had here.
                 string payload = Path.Combine(EdiabasFolder.State, "EDIABASLIB", "binaries_20260607", "Api32");
                 if (!Directory.Exists(payload))
                 {
                     Directory.CreateDirectory(payload);
-                    File.WriteAllText(Path.Combine(payload, "api32.dll"), "MZ EdiabasLib api32");
+                    File.WriteAllText(Path.Combine(payload, "api32.dll"), "MZ placed api32");
                     File.WriteAllText(Path.Combine(payload, "EdiabasLib.config"), "<configuration/>");
                 }
                 string status;
-                Assert.True(VehicleLinkEdiabasLibDcan.Apply(null, out status), status);
-                Assert.Equal(File.ReadAllBytes(Path.Combine(payload, "api32.dll")), File.ReadAllBytes(Path.Combine(folder.Bin, "api32.dll")));
-                Assert.Contains("value=\"" + VehicleLinkEdiabasLibDcan.RawEndpoint + "\"", folder.Text("EdiabasLib.config"));
-                Assert.True(VehicleLinkEdiabasLibDcan.Restore(null, out status), status);
+                Assert.False(VehicleLinkEdiabasLibDcan.Apply(null, out status));
+                Assert.Contains("Offizieller EdiabasLib Download fehlgeschlagen", status);
                 folder.AssertRestored();
             }
         }
