@@ -22,6 +22,8 @@ namespace VelriNia
         private Dictionary<string,IPEndPoint> pendingUdp=new Dictionary<string,IPEndPoint>();
         private object pendingLock=new object();
         private List<UdpClient> udpListeners=new List<UdpClient>();
+        // Control ports that could not be bound directly; only these are forwarded from the raw capture.
+        private readonly HashSet<int> rawUdpPorts=new HashSet<int>();
         private readonly int[] udpControlPorts=new int[]{6811,13400};
         private List<CloudLocalListener> listeners=new List<CloudLocalListener>();
         private List<int> createdPortProxy=new List<int>();
@@ -139,6 +141,7 @@ namespace VelriNia
                 catch(SocketException ex)
                 {
                     if(u!=null)u.Close();
+                    rawUdpPorts.Add(port);
                     log("Cloud UDP "+port+" konnte nicht direkt gebunden werden: "+ex.SocketErrorCode+" / "+ex.Message+" • RAW-Capture übernimmt diesen Port falls verfügbar.");
                 }
             }
@@ -288,7 +291,7 @@ namespace VelriNia
                                 ForwardSlp(payload,new IPEndPoint(src,sp));
                             }
                             // A port that a direct listener holds is forwarded by that listener alone.
-                            else if(!udpListeners.ToArray().Any(l=>((IPEndPoint)l.Client.LocalEndPoint).Port==dp))
+                            else if(rawUdpPorts.Contains(dp))
                             {
                                 ForwardUdpControl(payload,new IPEndPoint(src,sp),dp);
                             }
