@@ -56,8 +56,8 @@ namespace VelriNia
         ClientSize = new Size(790, 676);
         MinimumSize = new Size(790, 676);
         StartPosition = FormStartPosition.CenterScreen;
-        BackColor = V13Theme.Bg;
-        ForeColor = V13Theme.Text;
+        BackColor = VehicleLinkTheme.Bg;
+        ForeColor = VehicleLinkTheme.Text;
         Font = new Font("Segoe UI", 9.5f);
         VehicleLinkBrand.ApplyFormIcon(this);
 
@@ -87,11 +87,11 @@ namespace VelriNia
 
         VehicleLinkBrand.AddMark(this, new Point(24, 15), new Size(40, 40));
 
-        var brand = V13Theme.Label("VehicleLink", 22f, true, V13Theme.Text);
+        var brand = VehicleLinkTheme.Label("VehicleLink", 22f, true, VehicleLinkTheme.Text);
         brand.Location = new Point(88, 18);
         Controls.Add(brand);
 
-        var status = V13Theme.Label("●  " + Lang.T("Sichere Cloud-Verbindung", "Secure cloud connection", "Güvenli bulut bağlantısı"), 9.5f, true, V13Theme.Good);
+        var status = VehicleLinkTheme.Label("●  " + Lang.T("Sichere Cloud-Verbindung", "Secure cloud connection", "Güvenli bulut bağlantısı"), 9.5f, true, VehicleLinkTheme.Good);
         status.Location = new Point(430, 25);
         Controls.Add(status);
 
@@ -105,27 +105,27 @@ namespace VelriNia
         };
         Controls.Add(deviceCard);
 
-        test = V13Theme.Button(Lang.T("TESTEN", "TEST", "TEST ET"), 138, 34, false);
+        test = VehicleLinkTheme.Button(Lang.T("TESTEN", "TEST", "TEST ET"), 138, 34, false);
         test.Location = new Point(568, 30);
         test.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         test.Enabled = false;
         test.Click += delegate { RunVehicleTest(); };
         deviceCard.Controls.Add(test);
 
-        testResult = V13Theme.Label("", 9.5f, true, V13Theme.Muted);
+        testResult = VehicleLinkTheme.Label("", 9.5f, true, VehicleLinkTheme.Muted);
         testResult.Location = new Point(22, 88);
         testResult.AutoSize = true;
         deviceCard.Controls.Add(testResult);
 
-        var deviceSmallTitle = V13Theme.Label(Lang.T("FAHRZEUGVERBINDUNG", "VEHICLE CONNECTION", "ARAÇ BAĞLANTISI"), 8.5f, true, V13Theme.Muted);
+        var deviceSmallTitle = VehicleLinkTheme.Label(Lang.T("FAHRZEUGVERBINDUNG", "VEHICLE CONNECTION", "ARAÇ BAĞLANTISI"), 8.5f, true, VehicleLinkTheme.Muted);
         deviceSmallTitle.Location = new Point(22, 14);
         deviceCard.Controls.Add(deviceSmallTitle);
 
-        deviceStatus = V13Theme.Label(Lang.T("Fahrzeug wird gesucht …", "Searching for vehicle …", "Araç aranıyor …"), 15f, true, V13Theme.Text);
+        deviceStatus = VehicleLinkTheme.Label(Lang.T("Fahrzeug wird gesucht …", "Searching for vehicle …", "Araç aranıyor …"), 15f, true, VehicleLinkTheme.Text);
         deviceStatus.Location = new Point(22, 34);
         deviceCard.Controls.Add(deviceStatus);
 
-        deviceDetail = V13Theme.Label("", 9.5f, false, V13Theme.Muted);
+        deviceDetail = VehicleLinkTheme.Label("", 9.5f, false, VehicleLinkTheme.Muted);
         deviceDetail.Location = new Point(22, 63);
         deviceCard.Controls.Add(deviceDetail);
 
@@ -137,20 +137,20 @@ namespace VelriNia
         };
         Controls.Add(sessionCard);
 
-        sessionHead = V13Theme.Label(Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / VIN"), 8.5f, true, V13Theme.Muted);
+        sessionHead = VehicleLinkTheme.Label(Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / VIN"), 8.5f, true, VehicleLinkTheme.Muted);
         sessionHead.Location = new Point(22, 14);
         sessionCard.Controls.Add(sessionHead);
 
-        sessionValue = V13Theme.Label("—", 21f, true, V13Theme.Text);
+        sessionValue = VehicleLinkTheme.Label("—", 21f, true, VehicleLinkTheme.Text);
         sessionValue.Font = new Font("Consolas", 20f, FontStyle.Bold);
         sessionValue.Location = new Point(22, 36);
         sessionCard.Controls.Add(sessionValue);
 
-        sessionSub = V13Theme.Label(Lang.T("Der Techniker verbindet sich bevorzugt direkt über diese VIN.", "Send this number to your technician.", "Bu numarayı teknisyeninize gönderin."), 9.5f, false, V13Theme.Muted);
+        sessionSub = VehicleLinkTheme.Label(Lang.T("Der Techniker verbindet sich bevorzugt direkt über diese VIN.", "Send this number to your technician.", "Bu numarayı teknisyeninize gönderin."), 9.5f, false, VehicleLinkTheme.Muted);
         sessionSub.Location = new Point(22, 82);
         sessionCard.Controls.Add(sessionSub);
 
-        copy = V13Theme.Button(Lang.T("VIN KOPIEREN", "COPY VIN", "VIN KOPYALA"), 138, 34, true);
+        copy = VehicleLinkTheme.Button(Lang.T("VIN KOPIEREN", "COPY VIN", "VIN KOPYALA"), 138, 34, true);
         copy.Location = new Point(568, 43);
         copy.Enabled = false;
         copy.Click += delegate { CopyId(); };
@@ -164,15 +164,15 @@ namespace VelriNia
         };
         Controls.Add(connectionCard);
 
-        stateTitle = V13Theme.Label(Lang.T("Vorbereitung läuft …", "Preparing …", "Hazırlanıyor …"), 13f, true, V13Theme.Text);
+        stateTitle = VehicleLinkTheme.Label(Lang.T("Vorbereitung läuft …", "Preparing …", "Hazırlanıyor …"), 13f, true, VehicleLinkTheme.Text);
         stateTitle.Location = new Point(22, 14);
         connectionCard.Controls.Add(stateTitle);
 
-        stateDetail = V13Theme.Label(Lang.T("Fahrzeugverbindung und Cloud werden automatisch eingerichtet.", "Vehicle connection and cloud are configured automatically.", "Araç bağlantısı ve bulut otomatik hazırlanıyor."), 9.0f, false, V13Theme.Muted);
+        stateDetail = VehicleLinkTheme.Label(Lang.T("Fahrzeugverbindung und Cloud werden automatisch eingerichtet.", "Vehicle connection and cloud are configured automatically.", "Araç bağlantısı ve bulut otomatik hazırlanıyor."), 9.0f, false, VehicleLinkTheme.Muted);
         stateDetail.Location = new Point(22, 40);
         connectionCard.Controls.Add(stateDetail);
 
-        pingLabel = V13Theme.Label("Roundtrip: —", 9.5f, true, V13Theme.Muted);
+        pingLabel = VehicleLinkTheme.Label("Roundtrip: —", 9.5f, true, VehicleLinkTheme.Muted);
         pingLabel.Location = new Point(586, 16);
         connectionCard.Controls.Add(pingLabel);
 
@@ -184,12 +184,12 @@ namespace VelriNia
         };
         connectionCard.Controls.Add(path);
 
-        restart = V13Theme.Button(Lang.T("NEUE SITZUNG", "NEW SESSION", "YENİ OTURUM"), 142, 34, false);
+        restart = VehicleLinkTheme.Button(Lang.T("NEUE SITZUNG", "NEW SESSION", "YENİ OTURUM"), 142, 34, false);
         restart.Location = new Point(30, 540);
         restart.Click += delegate { BeginAutomaticSetup(); };
         Controls.Add(restart);
 
-        stop = V13Theme.Button(Lang.T("BEENDEN", "END SESSION", "OTURUMU BİTİR"), 124, 34, false);
+        stop = VehicleLinkTheme.Button(Lang.T("BEENDEN", "END SESSION", "OTURUMU BİTİR"), 124, 34, false);
         stop.Location = new Point(184, 540);
 
         // Custom colours apply only when the themed button is a VehicleLinkButton; otherwise the
@@ -211,7 +211,7 @@ namespace VelriNia
         };
         Controls.Add(stop);
 
-        info = V13Theme.Button("INFO", 88, 34, false);
+        info = VehicleLinkTheme.Button("INFO", 88, 34, false);
         info.Location = new Point(572, 540);
         info.Click += delegate
         {
@@ -222,7 +222,7 @@ namespace VelriNia
         };
         Controls.Add(info);
 
-        details = V13Theme.Button(Lang.T("DETAILS", "DETAILS", "DETAYLAR"), 100, 34, false);
+        details = VehicleLinkTheme.Button(Lang.T("DETAILS", "DETAILS", "DETAYLAR"), 100, 34, false);
         details.Location = new Point(660, 540);
         details.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         details.Click += delegate { ToggleDetails(); };
@@ -261,7 +261,7 @@ activeVehicleVin = "";
 sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / VIN");
         sessionValue.Text = "—";
         sessionSub.Text = Lang.T("Fahrzeug-ID wird automatisch erkannt.", "Vehicle ID is detected automatically.", "Araç kimliği otomatik algılanır.");
-        sessionSub.ForeColor = V13Theme.Muted;
+        sessionSub.ForeColor = VehicleLinkTheme.Muted;
         copy.Text = Lang.T("VIN KOPIEREN", "COPY VIN", "VIN KOPYALA");
         copy.Enabled = false;
 
@@ -270,11 +270,11 @@ sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / V
         if (pingLabel != null)
         {
             pingLabel.Text = "Roundtrip: —";
-            pingLabel.ForeColor = V13Theme.Muted;
+            pingLabel.ForeColor = VehicleLinkTheme.Muted;
         }
 
         deviceStatus.Text = Lang.T("Fahrzeugverbindung wird automatisch gesucht …", "Vehicle connection is being detected automatically …", "Araç bağlantısı otomatik aranıyor …");
-        deviceStatus.ForeColor = V13Theme.Text;
+        deviceStatus.ForeColor = VehicleLinkTheme.Text;
         deviceDetail.Text = "";
         stateTitle.Text = Lang.T("Verbindung wird vorbereitet …", "Preparing connection …", "Bağlantı hazırlanıyor …");
         stateDetail.Text = Lang.T("ICOM, ENET, DoIP, THOR/MHD CAN und K+DCAN USB werden automatisch geprüft.", "ICOM, ENET, DoIP, THOR/MHD CAN and K+DCAN USB are checked automatically.", "ICOM, ENET, DoIP, THOR/MHD CAN ve K+DCAN USB otomatik kontrol edilir.");
@@ -292,7 +292,7 @@ sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / V
         // back on the UI thread via BeginInvoke.
         NetUtil.Forget(Task.Run(delegate
         {
-            List<IcomCandidate> found = VehicleLinkDiscoveryV14.FindAll(Log);
+            List<IcomCandidate> found = VehicleLinkDiscovery.FindAll(Log);
 
             BeginInvoke(new Action(delegate
 {
@@ -316,7 +316,7 @@ sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / V
                 rescan.Start();
 
                 deviceStatus.Text = Lang.T("Kein Fahrzeugzugang gefunden – Suche läuft weiter …", "No vehicle connection found – still searching …", "Araç bağlantısı bulunamadı – arama devam ediyor …");
-                deviceStatus.ForeColor = V13Theme.Warn;
+                deviceStatus.ForeColor = VehicleLinkTheme.Warn;
                 deviceDetail.Text = Lang.T("ICOM, ENET oder THOR/MHD WLAN anschließen und Zündung einschalten – das Fahrzeug erscheint hier automatisch.", "Connect ICOM, ENET or THOR/MHD WiFi and switch the ignition on – the vehicle appears here automatically.", "ICOM, ENET veya THOR/MHD WiFi bağlayıp kontağı açın – araç burada otomatik görünür.");
                 stateTitle.Text = Lang.T("Warte auf Fahrzeug", "Waiting for vehicle", "Araç bekleniyor");
                 return;
@@ -342,7 +342,7 @@ sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / V
             // The connection test is offered only for network adapters, not for K+DCAN USB.
             test.Enabled = !string.Equals(candidate.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase);
             testResult.Text = test.Enabled ? Lang.T("Verbindungstest: noch nicht durchgeführt – „Testen“ prüft Kabel, Zündung und Bordspannung.", "Connection test: not run yet – “Test” checks cable, ignition and battery voltage.", "Bağlantı testi: henüz yapılmadı – “Test et” kablo, kontak ve akü voltajını kontrol eder.") : "";
-            testResult.ForeColor = V13Theme.Muted;
+            testResult.ForeColor = VehicleLinkTheme.Muted;
 
             // Unknown connection types fall through to the "BMW ICOM" label.
             string typeText = candidate.ConnectionType == "ENET" ? "ENET / HSFZ"
@@ -352,7 +352,7 @@ sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / V
                 : "BMW ICOM";
 
             deviceStatus.Text = "● " + typeText + " " + Lang.T("gefunden", "found", "bulundu");
-            deviceStatus.ForeColor = V13Theme.Good;
+            deviceStatus.ForeColor = VehicleLinkTheme.Good;
             // USB adapters are identified by their serial port, and network adapters by IP plus
             // any VIN, serial and local adapter details.
             if (string.Equals(candidate.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase))
@@ -408,14 +408,14 @@ return;
         {
             testResult.Text = Lang.T("Techniker ist verbunden – Test erst nach der Sitzung.",
                 "Technician is connected – test after the session.", "Teknisyen bağlı – test oturumdan sonra.");
-            testResult.ForeColor = V13Theme.Warn;
+            testResult.ForeColor = VehicleLinkTheme.Warn;
             return;
         }
 
         testRunning = true;
         test.Enabled = false;
         testResult.Text = Lang.T("Verbindungstest läuft …", "Connection test running …", "Bağlantı testi çalışıyor …");
-        testResult.ForeColor = V13Theme.Muted;
+        testResult.ForeColor = VehicleLinkTheme.Muted;
         Log("Verbindungstest " + it.ConnectionType + " " + it.Ip + " …");
 
         // The test runs off the UI thread. The results update the UI through SafeUi because the
@@ -449,7 +449,7 @@ return;
             testResult.Text = text;
             // Red means no TCP connection; amber means not ready or a low battery; green means
             // everything passed.
-            testResult.ForeColor = !r.TcpOk ? V13Theme.Bad : (!r.Ready || weakBattery ? V13Theme.Warn : V13Theme.Good);
+            testResult.ForeColor = !r.TcpOk ? VehicleLinkTheme.Bad : (!r.Ready || weakBattery ? VehicleLinkTheme.Warn : VehicleLinkTheme.Good);
             }));
 return;
 
@@ -478,14 +478,14 @@ return;
             if (adapter == null)
             {
                 stateTitle.Text = Lang.T("Netzwerk nicht gefunden", "Network not found", "Ağ bulunamadı");
-                stateTitle.ForeColor = V13Theme.Bad;
+                stateTitle.ForeColor = VehicleLinkTheme.Bad;
                 return;
             }
             vehicleLocalIp = adapter.Address;
         }
 
         stateTitle.Text = Lang.T("VehicleLink Cloud wird verbunden …", "Connecting to VehicleLink Cloud …", "VehicleLink Cloud'a bağlanıyor …");
-        stateTitle.ForeColor = V13Theme.Text;
+        stateTitle.ForeColor = VehicleLinkTheme.Text;
 
         string adapterText = string.Equals(candidate.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase) ? candidate.SerialPortName : candidate.Ip;
         // A search started before NEW may still end here after the newer one; its engine is
@@ -519,7 +519,7 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
                 }
                 copy.Enabled = true;
                 stateTitle.Text = Lang.T("● Bereit für Techniker", "● Ready for technician", "● Teknisyen için hazır");
-                stateTitle.ForeColor = V13Theme.Good;
+                stateTitle.ForeColor = VehicleLinkTheme.Good;
                 stateDetail.Text = identityUsesSessionCode
                     ? (selectedIcom != null && (selectedIcom.ConnectionType == "DCAN" || selectedIcom.ConnectionType == "DCAN_USB")
                         ? Lang.T("D-CAN Sitzungscode an den Techniker senden.", "Send the D-CAN session code to the technician.", "D-CAN oturum kodunu teknisyene gönderin.")
@@ -538,13 +538,13 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
                 {
                     path.PingMs = -1;
                     pingLabel.Text = "Roundtrip: —";
-                    pingLabel.ForeColor = V13Theme.Muted;
+                    pingLabel.ForeColor = VehicleLinkTheme.Muted;
                 }
                 if (online)
                 {
                     Log("Techniker verbunden.");
                     stateTitle.Text = Lang.T("● Techniker verbunden", "● Technician connected", "● Teknisyen bağlı");
-                    stateTitle.ForeColor = V13Theme.Good;
+                    stateTitle.ForeColor = VehicleLinkTheme.Good;
                     stateDetail.Text = Lang.T("Technikerzugriff ist aktiv.", "Technician connection is active.", "Teknisyen bağlantısı aktif.");
                 }
                 else
@@ -553,7 +553,7 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
                     // offline event before any session does not log a false disconnect.
                     if (engine != null && !string.IsNullOrWhiteSpace(engine.SessionId)) Log("Techniker getrennt.");
                     stateTitle.Text = Lang.T("● Warte auf Techniker", "● Waiting for technician", "● Teknisyen bekleniyor");
-                    stateTitle.ForeColor = V13Theme.Warn;
+                    stateTitle.ForeColor = VehicleLinkTheme.Warn;
                     stateDetail.Text = Lang.T("Die Session bleibt aktiv, solange dieses Fenster geöffnet ist.", "The session stays active while this window remains open.", "Bu pencere açık kaldığı sürece oturum aktif kalır.");
                 }
             });
@@ -566,9 +566,9 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
                 pingLabel.Text = "Roundtrip: " + value + " ms";
                 // Latency colours: under 80 ms is green, 80 to 179 ms is amber, and 180 ms or more
                 // is red.
-                if (value < 80) pingLabel.ForeColor = V13Theme.Good;
-                else if (value < 180) pingLabel.ForeColor = V13Theme.Warn;
-                else pingLabel.ForeColor = V13Theme.Bad;
+                if (value < 80) pingLabel.ForeColor = VehicleLinkTheme.Good;
+                else if (value < 180) pingLabel.ForeColor = VehicleLinkTheme.Warn;
+                else pingLabel.ForeColor = VehicleLinkTheme.Bad;
             });
         };
 
@@ -587,7 +587,7 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
                     // An engine ended or replaced meanwhile is not the session on show.
                     if (!object.ReferenceEquals(engine, starting)) return;
                     stateTitle.Text = Lang.T("Cloud-Verbindung fehlgeschlagen", "Cloud connection failed", "Bulut bağlantısı başarısız");
-                    stateTitle.ForeColor = V13Theme.Bad;
+                    stateTitle.ForeColor = VehicleLinkTheme.Bad;
                     stateDetail.Text = ex.Message;
                 });
             }
@@ -618,7 +618,7 @@ try
         {
             Clipboard.SetText(value);
             sessionSub.Text = identityUsesSessionCode ? Lang.T("✓ Sitzungscode kopiert.", "✓ Session code copied.", "✓ Oturum kodu kopyalandı.") : Lang.T("✓ VIN kopiert.", "✓ VIN copied.", "✓ VIN kopyalandı.");
-            sessionSub.ForeColor = V13Theme.Good;
+            sessionSub.ForeColor = VehicleLinkTheme.Good;
         }
         catch { }
     }
@@ -654,7 +654,7 @@ try
         if (pingLabel != null)
         {
             pingLabel.Text = "Roundtrip: —";
-            pingLabel.ForeColor = V13Theme.Muted;
+            pingLabel.ForeColor = VehicleLinkTheme.Muted;
         }
     }
 

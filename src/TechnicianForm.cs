@@ -65,8 +65,8 @@ namespace VelriNia
             Text = VehicleLinkProduct.Name + " " + VehicleLinkProduct.VersionLabel + " • " + Lang.T("Techniker • Fahrzeug-Ferndiagnose", "Technician • Remote Vehicle Diagnostics", "Teknisyen • Uzaktan Araç Teşhisi");
             ClientSize = new Size(790, 646);
             StartPosition = FormStartPosition.CenterScreen;
-            BackColor = V13Theme.Bg;
-            ForeColor = V13Theme.Text;
+            BackColor = VehicleLinkTheme.Bg;
+            ForeColor = VehicleLinkTheme.Text;
             Font = new Font("Segoe UI", 9.5f);
             VehicleLinkBrand.ApplyFormIcon(this);
 
@@ -79,10 +79,10 @@ namespace VelriNia
         {
             Controls.Add(new Panel { BackColor = Color.FromArgb(22, 31, 44), Location = new Point(0, 72), Size = new Size(900, 1), Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right });
             VehicleLinkBrand.AddMark(this, new Point(24, 15), new Size(40, 40));
-            var brand = V13Theme.Label("VehicleLink", 22f, true, V13Theme.Text);
+            var brand = VehicleLinkTheme.Label("VehicleLink", 22f, true, VehicleLinkTheme.Text);
             brand.Location = new Point(88, 18);
             Controls.Add(brand);
-            var subtitle = V13Theme.Label(Lang.T("Techniker • Fahrzeug-Ferndiagnose", "Technician • Remote Vehicle Diagnostics", "Teknisyen • Uzaktan Araç Teşhisi"), 9.5f, true, V13Theme.Muted);
+            var subtitle = VehicleLinkTheme.Label(Lang.T("Techniker • Fahrzeug-Ferndiagnose", "Technician • Remote Vehicle Diagnostics", "Teknisyen • Uzaktan Araç Teşhisi"), 9.5f, true, VehicleLinkTheme.Muted);
             subtitle.Location = new Point(300, 27);
             Controls.Add(subtitle);
             VehicleLinkLanguageSelector.Add(this, new Point(642, 19));
@@ -90,10 +90,10 @@ namespace VelriNia
             // Licence and account
             var accountCard = new RoundedCard { Location = new Point(30, 86), Size = new Size(730, 112) };
             Controls.Add(accountCard);
-            licenseLabel = V13Theme.Label("", 9.5f, true, V13Theme.Muted);
+            licenseLabel = VehicleLinkTheme.Label("", 9.5f, true, VehicleLinkTheme.Muted);
             licenseLabel.Location = new Point(22, 14);
             accountCard.Controls.Add(licenseLabel);
-            var license = V13Theme.Button(Lang.T("LIZENZ", "LICENSE", "LİSANS"), 138, 30, false);
+            var license = VehicleLinkTheme.Button(Lang.T("LIZENZ", "LICENSE", "LİSANS"), 138, 30, false);
             license.Location = new Point(568, 10);
             license.Click += delegate
             {
@@ -101,55 +101,55 @@ namespace VelriNia
                 RefreshLicense();
             };
             accountCard.Controls.Add(license);
-            var emailHead = V13Theme.Label("E-Mail", 8.5f, true, V13Theme.Muted);
+            var emailHead = VehicleLinkTheme.Label("E-Mail", 8.5f, true, VehicleLinkTheme.Muted);
             emailHead.Location = new Point(22, 38);
             accountCard.Controls.Add(emailHead);
             emailBox = new TextBox { Location = new Point(22, 56), Size = new Size(250, 27), Text = VehicleLinkLoginState.Email ?? "" };
             accountCard.Controls.Add(emailBox);
-            var passwordHead = V13Theme.Label(Lang.T("Passwort", "Password", "Şifre"), 8.5f, true, V13Theme.Muted);
+            var passwordHead = VehicleLinkTheme.Label(Lang.T("Passwort", "Password", "Şifre"), 8.5f, true, VehicleLinkTheme.Muted);
             passwordHead.Location = new Point(284, 38);
             accountCard.Controls.Add(passwordHead);
             passwordBox = new TextBox { Location = new Point(284, 56), Size = new Size(170, 27), UseSystemPasswordChar = true };
             accountCard.Controls.Add(passwordBox);
-            login = V13Theme.Button(Lang.T("ANMELDEN", "LOG IN", "GİRİŞ YAP"), 138, 34, true);
+            login = VehicleLinkTheme.Button(Lang.T("ANMELDEN", "LOG IN", "GİRİŞ YAP"), 138, 34, true);
             login.Location = new Point(568, 52);
             login.Click += delegate { Login(); };
             accountCard.Controls.Add(login);
-            loginStatus = V13Theme.Label("", 9f, false, V13Theme.Muted);
+            loginStatus = VehicleLinkTheme.Label("", 9f, false, VehicleLinkTheme.Muted);
             loginStatus.Location = new Point(22, 88);
             accountCard.Controls.Add(loginStatus);
 
             // Session
             var sessionCard = new RoundedCard { Location = new Point(30, 210), Size = new Size(730, 132) };
             Controls.Add(sessionCard);
-            var sessionHead = V13Theme.Label(Lang.T("SITZUNG VERBINDEN", "CONNECT SESSION", "OTURUMA BAĞLAN"), 8.5f, true, V13Theme.Muted);
+            var sessionHead = VehicleLinkTheme.Label(Lang.T("SITZUNG VERBINDEN", "CONNECT SESSION", "OTURUMA BAĞLAN"), 8.5f, true, VehicleLinkTheme.Muted);
             sessionHead.Location = new Point(22, 14);
             sessionCard.Controls.Add(sessionHead);
             sessionBox = new TextBox { Location = new Point(22, 36), Size = new Size(370, 34), Font = new Font("Consolas", 16f, FontStyle.Bold), CharacterCasing = CharacterCasing.Upper };
             sessionBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Connect(); } };
             sessionCard.Controls.Add(sessionBox);
-            connect = V13Theme.Button(Lang.T("VERBINDEN", "CONNECT", "BAĞLAN"), 138, 34, true);
+            connect = VehicleLinkTheme.Button(Lang.T("VERBINDEN", "CONNECT", "BAĞLAN"), 138, 34, true);
             connect.Location = new Point(420, 36);
             connect.Click += delegate { Connect(); };
             sessionCard.Controls.Add(connect);
-            disconnect = V13Theme.Button(Lang.T("TRENNEN", "DISCONNECT", "BAĞLANTIYI KES"), 138, 34, false);
+            disconnect = VehicleLinkTheme.Button(Lang.T("TRENNEN", "DISCONNECT", "BAĞLANTIYI KES"), 138, 34, false);
             disconnect.Location = new Point(568, 36);
             disconnect.Enabled = false;
             disconnect.Click += delegate
             {
                 StopSession();
-                SetState(Lang.T("Nicht verbunden", "Not connected", "Bağlı değil"), V13Theme.Text, Lang.T("Sitzungs-ID eingeben und verbinden.", "Enter a session ID and connect.", "Oturum kimliğini girin ve bağlanın."));
+                SetState(Lang.T("Nicht verbunden", "Not connected", "Bağlı değil"), VehicleLinkTheme.Text, Lang.T("Sitzungs-ID eingeben und verbinden.", "Enter a session ID and connect.", "Oturum kimliğini girin ve bağlanın."));
             };
             sessionCard.Controls.Add(disconnect);
-            var hint = V13Theme.Label(Lang.T("Die im Fahrzeug-Agent des Kunden angezeigte Sitzungs-ID eingeben.", "Enter the session ID shown in the customer's vehicle agent.", "Müşterinin araç ajanında gösterilen oturum kimliğini girin."), 9f, false, V13Theme.Muted);
+            var hint = VehicleLinkTheme.Label(Lang.T("Die im Fahrzeug-Agent des Kunden angezeigte Sitzungs-ID eingeben.", "Enter the session ID shown in the customer's vehicle agent.", "Müşterinin araç ajanında gösterilen oturum kimliğini girin."), 9f, false, VehicleLinkTheme.Muted);
             hint.Location = new Point(22, 78);
             sessionCard.Controls.Add(hint);
-            adapterLabel = V13Theme.Label("", 9f, false, V13Theme.Muted);
+            adapterLabel = VehicleLinkTheme.Label("", 9f, false, VehicleLinkTheme.Muted);
             adapterLabel.Location = new Point(22, 102);
             sessionCard.Controls.Add(adapterLabel);
             // K+DCAN USB at the customer: the engine's bridge opens one end of a virtual COM pair,
             // EDIABAS (OBD.INI) uses the other.
-            var comHead = V13Theme.Label("K+DCAN USB  Bridge ↔ EDIABAS", 8.5f, true, V13Theme.Muted);
+            var comHead = VehicleLinkTheme.Label("K+DCAN USB  Bridge ↔ EDIABAS", 8.5f, true, VehicleLinkTheme.Muted);
             comHead.Location = new Point(300, 102);
             sessionCard.Controls.Add(comHead);
             bridgePort = new ComboBox { Location = new Point(510, 98), Size = new Size(94, 24) };
@@ -161,36 +161,36 @@ namespace VelriNia
             // Connection
             var connectionCard = new RoundedCard { Location = new Point(30, 354), Size = new Size(730, 232) };
             Controls.Add(connectionCard);
-            stateTitle = V13Theme.Label(Lang.T("Nicht verbunden", "Not connected", "Bağlı değil"), 13f, true, V13Theme.Text);
+            stateTitle = VehicleLinkTheme.Label(Lang.T("Nicht verbunden", "Not connected", "Bağlı değil"), 13f, true, VehicleLinkTheme.Text);
             stateTitle.Location = new Point(22, 14);
             connectionCard.Controls.Add(stateTitle);
-            stateDetail = V13Theme.Label(Lang.T("Sitzungs-ID eingeben und verbinden.", "Enter a session ID and connect.", "Oturum kimliğini girin ve bağlanın."), 9.0f, false, V13Theme.Muted);
+            stateDetail = VehicleLinkTheme.Label(Lang.T("Sitzungs-ID eingeben und verbinden.", "Enter a session ID and connect.", "Oturum kimliğini girin ve bağlanın."), 9.0f, false, VehicleLinkTheme.Muted);
             stateDetail.Location = new Point(22, 40);
             connectionCard.Controls.Add(stateDetail);
-            pingLabel = V13Theme.Label("Roundtrip: —", 9.5f, true, V13Theme.Muted);
+            pingLabel = VehicleLinkTheme.Label("Roundtrip: —", 9.5f, true, VehicleLinkTheme.Muted);
             pingLabel.Location = new Point(586, 16);
             connectionCard.Controls.Add(pingLabel);
             path = new RelayPathControl { Location = new Point(16, 62), Size = new Size(698, 88) };
             connectionCard.Controls.Add(path);
-            vehicleLabel = V13Theme.Label("", 9.5f, true, V13Theme.Text);
+            vehicleLabel = VehicleLinkTheme.Label("", 9.5f, true, VehicleLinkTheme.Text);
             vehicleLabel.Location = new Point(22, 152);
             connectionCard.Controls.Add(vehicleLabel);
-            icomStatus = V13Theme.Label("", 9f, false, V13Theme.Muted);
+            icomStatus = VehicleLinkTheme.Label("", 9f, false, VehicleLinkTheme.Muted);
             icomStatus.Location = new Point(22, 174);
             connectionCard.Controls.Add(icomStatus);
-            reserve = V13Theme.Button(Lang.T("RESERVIEREN", "RESERVE", "REZERVE ET"), 130, 28, false);
+            reserve = VehicleLinkTheme.Button(Lang.T("RESERVIEREN", "RESERVE", "REZERVE ET"), 130, 28, false);
             reserve.Location = new Point(22, 196);
             reserve.Click += delegate { if (engine != null) engine.ReserveIcom(); };
             connectionCard.Controls.Add(reserve);
-            reboot = V13Theme.Button(Lang.T("NEUSTART", "REBOOT", "YENİDEN BAŞLAT"), 130, 28, false);
+            reboot = VehicleLinkTheme.Button(Lang.T("NEUSTART", "REBOOT", "YENİDEN BAŞLAT"), 130, 28, false);
             reboot.Location = new Point(160, 196);
             reboot.Click += delegate { if (engine != null) engine.RebootIcom(); };
             connectionCard.Controls.Add(reboot);
-            release = V13Theme.Button(Lang.T("FREIGEBEN", "RELEASE", "SERBEST BIRAK"), 130, 28, false);
+            release = VehicleLinkTheme.Button(Lang.T("FREIGEBEN", "RELEASE", "SERBEST BIRAK"), 130, 28, false);
             release.Location = new Point(298, 196);
             release.Click += delegate { if (engine != null) engine.ReleaseIcom(); };
             connectionCard.Controls.Add(release);
-            icomAction = V13Theme.Label("", 9f, true, V13Theme.Muted);
+            icomAction = VehicleLinkTheme.Label("", 9f, true, VehicleLinkTheme.Muted);
             icomAction.Location = new Point(440, 202);
             connectionCard.Controls.Add(icomAction);
             UpdateIcomButtons();
@@ -199,18 +199,18 @@ namespace VelriNia
             chatBox = new TextBox { Location = new Point(30, 602), Size = new Size(330, 27) };
             chatBox.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; SendChat(); } };
             Controls.Add(chatBox);
-            var send = V13Theme.Button(Lang.T("SENDEN", "SEND", "GÖNDER"), 100, 34, false);
+            var send = VehicleLinkTheme.Button(Lang.T("SENDEN", "SEND", "GÖNDER"), 100, 34, false);
             send.Location = new Point(370, 598);
             send.Click += delegate { SendChat(); };
             Controls.Add(send);
-            var info = V13Theme.Button("INFO", 88, 34, false);
+            var info = VehicleLinkTheme.Button("INFO", 88, 34, false);
             info.Location = new Point(482, 598);
             info.Click += delegate
             {
                 using (var about = new VehicleLinkAboutForm()) about.ShowDialog(this);
             };
             Controls.Add(info);
-            var details = V13Theme.Button(Lang.T("TECHNISCHE DETAILS", "TECHNICAL DETAILS", "TEKNİK DETAYLAR"), 180, 34, false);
+            var details = VehicleLinkTheme.Button(Lang.T("TECHNISCHE DETAILS", "TECHNICAL DETAILS", "TEKNİK DETAYLAR"), 180, 34, false);
             details.Location = new Point(580, 598);
             details.Click += delegate
             {
@@ -242,7 +242,7 @@ namespace VelriNia
             licenseLabel.Text = lic.Valid
                 ? "✓ " + Lang.T("Lizenz aktiv", "License active", "Lisans aktif") + " • " + lic.Customer + " • " + lic.Expiry
                 : Lang.T("Lizenz ungültig: ", "License invalid: ", "Lisans geçersiz: ") + lic.Error;
-            licenseLabel.ForeColor = lic.Valid ? V13Theme.Good : V13Theme.Bad;
+            licenseLabel.ForeColor = lic.Valid ? VehicleLinkTheme.Good : VehicleLinkTheme.Bad;
         }
 
         /// <summary>
@@ -255,7 +255,7 @@ namespace VelriNia
             string password = passwordBox.Text;
             login.Enabled = false;
             loginStatus.Text = Lang.T("Anmeldung läuft …", "Logging in …", "Giriş yapılıyor …");
-            loginStatus.ForeColor = V13Theme.Muted;
+            loginStatus.ForeColor = VehicleLinkTheme.Muted;
             NetUtil.Forget(Task.Run(delegate
             {
                 LicenseData lic = LicenseManager.ValidateCurrent();
@@ -282,7 +282,7 @@ namespace VelriNia
                     loginStatus.Text = ok
                         ? (created ? Lang.T("✓ Konto erstellt: ", "✓ Account created: ", "✓ Hesap oluşturuldu: ") : Lang.T("✓ Angemeldet: ", "✓ Logged in: ", "✓ Giriş yapıldı: ")) + email
                         : error;
-                    loginStatus.ForeColor = ok ? V13Theme.Good : V13Theme.Bad;
+                    loginStatus.ForeColor = ok ? VehicleLinkTheme.Good : VehicleLinkTheme.Bad;
                 });
             }));
         }
@@ -294,14 +294,14 @@ namespace VelriNia
             string id = CloudConfig.NormalizeVin(sessionBox.Text);
             if (id.Length == 17 ? !CloudConfig.IsValidVin(id) : !CloudConfig.IsValidSession(id))
             {
-                SetState(Lang.T("Nicht verbunden", "Not connected", "Bağlı değil"), V13Theme.Warn, Lang.T("Bitte eine gültige Sitzungs-ID eingeben.", "Please enter a valid session ID.", "Lütfen geçerli bir oturum kimliği girin."));
+                SetState(Lang.T("Nicht verbunden", "Not connected", "Bağlı değil"), VehicleLinkTheme.Warn, Lang.T("Bitte eine gültige Sitzungs-ID eingeben.", "Please enter a valid session ID.", "Lütfen geçerli bir oturum kimliği girin."));
                 return;
             }
             AdapterInfo adapter = NetUtil.GetRouteAdapter(Host, Port);
             if (adapter == null)
             {
                 adapterLabel.Text = "";
-                SetState(Lang.T("Verbindung fehlgeschlagen", "Connection failed", "Bağlantı başarısız"), V13Theme.Bad, Lang.T("Kein aktiver Internetadapter gefunden.", "No active internet adapter found.", "Aktif internet adaptörü bulunamadı."));
+                SetState(Lang.T("Verbindung fehlgeschlagen", "Connection failed", "Bağlantı başarısız"), VehicleLinkTheme.Bad, Lang.T("Kein aktiver Internetadapter gefunden.", "No active internet adapter found.", "Aktif internet adaptörü bulunamadı."));
                 return;
             }
             adapterLabel.Text = Lang.T("Automatisch: ", "Automatic: ", "Otomatik: ") + adapter;
@@ -313,7 +313,7 @@ namespace VelriNia
             connect.Enabled = false;
             disconnect.Enabled = true;
             sessionBox.Enabled = false;
-            SetState(Lang.T("Verbinde …", "Connecting …", "Bağlanıyor …"), V13Theme.Text, "");
+            SetState(Lang.T("Verbinde …", "Connecting …", "Bağlanıyor …"), VehicleLinkTheme.Text, "");
 
             // Start connects and logs in over the network, so it runs on a pool thread; a failure
             // ends the session and shows the engine's reason.
@@ -325,7 +325,7 @@ namespace VelriNia
                     SafeUi(delegate
                     {
                         if (engine == e && !path.PeerOnline)
-                            SetState(Lang.T("● Cloud verbunden", "● Cloud connected", "● Bulut bağlı"), V13Theme.Good, Lang.T("Warte auf den Fahrzeug-Agent.", "Waiting for the vehicle agent.", "Araç ajanı bekleniyor."));
+                            SetState(Lang.T("● Cloud verbunden", "● Cloud connected", "● Bulut bağlı"), VehicleLinkTheme.Good, Lang.T("Warte auf den Fahrzeug-Agent.", "Waiting for the vehicle agent.", "Araç ajanı bekleniyor."));
                     });
                 }
                 catch (Exception ex)
@@ -335,7 +335,7 @@ namespace VelriNia
                     {
                         if (engine != e) return;
                         StopSession();
-                        SetState(Lang.T("Verbindung fehlgeschlagen", "Connection failed", "Bağlantı başarısız"), V13Theme.Bad, ex.Message);
+                        SetState(Lang.T("Verbindung fehlgeschlagen", "Connection failed", "Bağlantı başarısız"), VehicleLinkTheme.Bad, ex.Message);
                     });
                 }
             }));
@@ -357,13 +357,13 @@ namespace VelriNia
                     if (engine != e) return;
                     path.PeerOnline = online;
                     if (online)
-                        SetState(Lang.T("● Fahrzeug verbunden", "● Vehicle connected", "● Araç bağlı"), V13Theme.Good, Lang.T("VehicleLink-Tunnel ist bereit. BMW-Software kann jetzt verwendet werden.", "VehicleLink tunnel is ready. BMW software can now be used.", "VehicleLink tüneli hazır. BMW yazılımı artık kullanılabilir."));
+                        SetState(Lang.T("● Fahrzeug verbunden", "● Vehicle connected", "● Araç bağlı"), VehicleLinkTheme.Good, Lang.T("VehicleLink-Tunnel ist bereit. BMW-Software kann jetzt verwendet werden.", "VehicleLink tunnel is ready. BMW software can now be used.", "VehicleLink tüneli hazır. BMW yazılımı artık kullanılabilir."));
                     else
                     {
                         path.PingMs = -1;
                         pingLabel.Text = "Roundtrip: —";
-                        pingLabel.ForeColor = V13Theme.Muted;
-                        SetState(Lang.T("● Warte auf Fahrzeug", "● Waiting for vehicle", "● Araç bekleniyor"), V13Theme.Warn, Lang.T("Der Kunden-Agent muss mit dieser Sitzung aktiv sein.", "The customer agent must be active with this session.", "Müşteri ajanı bu oturumla aktif olmalıdır."));
+                        pingLabel.ForeColor = VehicleLinkTheme.Muted;
+                        SetState(Lang.T("● Warte auf Fahrzeug", "● Waiting for vehicle", "● Araç bekleniyor"), VehicleLinkTheme.Warn, Lang.T("Der Kunden-Agent muss mit dieser Sitzung aktiv sein.", "The customer agent must be active with this session.", "Müşteri ajanı bu oturumla aktif olmalıdır."));
                     }
                     UpdateIcomButtons();
                 });
@@ -375,7 +375,7 @@ namespace VelriNia
                     if (engine != e) return;
                     path.PingMs = ms;
                     pingLabel.Text = "Roundtrip: " + ms + " ms";
-                    pingLabel.ForeColor = ms < 80 ? V13Theme.Good : (ms < 180 ? V13Theme.Warn : V13Theme.Bad);
+                    pingLabel.ForeColor = ms < 80 ? VehicleLinkTheme.Good : (ms < 180 ? VehicleLinkTheme.Warn : VehicleLinkTheme.Bad);
                 });
             };
             e.VehicleTypeChanged += delegate(string type) { ApplyEdiabas(e, type); };
@@ -406,7 +406,7 @@ namespace VelriNia
                 {
                     if (engine != e) return;
                     icomAction.Text = message;
-                    icomAction.ForeColor = ok ? V13Theme.Good : V13Theme.Bad;
+                    icomAction.ForeColor = ok ? VehicleLinkTheme.Good : VehicleLinkTheme.Bad;
                 });
             };
             e.ChatReceived += delegate(string message) { Log("Chat (Kunde): " + message); };
@@ -416,7 +416,7 @@ namespace VelriNia
                 {
                     if (engine != e) return;
                     StopSession();
-                    SetState(Lang.T("Verbindung fehlgeschlagen", "Connection failed", "Bağlantı başarısız"), V13Theme.Bad, Lang.T("Sitzungs-ID eingeben und verbinden.", "Enter a session ID and connect.", "Oturum kimliğini girin ve bağlanın."));
+                    SetState(Lang.T("Verbindung fehlgeschlagen", "Connection failed", "Bağlantı başarısız"), VehicleLinkTheme.Bad, Lang.T("Sitzungs-ID eingeben und verbinden.", "Enter a session ID and connect.", "Oturum kimliğini girin ve bağlanın."));
                 });
             };
         }
@@ -498,7 +498,7 @@ namespace VelriNia
             path.PeerOnline = false;
             path.PingMs = -1;
             pingLabel.Text = "Roundtrip: —";
-            pingLabel.ForeColor = V13Theme.Muted;
+            pingLabel.ForeColor = VehicleLinkTheme.Muted;
             vehicleType = voltage = ediabasStatus = "";
             ShowVehicle();
             icomStatus.Text = "";

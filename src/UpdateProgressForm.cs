@@ -34,8 +34,8 @@ namespace VelriNia
             ShowInTaskbar = true;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(440, 132);
-            BackColor = V13Theme.Bg;
-            ForeColor = V13Theme.Text;
+            BackColor = VehicleLinkTheme.Bg;
+            ForeColor = VehicleLinkTheme.Text;
             Font = new Font("Segoe UI", 9.5f);
             try { VehicleLinkBrand.ApplyFormIcon(this); } catch { }
 
@@ -51,7 +51,7 @@ namespace VelriNia
             detail.AutoSize = false;
             detail.Location = new Point(20, 42);
             detail.Size = new Size(400, 20);
-            detail.ForeColor = V13Theme.Muted;
+            detail.ForeColor = VehicleLinkTheme.Muted;
             detail.Text = "V" + VehicleLinkProduct.Version;
             Controls.Add(detail);
 
@@ -67,8 +67,8 @@ namespace VelriNia
             skip.Location = new Point(320, 94);
             skip.Size = new Size(100, 28);
             skip.FlatStyle = FlatStyle.Flat;
-            skip.ForeColor = V13Theme.Text;
-            skip.BackColor = V13Theme.Card2;
+            skip.ForeColor = VehicleLinkTheme.Text;
+            skip.BackColor = VehicleLinkTheme.Card2;
             skip.Click += delegate { Cancel(); };
             Controls.Add(skip);
 

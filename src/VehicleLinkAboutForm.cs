@@ -32,16 +32,16 @@ namespace VelriNia
             MaximizeBox = false;
             MinimizeBox = false;
             ShowInTaskbar = false;
-            BackColor = V13Theme.Bg;
-            ForeColor = V13Theme.Text;
+            BackColor = VehicleLinkTheme.Bg;
+            ForeColor = VehicleLinkTheme.Text;
             Font = new Font("Segoe UI", 9.5f);
             VehicleLinkBrand.ApplyFormIcon(this);
 
             VehicleLinkBrand.AddMark(this, new Point(24, 18), new Size(58, 58));
-            Label title = V13Theme.Label("VehicleLink", 25f, true, V13Theme.Text);
+            Label title = VehicleLinkTheme.Label("VehicleLink", 25f, true, VehicleLinkTheme.Text);
             title.Location = new Point(96, 24);
             Controls.Add(title);
-            Label version = V13Theme.Label("Version " + VehicleLinkProduct.Version, 10f, true, V13Theme.Accent);
+            Label version = VehicleLinkTheme.Label("Version " + VehicleLinkProduct.Version, 10f, true, VehicleLinkTheme.Accent);
             version.Location = new Point(99, 70);
             Controls.Add(version);
 
@@ -49,13 +49,13 @@ namespace VelriNia
             infoCard.Location = new Point(28, 140);
             infoCard.Size = new Size(450, 210);
             Controls.Add(infoCard);
-            Label author = V13Theme.Label("TalmeNia", 15f, true, V13Theme.Text);
+            Label author = VehicleLinkTheme.Label("TalmeNia", 15f, true, VehicleLinkTheme.Text);
             author.Location = new Point(22, 20);
             infoCard.Controls.Add(author);
-            Label tagline = V13Theme.Label(Lang.T("ICOM • ENET • DoIP • MHD • THOR • K+DCAN","ICOM • ENET • DoIP • MHD • THOR • K+DCAN","ICOM • ENET • DoIP • MHD • THOR • K+DCAN"), 9.5f, false, V13Theme.Muted);
+            Label tagline = VehicleLinkTheme.Label(Lang.T("ICOM • ENET • DoIP • MHD • THOR • K+DCAN","ICOM • ENET • DoIP • MHD • THOR • K+DCAN","ICOM • ENET • DoIP • MHD • THOR • K+DCAN"), 9.5f, false, VehicleLinkTheme.Muted);
             tagline.Location = new Point(22, 55);
             infoCard.Controls.Add(tagline);
-            Label support = V13Theme.Label(Lang.T("Bei Fragen, technischem Support oder Lizenzanfragen:","For questions, technical support or license inquiries:","Sorular, teknik destek veya lisans talepleri için:"), 9.5f, false, V13Theme.Text);
+            Label support = VehicleLinkTheme.Label(Lang.T("Bei Fragen, technischem Support oder Lizenzanfragen:","For questions, technical support or license inquiries:","Sorular, teknik destek veya lisans talepleri için:"), 9.5f, false, VehicleLinkTheme.Text);
             support.Location = new Point(22, 91);
             infoCard.Controls.Add(support);
 
@@ -64,9 +64,9 @@ namespace VelriNia
             email.AutoSize = true;
             email.Location = new Point(22, 120);
             email.Font = new Font("Segoe UI Semibold", 11f);
-            email.LinkColor = V13Theme.Accent;
-            email.ActiveLinkColor = V13Theme.Good;
-            email.VisitedLinkColor = V13Theme.Accent;
+            email.LinkColor = VehicleLinkTheme.Accent;
+            email.ActiveLinkColor = VehicleLinkTheme.Good;
+            email.VisitedLinkColor = VehicleLinkTheme.Accent;
             email.BackColor = Color.Transparent;
             email.LinkClicked += delegate
             {
@@ -81,9 +81,9 @@ namespace VelriNia
             web.AutoSize = true;
             web.Location = new Point(22, 151);
             web.Font = new Font("Segoe UI Semibold", 10f);
-            web.LinkColor = V13Theme.Accent;
-            web.ActiveLinkColor = V13Theme.Good;
-            web.VisitedLinkColor = V13Theme.Accent;
+            web.LinkColor = VehicleLinkTheme.Accent;
+            web.ActiveLinkColor = VehicleLinkTheme.Good;
+            web.VisitedLinkColor = VehicleLinkTheme.Accent;
             web.BackColor = Color.Transparent;
             web.LinkClicked += delegate
             {
@@ -98,27 +98,27 @@ namespace VelriNia
                 licenseCard.Location = new Point(28, 365);
                 licenseCard.Size = new Size(450, 180);
                 Controls.Add(licenseCard);
-                Label licenseTitle = V13Theme.Label(Lang.T("LIZENZINFORMATIONEN","LICENSE INFORMATION","LİSANS BİLGİLERİ"), 8.5f, true, V13Theme.Muted);
+                Label licenseTitle = VehicleLinkTheme.Label(Lang.T("LIZENZINFORMATIONEN","LICENSE INFORMATION","LİSANS BİLGİLERİ"), 8.5f, true, VehicleLinkTheme.Muted);
                 licenseTitle.Location = new Point(22, 14);
                 licenseCard.Controls.Add(licenseTitle);
                 // Blank licence fields show "-" rather than an empty value after the colon.
-                Label customer = V13Theme.Label(Lang.T("Lizenznehmer","License holder","Lisans sahibi") + ": " + (string.IsNullOrWhiteSpace(license.Customer) ? "-" : license.Customer), 10f, true, V13Theme.Text);
+                Label customer = VehicleLinkTheme.Label(Lang.T("Lizenznehmer","License holder","Lisans sahibi") + ": " + (string.IsNullOrWhiteSpace(license.Customer) ? "-" : license.Customer), 10f, true, VehicleLinkTheme.Text);
                 customer.Location = new Point(22, 39);
                 licenseCard.Controls.Add(customer);
-                Label loginEmail = V13Theme.Label(Lang.T("Login-E-Mail","Login email","Giriş e-postası") + ": " + (string.IsNullOrWhiteSpace(VehicleLinkLoginState.Email) ? "-" : VehicleLinkLoginState.Email), 9f, false, V13Theme.Muted);
+                Label loginEmail = VehicleLinkTheme.Label(Lang.T("Login-E-Mail","Login email","Giriş e-postası") + ": " + (string.IsNullOrWhiteSpace(VehicleLinkLoginState.Email) ? "-" : VehicleLinkLoginState.Email), 9f, false, VehicleLinkTheme.Muted);
                 loginEmail.Location = new Point(22, 66);
                 licenseCard.Controls.Add(loginEmail);
-                Label licenseId = V13Theme.Label(Lang.T("Lizenz-ID","License ID","Lisans ID") + ": " + (string.IsNullOrWhiteSpace(license.LicenseId) ? "-" : license.LicenseId), 9f, false, V13Theme.Muted);
+                Label licenseId = VehicleLinkTheme.Label(Lang.T("Lizenz-ID","License ID","Lisans ID") + ": " + (string.IsNullOrWhiteSpace(license.LicenseId) ? "-" : license.LicenseId), 9f, false, VehicleLinkTheme.Muted);
                 licenseId.Location = new Point(22, 91);
                 licenseCard.Controls.Add(licenseId);
-                Label sessions = V13Theme.Label(Lang.T("Sitzungen","Sessions","Oturumlar") + ": " + license.MaxSessions, 9f, false, V13Theme.Muted);
+                Label sessions = VehicleLinkTheme.Label(Lang.T("Sitzungen","Sessions","Oturumlar") + ": " + license.MaxSessions, 9f, false, VehicleLinkTheme.Muted);
                 sessions.Location = new Point(22, 118);
                 licenseCard.Controls.Add(sessions);
                 // A blank, "NEVER" or "LIFETIME" expiry (case-insensitive) reads as unlimited. Any
                 // other value is shown verbatim, with a subscription prefix when IsSubscription is
                 // set.
                 string validity = string.IsNullOrWhiteSpace(license.Expiry) || license.Expiry.Equals("NEVER", StringComparison.OrdinalIgnoreCase) || license.Expiry.Equals("LIFETIME", StringComparison.OrdinalIgnoreCase) ? Lang.T("Unbegrenzt","Lifetime","Süresiz") : ((license.IsSubscription ? Lang.T("Abo bis ","Subscription until ","Abonelik bitişi ") : "") + license.Expiry);
-                Label valid = V13Theme.Label(Lang.T("Gültigkeit","Validity","Geçerlilik") + ": " + validity, 9f, false, V13Theme.Muted);
+                Label valid = VehicleLinkTheme.Label(Lang.T("Gültigkeit","Validity","Geçerlilik") + ": " + validity, 9f, false, VehicleLinkTheme.Muted);
                 // Shares the row at y 118 with the sessions label, offset to x 210, so long
                 // session text could overlap it.
                 valid.Location = new Point(210, 118);
@@ -129,9 +129,9 @@ namespace VelriNia
                     manage.Text = Lang.T("Abo verwalten (kündigen, Zahlungsart, Rechnungen)","Manage subscription (cancel, payment method, invoices)","Aboneliği yönet (iptal, ödeme yöntemi, faturalar)");
                     manage.AutoSize = true;
                     manage.Location = new Point(22, 146);
-                    manage.LinkColor = V13Theme.Accent;
-                    manage.ActiveLinkColor = V13Theme.Good;
-                    manage.VisitedLinkColor = V13Theme.Accent;
+                    manage.LinkColor = VehicleLinkTheme.Accent;
+                    manage.ActiveLinkColor = VehicleLinkTheme.Good;
+                    manage.VisitedLinkColor = VehicleLinkTheme.Accent;
                     manage.BackColor = Color.Transparent;
                     manage.LinkClicked += delegate
                     {
@@ -165,14 +165,14 @@ namespace VelriNia
                 bottomY = 570;
             }
 
-            Label copyright = V13Theme.Label("© 2026 TalmeNia • All rights reserved.", 9f, false, V13Theme.Muted);
+            Label copyright = VehicleLinkTheme.Label("© 2026 TalmeNia • All rights reserved.", 9f, false, VehicleLinkTheme.Muted);
             copyright.Location = new Point(31, bottomY);
             Controls.Add(copyright);
-            Label protocols = V13Theme.Label("ICOM  •  ENET / HSFZ  •  DoIP  •  VehicleLink Cloud", 8.5f, false, V13Theme.Muted);
+            Label protocols = VehicleLinkTheme.Label("ICOM  •  ENET / HSFZ  •  DoIP  •  VehicleLink Cloud", 8.5f, false, VehicleLinkTheme.Muted);
             protocols.Location = new Point(31, bottomY + 26);
             Controls.Add(protocols);
 
-            Button close = V13Theme.Button(Lang.T("SCHLIESSEN","CLOSE","KAPAT"), 120, 38, true);
+            Button close = VehicleLinkTheme.Button(Lang.T("SCHLIESSEN","CLOSE","KAPAT"), 120, 38, true);
             // The close button sits at bottomY + 17, vertically between the two footer lines at
             // bottomY and bottomY + 26.
             close.Location = new Point(358, bottomY + 17);

@@ -18,8 +18,8 @@ namespace VelriNia
                 DropDownStyle = ComboBoxStyle.DropDownList,
                 Location = location,
                 Size = new Size(125, 28),
-                BackColor = V13Theme.Card2,
-                ForeColor = V13Theme.Text
+                BackColor = VehicleLinkTheme.Card2,
+                ForeColor = VehicleLinkTheme.Text
             };
             foreach (string code in Lang.SupportedCodes) box.Items.Add(Lang.DisplayName(code));
             box.SelectedIndex = Math.Max(0, Array.IndexOf(Lang.SupportedCodes, (Lang.Current ?? "").ToUpperInvariant()));

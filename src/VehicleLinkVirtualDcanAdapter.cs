@@ -99,7 +99,7 @@ namespace VelriNia
         private static string ownedTapctl = "";
         private static bool tapPayloadExtracted;
 
-        // V1.2.1: separater virtueller Headunit TAP.
+        // Separater virtueller Headunit TAP.
         // Lokal wird 169.254.199.1 benutzt; die HU-IPs sind Zielwerte auf diesem Adapter.
         public const string HuFriendlyName = "VehicleLink Headunit";
         public const string HuLocalIp = "169.254.199.1";
@@ -1103,7 +1103,7 @@ namespace VelriNia
         }
 
         // ------------------------------------------------------------------
-        // V1.2.1 Headunit TAP
+        // Headunit TAP
         // ------------------------------------------------------------------
         private static bool FindNamedTap(string friendlyName, out int ifIndex, out string description)
         {
@@ -1226,7 +1226,7 @@ namespace VelriNia
         {
             string output;
             /*
-             * V1.5.5 HU-Stabilitätskorrektur:
+             * HU-Stabilitätskorrektur:
              * Nur 169.254.199.1/24 als lokale Subnetzadresse. .99 und .119 sind
              * fremde HUs im selben Subnetz und dürfen NICHT als lokale IPv4-Adressen
              * angelegt/konfiguriert werden. Sie werden anschließend nur gezielt per

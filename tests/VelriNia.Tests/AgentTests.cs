@@ -39,7 +39,7 @@ namespace VelriNia.Tests
         [Fact]
         public void DiscoveryFindsTheIcomAndBothCarsWithWhatTheyAnnounce()
         {
-            List<IcomCandidate> found = VehicleLinkDiscoveryV14.FindAll(Log);
+            List<IcomCandidate> found = VehicleLinkDiscovery.FindAll(Log);
             IcomCandidate icom = found.Single(c => c.Ip == "127.0.0.2");
             Assert.Equal(("ICOM", "ICOM_NEXT", "IC2400123", "001A37123456", "127.0.0.1"), (icom.ConnectionType, icom.DevType, icom.Serial, icom.Mac, icom.LocalAdapterIp));
             Assert.Contains("(IfhProtocol=RPlus)", icom.RawAttrs);
@@ -437,19 +437,19 @@ namespace VelriNia.Tests
         {
             byte[] payload = Encoding.ASCII.GetBytes("DIAGADR10BMWMAC001A37AABBCCBMWVINWBA3A5C53CF256985");
             byte[] hsfz = new byte[] { 0, 0, 0, (byte)payload.Length, 0x00, 0x11 }.Concat(payload).ToArray();
-            Assert.Equal("WBA3A5C53CF256985", VehicleLinkDiscoveryV14.ParseHsfzVin(hsfz));
-            Assert.Equal("", VehicleLinkDiscoveryV14.ParseHsfzVin(new byte[] { 0, 0, 0, 5, 0x00, 0x11, 0x44, 0x49, 0x41, 0x47, 0x41 }));
-            Assert.Null(VehicleLinkDiscoveryV14.ParseHsfzVin(new byte[] { 0, 0, 0, 0, 0x00, 0x11 }));
+            Assert.Equal("WBA3A5C53CF256985", VehicleLinkDiscovery.ParseHsfzVin(hsfz));
+            Assert.Equal("", VehicleLinkDiscovery.ParseHsfzVin(new byte[] { 0, 0, 0, 5, 0x00, 0x11, 0x44, 0x49, 0x41, 0x47, 0x41 }));
+            Assert.Null(VehicleLinkDiscovery.ParseHsfzVin(new byte[] { 0, 0, 0, 0, 0x00, 0x11 }));
 
             // VIN, logical address, EID, GID, further action, sync status.
             byte[] body = Encoding.ASCII.GetBytes("WBA5R1C00LFH12345").Concat(new byte[16]).ToArray();
             byte[] doip = new byte[] { 0x02, 0xFD, 0x00, 0x04, 0, 0, 0, (byte)body.Length }.Concat(body).ToArray();
-            Assert.Equal("WBA5R1C00LFH12345", VehicleLinkDiscoveryV14.ParseDoipVin(doip));
+            Assert.Equal("WBA5R1C00LFH12345", VehicleLinkDiscovery.ParseDoipVin(doip));
             byte[] unset = (byte[])doip.Clone();
             for (int i = 8; i < 25; i++) unset[i] = 0xFF;
-            Assert.Equal("", VehicleLinkDiscoveryV14.ParseDoipVin(unset));
+            Assert.Equal("", VehicleLinkDiscovery.ParseDoipVin(unset));
             doip[3] = 0x01;
-            Assert.Null(VehicleLinkDiscoveryV14.ParseDoipVin(doip));
+            Assert.Null(VehicleLinkDiscovery.ParseDoipVin(doip));
         }
 
         [Fact]

@@ -12,7 +12,7 @@ namespace VelriNia
     /// The agent's search for a way to the vehicle: ICOM (SLP), ENET (HSFZ vehicle identification,
     /// UDP 6811), DoIP (vehicle identification, UDP 13400), THOR/MHD CAN over WLAN and K+DCAN USB.
     /// </summary>
-    public static class VehicleLinkDiscoveryV14
+    public static class VehicleLinkDiscovery
     {
         private const int SlpPort = 427;
         private const int HsfzPort = 6811;

@@ -7,7 +7,7 @@ namespace VelriNia
     /// Colours, labels and buttons of the VehicleLink Agent window; the same dark palette as
     /// MainForm (background, panel, accent and status colours).
     /// </summary>
-    public static class V13Theme
+    public static class VehicleLinkTheme
     {
         public static readonly Color Bg = Color.FromArgb(20, 23, 28);
         public static readonly Color Card = Color.FromArgb(28, 32, 39);
