@@ -99,12 +99,12 @@ namespace VelriNia
                 {
                     s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.IP);
                     s.Bind(new IPEndPoint(adapter.Address, 0));
-                    s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AcceptConnection, true);
+                    s.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.HeaderIncluded, true);
                     // The 1 passed to the IOControl code turns on receive-all mode. This needs
                     // administrator rights.
                     byte[] input = BitConverter.GetBytes(1);
                     byte[] output = new byte[4];
-                    s.IOControl(unchecked((int)0x98000001), input, output);
+                    s.IOControl(IOControlCode.ReceiveAll, input, output);
                     rawSockets.Add(s);
                     bound++;
                     log("RAW Capture aktiv auf " + adapter.Name + " / " + adapter.Address);

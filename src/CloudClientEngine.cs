@@ -134,9 +134,8 @@ namespace VelriNia
                     u.EnableBroadcast=true;
                     u.Client.Bind(new IPEndPoint(IPAddress.Any,port));
                     udpListeners.Add(u);
-                    int captured=port;
-                    NetUtil.Forget(Task.Run(()=>UdpControlLoop(u,captured)));
-                    log("Cloud UDP Control Capture aktiv auf "+captured+".");
+                    NetUtil.Forget(Task.Run(()=>UdpControlLoop(u,port)));
+                    log("Cloud UDP Control Capture aktiv auf "+port+".");
                 }
                 catch(SocketException ex)
                 {
@@ -238,11 +237,11 @@ namespace VelriNia
                     s.Bind(new IPEndPoint(a.Address,0));
                     // The raw socket must be bound to a concrete adapter address before
                     // receive-all can be enabled, which is why one socket is created per adapter.
-                    s.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.AcceptConnection,true);
+                    s.SetSocketOption(SocketOptionLevel.IP,SocketOptionName.HeaderIncluded,true);
                     byte[] input=BitConverter.GetBytes(1),output=new byte[4];
                     // This control code switches the raw socket into receive-all mode so it sees
                     // UDP traffic for ports it could not bind; the input value 1 turns it on.
-                    s.IOControl(unchecked((int)0x98000001),input,output);
+                    s.IOControl(IOControlCode.ReceiveAll,input,output);
                     rawSockets.Add(s);active++;
                     NetUtil.Forget(Task.Run(()=>RawLoop(s)));
                 }catch{if(s!=null)s.Close();}

@@ -411,7 +411,7 @@ namespace VelriNia
 
                     byte[] mz = new byte[2];
                     fs.Read(mz, 0, 2);
-                    return mz[0] == (byte)'M' && mz[1] == (byte)'Z';
+                    return mz[0] == 'M' && mz[1] == 'Z';
                 }
             }
             catch
@@ -854,10 +854,9 @@ namespace VelriNia
 
                             // Nur die Verbindungsschlüssel der Zielsektion anpassen; alle
                             // anderen Werte und REMOTE-Sektionen bleiben unverändert.
-                            string remoteIni = RemoteIniPath;
                             // SetIniValue adds the section or keys if they are missing, so this
                             // also completes a REMOTE.INI that lacks [OBD_ab625].
-                            UpdateIniFile(remoteIni, (ini, newline) =>
+                            UpdateIniFile(RemoteIniPath, (ini, newline) =>
                             {
                                 ini = SetIniValue(ini, "OBD_ab625", "RemoteHost", host, newline);
                                 ini = SetIniValue(ini, "OBD_ab625", "Port", "6801", newline);
@@ -879,8 +878,7 @@ namespace VelriNia
                                     File.Copy(RplusIniPath, RplusBackupPath, false);
                                 }
 
-                                string rplusEntry = RplusIniPath;
-                                UpdateIniFile(rplusEntry, (ini, newline) =>
+                                UpdateIniFile(RplusIniPath, (ini, newline) =>
                                 {
                                     ini = SetIniValue(ini, "ICOM_P", "REMOTEHOST", host, newline);
                                     ini = SetIniValue(ini, "ICOM_P", "Port", "6801", newline);
@@ -934,9 +932,7 @@ namespace VelriNia
                                 File.Copy(RplusIniPath, RplusBackupPath, false);
                             }
 
-                            string rplusIni = RplusIniPath;
-
-                            UpdateIniFile(rplusIni, (ini, newline) =>
+                            UpdateIniFile(RplusIniPath, (ini, newline) =>
                             {
                                 ini = SetIniValue(ini, "ICOM_P", "REMOTEHOST", host, newline);
                                 ini = SetIniValue(ini, "ICOM_P", "Port", "6801", newline);
@@ -968,11 +964,9 @@ namespace VelriNia
                     }
                     else
                     {
-                        string enetIni = EdiabasIniPath;
-
                         // ENET and DOIP touch only EDIABAS.INI. REMOTE.INI, Rplus.ini and OBD.INI
                         // stay unchanged.
-                        UpdateIniFile(enetIni, (ini, newline) =>
+                        UpdateIniFile(EdiabasIniPath, (ini, newline) =>
                         {
                             ini = SetIniValue(ini, "Configuration", "Interface", "ENET", newline);
                             ini = SetIniValue(

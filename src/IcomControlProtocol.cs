@@ -64,8 +64,7 @@ namespace VelriNia
                     status.Error = "Keine ICOM-Statusantwort.";
                     return status;
                 }
-                status = IcomLiveStatus.FromAttributes(merged);
-                return status;
+                return IcomLiveStatus.FromAttributes(merged);
             }
             catch (Exception ex)
             {
@@ -706,7 +705,7 @@ namespace VelriNia
                 // "en" gives offset 16.
                 var offset = 14 + lang;
                 if (offset + 4 > packet.Length) return "";
-                var error = (ushort)NetUtil.U16(packet, offset); offset += 2;
+                var error = NetUtil.U16(packet, offset); offset += 2;
                 if (error != 0) return "";
                 var attrLen = NetUtil.U16(packet, offset); offset += 2;
                 // A declared attribute length that runs past the packet end returns "" instead of

@@ -169,9 +169,8 @@ namespace VelriNia
             {
                 string all = RunCmd("netsh interface portproxy show all");
                 string ip = vpnIp.ToString();
-                foreach (string rawLine in all.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (string line in all.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    string line = rawLine;
                     // Plain substring matching is used, so port 5302 also matches a line that
                     // contains 15302.
                     if (line.Contains(ip) && line.Contains(originalPort.ToString()) && line.Contains(internalPort.ToString()))
@@ -183,7 +182,7 @@ namespace VelriNia
         }
         private void DeleteOwnPortProxy(int port)
         {
-            try { string ip = vpnIp.ToString(); RunCmd("netsh interface portproxy delete v4tov4 listenaddress=" + ip + " listenport=" + port); } catch { }
+            try { RunCmd("netsh interface portproxy delete v4tov4 listenaddress=" + vpnIp + " listenport=" + port); } catch { }
         }
 
         private string RunCmd(string command)

@@ -390,7 +390,6 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
 
             StartCloudAgent(candidate);
             }));
-return;
 
         }));
     }
@@ -423,7 +422,7 @@ return;
         NetUtil.Forget(Task.Run(delegate
         {
             VehicleLinkVehicleTest.Result r = VehicleLinkVehicleTest.Run(it, Log);
-            SafeUi(new Action(delegate
+            SafeUi(delegate
 {
             testRunning = false;
             test.Enabled = true;
@@ -450,8 +449,7 @@ return;
             // Red means no TCP connection; amber means not ready or a low battery; green means
             // everything passed.
             testResult.ForeColor = !r.TcpOk ? VehicleLinkTheme.Bad : (!r.Ready || weakBattery ? VehicleLinkTheme.Warn : VehicleLinkTheme.Good);
-            }));
-return;
+            });
 
         }));
     }

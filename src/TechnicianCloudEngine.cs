@@ -581,8 +581,7 @@ namespace VelriNia
                 VehicleLinkPortProxyRecord record;
                 // A fallback listener is kept only together with its portproxy record, so Dispose
                 // can remove both.
-                bool pxOk = CloudPortProxy.AddOwned(localIp, originalPort, alt, log, out record);
-                if (pxOk) { listeners.Add(proxyPort); createdPortProxy.Add(record);
+                if (CloudPortProxy.AddOwned(localIp, originalPort, alt, log, out record)) { listeners.Add(proxyPort); createdPortProxy.Add(record);
                     return; }
                 // Ohne registrierten portproxy ist der Listener unbenutzbar →
                 // sauber entfernen und den nächsten Ersatzport probieren.
@@ -709,8 +708,7 @@ namespace VelriNia
                     serial.DtrEnable = true; serial.RtsEnable = false;
                     serial.Open();
                     try { serial.DiscardInBuffer(); serial.DiscardOutBuffer(); } catch { }
-                    Guid guid = Guid.NewGuid();
-                    string id = guid.ToString("N");
+                    string id = Guid.NewGuid().ToString("N");
                     // OPEN_SERIAL announces the id on the control connection; the data tunnel
                     // below is then matched by the same id.
                     control.SendLine("OPEN_SERIAL|" + id + "|115200");
@@ -862,8 +860,7 @@ namespace VelriNia
         {
             try
             {
-                Guid guid = Guid.NewGuid();
-                string id = guid.ToString("N");
+                string id = Guid.NewGuid().ToString("N");
                 Stopwatch sw = Stopwatch.StartNew();
                 // OPEN tells the peer to connect to the target port in parallel, while the data
                 // tunnel is opened here under the same id.
@@ -976,8 +973,7 @@ namespace VelriNia
         {
             try
             {
-                Guid guid = Guid.NewGuid();
-                string id = guid.ToString("N");
+                string id = Guid.NewGuid().ToString("N");
                 // The requester is remembered under the id so UDP_REPLY can answer it; without a
                 // reply the entry stays.
                 lock (pendingLock) pendingUdp[id] = requester;
@@ -1738,7 +1734,7 @@ namespace VelriNia
                     {
                         // The restart runs in a new task after 1.2 s and checks the conditions
                         // again, so there is no restart after peer loss or cancellation.
-                        NetUtil.Forget(Task.Run(new Action(RestartHuPacketTunnelDelayed)));
+                        NetUtil.Forget(Task.Run(RestartHuPacketTunnelDelayed));
                     }
                 }
             }));

@@ -142,15 +142,14 @@ namespace VelriNia
             if (cancelled) return;
             if (info != null)
             {
-                VehicleLinkUpdater.UpdateInfo ready = info;
                 Ui(delegate
                 {
                     skip.Enabled = false;
                     bar.Style = ProgressBarStyle.Continuous;
                     bar.Value = 100;
-                    title.Text = Lang.T("Update auf " + ready.Version + " wird installiert …",
-                        "Installing update " + ready.Version + " …",
-                        ready.Version + " güncellemesi yükleniyor …");
+                    title.Text = Lang.T("Update auf " + info.Version + " wird installiert …",
+                        "Installing update " + info.Version + " …",
+                        info.Version + " güncellemesi yükleniyor …");
                     detail.Text = Lang.T("VehicleLink startet gleich neu.", "VehicleLink will restart.", "VehicleLink yeniden başlatılacak.");
                 });
                 // Keeps the install message readable for a moment before the dialog closes.
@@ -178,7 +177,7 @@ namespace VelriNia
             try
             {
                 if (IsDisposed) return;
-                if (InvokeRequired) BeginInvoke((Delegate)a);
+                if (InvokeRequired) BeginInvoke(a);
                 else a();
             }
             catch { }

@@ -43,7 +43,7 @@ namespace VelriNia
 
         public void Start()
         {
-            NetUtil.Forget(Task.Run(new Action(AcceptLoop)));
+            NetUtil.Forget(Task.Run(AcceptLoop));
         }
 
         private void AcceptLoop()

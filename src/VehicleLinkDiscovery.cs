@@ -50,9 +50,7 @@ namespace VelriNia
                 foreach (var search in searches)
                     foreach (AdapterInfo lan in lans)
                     {
-                        var s = search;
-                        var a = lan;
-                        tasks.Add(Task.Run(() => Guard(s, a, log)));
+                        tasks.Add(Task.Run(() => Guard(search, lan, log)));
                     }
                 Task.WaitAll(tasks.ToArray());
                 foreach (var task in tasks)

@@ -235,7 +235,7 @@ namespace VelriNia
         private static int Checksum(byte[] b, int offset, int count, uint sum)
         {
             int i = 0;
-            for (; i + 1 < count; i += 2) sum += (uint)NetUtil.U16(b, offset + i);
+            for (; i + 1 < count; i += 2) sum += NetUtil.U16(b, offset + i);
             if (i < count) sum += (uint)(b[offset + i] << 8);
             while ((sum >> 16) != 0) sum = (sum & 0xFFFF) + (sum >> 16);
             return (int)(~sum & 0xFFFF);

@@ -432,7 +432,7 @@ namespace VelriNia
                 byte[] data = new byte[(int)size];
                 Marshal.Copy(locked, data, 0, (int)size);
                 File.WriteAllBytes(destination, data);
-                return new FileInfo(destination).Length == (long)size;
+                return new FileInfo(destination).Length == size;
             }
             catch
             {
@@ -1254,8 +1254,7 @@ namespace VelriNia
             }
             if (log != null)
             {
-                // The 24 in the message matches the PrefixLength used in the script.
-                log.Invoke("VehicleLink Headunit Packet-TAP aktiv • lokal 169.254.199.1/" + 24 + " • .99/.119 werden NICHT als lokale IPs angelegt • MTU 1400 • kein Gateway/DNS.");
+                log.Invoke("VehicleLink Headunit Packet-TAP aktiv • lokal 169.254.199.1/24 • .99/.119 werden NICHT als lokale IPs angelegt • MTU 1400 • kein Gateway/DNS.");
                 if (!string.IsNullOrWhiteSpace(output))
                     log.Invoke("HU TAP IP-Status: " + output.Trim().Replace("\r", " ").Replace("\n", " "));
             }
