@@ -75,13 +75,13 @@ namespace VelriNia
         private void StartLocalPort(int originalPort,int altStart,int altEnd)
         {
             SocketException firstError;
-            var direct=new CloudLocalListener(localIp,originalPort,originalPort,delegate(TcpClient l,int r){return HandleLocalTcp(l,r);},log);
+            var direct=new CloudLocalListener(localIp,originalPort,originalPort,delegate(TcpClient client,int advertisedPort){return HandleLocalTcp(client,advertisedPort);},log);
             if(direct.TryStart(out firstError)){listeners.Add(direct);log("Cloud Local "+localIp+":"+originalPort+" aktiv.");return;}
             direct.Dispose();
             log("Cloud Originalport "+originalPort+" blockiert. Suche internen Fallback ...");
             for(int port=altStart;port<=altEnd;port++)
             {
-                var alt=new CloudLocalListener(localIp,port,originalPort,delegate(TcpClient l,int r){return HandleLocalTcp(l,r);},log);
+                var alt=new CloudLocalListener(localIp,port,originalPort,delegate(TcpClient client,int advertisedPort){return HandleLocalTcp(client,advertisedPort);},log);
                 SocketException altError;
                 if(!alt.TryStart(out altError)){alt.Dispose();continue;}
                 // A fallback listener is kept only when the port proxy redirecting the original
@@ -334,8 +334,8 @@ namespace VelriNia
                         {
                             // The reply is rewritten so the advertised address becomes the local
                             // virtual address instead of the remote sender's.
-                            byte[] accepted=NetUtil.RewriteSlpReply(data,sender,localIp.ToString());
-                            SendSlpReply(accepted,target);
+                            byte[] rewritten=NetUtil.RewriteSlpReply(data,sender,localIp.ToString());
+                            SendSlpReply(rewritten,target);
                             log("Cloud SLP Reply • echtes ICOM "+sender+" → lokal "+localIp);
                         }
                     }

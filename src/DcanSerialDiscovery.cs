@@ -44,7 +44,7 @@ namespace VelriNia
             foreach (var d in map.Values)
             {
                 string t = ((d.DisplayName??"")+" "+(d.PnpId??"")).ToUpperInvariant();
-                d.LikelyKdcan = t.Contains("VID_0403") || t.Contains("FTDI") || t.Contains("FT232") || t.Contains("K+DCAN") || t.Contains("K+DCAN") || t.Contains("D-CAN") || t.Contains("USB SERIAL PORT") || t.Contains("USB-SERIAL") || t.Contains("CH340") || t.Contains("CH341") || t.Contains("VID_1A86") || t.Contains("VID_10C4");
+                d.LikelyKdcan = t.Contains("VID_0403") || t.Contains("FTDI") || t.Contains("FT232") || t.Contains("K+DCAN") || t.Contains("D-CAN") || t.Contains("USB SERIAL PORT") || t.Contains("USB-SERIAL") || t.Contains("CH340") || t.Contains("CH341") || t.Contains("VID_1A86") || t.Contains("VID_10C4");
             }
             var list = map.Values.Where(x=>x.LikelyKdcan).OrderBy(x=>PortNumber(x.PortName)).ToList();
             // This fallback runs only when no known chip matched, and it keeps any port whose name

@@ -185,11 +185,11 @@ namespace VelriNia
                 {
                     FileVersionInfo info = FileVersionInfo.GetVersionInfo(api);
                     string product = (info.ProductName ?? "").Trim();
-                    string file = (info.FileVersion ?? "").Trim();
+                    string fileVersion = (info.FileVersion ?? "").Trim();
 
-                    if (file.Length > 0)
+                    if (fileVersion.Length > 0)
                     {
-                        version = (product.Length > 0 && product.IndexOf("EDIABAS", StringComparison.OrdinalIgnoreCase) < 0 ? product + " " : "") + file;
+                        version = (product.Length > 0 && product.IndexOf("EDIABAS", StringComparison.OrdinalIgnoreCase) < 0 ? product + " " : "") + fileVersion;
                     }
                 }
                 else

@@ -472,8 +472,8 @@ namespace VelriNia
                         if (attemptedPages++ >= 8) break;
                         try
                         {
-                            var html2 = HttpGetText(candidate, 5000, out status);
-                            if (TrySubmitRebootForm(candidate, html2, log, out detailForm)) { detail = detailForm; return true; }
+                            var pageHtml = HttpGetText(candidate, 5000, out status);
+                            if (TrySubmitRebootForm(candidate, pageHtml, log, out detailForm)) { detail = detailForm; return true; }
                             if (detailForm.Length > 0) attempts.Add(detailForm);
                         }
                         catch (Exception ex) { attempts.Add("Seite " + candidate + " → " + ex.Message); }
@@ -700,10 +700,10 @@ namespace VelriNia
                 // lang length and error code is accepted; anything else yields "" so the caller
                 // treats it as no answer.
                 if (packet == null || packet.Length < 18 || packet[0] != 2 || packet[1] != 7) return "";
-                var lang = NetUtil.U16(packet, 12);
+                var langLen = NetUtil.U16(packet, 12);
                 // The language tag length at byte 12 decides where the error code starts, e.g.
                 // "en" gives offset 16.
-                var offset = 14 + lang;
+                var offset = 14 + langLen;
                 if (offset + 4 > packet.Length) return "";
                 var error = NetUtil.U16(packet, offset); offset += 2;
                 if (error != 0) return "";

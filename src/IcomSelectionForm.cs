@@ -29,14 +29,14 @@ namespace VelriNia
             // ToString is the text the ListBox shows for each candidate, so changing it changes
             // what the user sees. A serial port name, when set, takes the place of the IP address.
             string main = !string.IsNullOrWhiteSpace(SerialPortName) ? SerialPortName : Ip;
-            string prefix = string.IsNullOrWhiteSpace(ConnectionType) ? main : ConnectionType + " | " + main;
-            if (!string.IsNullOrWhiteSpace(FriendlyName)) prefix += " | " + FriendlyName;
-            if (!string.IsNullOrWhiteSpace(Vin)) prefix += " | VIN " + Vin;
-            if (!string.IsNullOrWhiteSpace(DevType)) prefix += " | " + DevType;
-            if (!string.IsNullOrWhiteSpace(Serial)) prefix += " | " + Serial;
-            if (!string.IsNullOrWhiteSpace(DevId)) prefix += " | " + DevId;
-            if (!string.IsNullOrWhiteSpace(Mac)) prefix += " | " + Mac;
-            return prefix;
+            string text = string.IsNullOrWhiteSpace(ConnectionType) ? main : ConnectionType + " | " + main;
+            if (!string.IsNullOrWhiteSpace(FriendlyName)) text += " | " + FriendlyName;
+            if (!string.IsNullOrWhiteSpace(Vin)) text += " | VIN " + Vin;
+            if (!string.IsNullOrWhiteSpace(DevType)) text += " | " + DevType;
+            if (!string.IsNullOrWhiteSpace(Serial)) text += " | " + Serial;
+            if (!string.IsNullOrWhiteSpace(DevId)) text += " | " + DevId;
+            if (!string.IsNullOrWhiteSpace(Mac)) text += " | " + Mac;
+            return text;
         }
     }
 
@@ -57,11 +57,11 @@ namespace VelriNia
             ForeColor = Color.White;
             Font = new Font("Segoe UI", 10f);
 
-            Label l1 = new Label();
-            l1.Text = Lang.T("Mehrere echte BMW ICOMs gefunden. Bitte das gewünschte Gerät auswählen:", "Multiple genuine BMW ICOMs were found. Select the desired device:", "Birden fazla gerçek BMW ICOM bulundu. İstediğiniz cihazı seçin:");
-            l1.AutoSize = true;
-            l1.Location = new Point(22, 20);
-            Controls.Add(l1);
+            Label prompt = new Label();
+            prompt.Text = Lang.T("Mehrere echte BMW ICOMs gefunden. Bitte das gewünschte Gerät auswählen:", "Multiple genuine BMW ICOMs were found. Select the desired device:", "Birden fazla gerçek BMW ICOM bulundu. İstediğiniz cihazı seçin:");
+            prompt.AutoSize = true;
+            prompt.Location = new Point(22, 20);
+            Controls.Add(prompt);
 
             list.Location = new Point(22, 55);
             list.Size = new Size(700, 245);

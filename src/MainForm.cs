@@ -416,10 +416,10 @@ namespace VelriNia
         /// </summary>
         private void RefreshUi()
         {
-            bool vpnServer = mode.SelectedIndex == 0;
+            bool vehicleSide = mode.SelectedIndex == 0;
             bool cloud = IsCloudMode();
             bool adv = advanced.Checked;
-            connectionSummary.Text = cloud ? (vpnServer ? Lang.T("☁ Fahrzeugseite: ICOM suchen, Session-Code an den Remote-PC geben und starten.", "☁ Vehicle side: Find the ICOM, give the session code to the remote PC and start.", "☁ Araç tarafı: ICOM'u bulun, oturum kodunu uzak bilgisayara verin ve başlatın.") : Lang.T("☁ Remote-PC: Session-Code von der Fahrzeugseite eingeben. Kein VPN und keine Adapterauswahl nötig.", "☁ Remote PC: Enter the session code from the vehicle side. No VPN or adapter selection required.", "☁ Uzak PC: Araç tarafındaki oturum kodunu girin. VPN veya adaptör seçimi gerekmez.")) : (vpnServer ? Lang.T("VPN-Modus: VPN-Adapter auswählen, ICOM suchen und Relay starten.", "VPN mode: Select VPN adapter, find ICOM and start relay.", "VPN modu: VPN adaptörünü seçin, ICOM'u bulun ve relay'i başlatın.") : Lang.T("VPN-Modus: VPN-Adapter und Teilnehmer-IP verwenden.", "VPN mode: Use VPN adapter and peer IP.", "VPN modu: VPN adaptörü ve katılımcı IP kullanılır."));
+            connectionSummary.Text = cloud ? (vehicleSide ? Lang.T("☁ Fahrzeugseite: ICOM suchen, Session-Code an den Remote-PC geben und starten.", "☁ Vehicle side: Find the ICOM, give the session code to the remote PC and start.", "☁ Araç tarafı: ICOM'u bulun, oturum kodunu uzak bilgisayara verin ve başlatın.") : Lang.T("☁ Remote-PC: Session-Code von der Fahrzeugseite eingeben. Kein VPN und keine Adapterauswahl nötig.", "☁ Remote PC: Enter the session code from the vehicle side. No VPN or adapter selection required.", "☁ Uzak PC: Araç tarafındaki oturum kodunu girin. VPN veya adaptör seçimi gerekmez.")) : (vehicleSide ? Lang.T("VPN-Modus: VPN-Adapter auswählen, ICOM suchen und Relay starten.", "VPN mode: Select VPN adapter, find ICOM and start relay.", "VPN modu: VPN adaptörünü seçin, ICOM'u bulun ve relay'i başlatın.") : Lang.T("VPN-Modus: VPN-Adapter und Teilnehmer-IP verwenden.", "VPN mode: Use VPN adapter and peer IP.", "VPN modu: VPN adaptörü ve katılımcı IP kullanılır."));
 
             Control[] rows = { adapterLabel, vpnAdapter, lanLabel, lanAdapter, serverLabel, serverIp, detectPeer, peerStatus, autoNetworkStatus, sessionLabel, sessionCode, newSession, copySession, sessionHint, icomLabel, icomIp, discover, cloudHostLabel, cloudHost, cloudPortLabel, cloudPort, portsLabel, ports, portsHint };
             foreach (var c in rows) c.Visible = false;
@@ -432,12 +432,12 @@ namespace VelriNia
                 PutRow(sessionLabel, sessionCode, y);
                 // The vehicle side always has a code to hand out, even when the box was cleared by
                 // an earlier switch to the remote side.
-                if (vpnServer && string.IsNullOrWhiteSpace(sessionCode.Text)) sessionCode.Text = GenerateSessionCode();
-                newSession.Visible = vpnServer; copySession.Visible = vpnServer;
+                if (vehicleSide && string.IsNullOrWhiteSpace(sessionCode.Text)) sessionCode.Text = GenerateSessionCode();
+                newSession.Visible = vehicleSide; copySession.Visible = vehicleSide;
                 newSession.Location = new Point(485, y - 1); copySession.Location = new Point(575, y - 1);
-                sessionHint.Visible = true; sessionHint.Text = vpnServer ? Lang.T("Diesen Code dem Remote-PC geben.", "Give this code to the remote PC.", "Bu kodu uzak bilgisayara verin.") : Lang.T("Code von der Fahrzeugseite eingeben.", "Enter the code shown on the vehicle PC.", "Araç tarafındaki kodu girin.");
+                sessionHint.Visible = true; sessionHint.Text = vehicleSide ? Lang.T("Diesen Code dem Remote-PC geben.", "Give this code to the remote PC.", "Bu kodu uzak bilgisayara verin.") : Lang.T("Code von der Fahrzeugseite eingeben.", "Enter the code shown on the vehicle PC.", "Araç tarafındaki kodu girin.");
                 sessionHint.Location = new Point(695, y + 5); y += 44;
-                if (vpnServer)
+                if (vehicleSide)
                 {
                     icomLabel.Visible = true; icomIp.Visible = true; discover.Visible = true;
                     PutRow(icomLabel, icomIp, y); discover.Location = new Point(415, y - 2); y += 44;
@@ -449,14 +449,14 @@ namespace VelriNia
                     portsLabel.Visible = true; ports.Visible = true; PutRow(portsLabel, ports, y); y += 34;
                     portsHint.Visible = true; portsHint.Location = new Point(185, y); y += 32;
                 }
-                refreshAdapters.Visible = false; autoSetup.Visible = vpnServer;
+                refreshAdapters.Visible = false; autoSetup.Visible = vehicleSide;
                 autoSetup.Text = Lang.T("ICOM AUTOMATISCH SUCHEN", "FIND ICOM AUTOMATICALLY", "ICOM OTOMATİK BUL");
             }
             else
             {
                 adapterLabel.Visible = true; vpnAdapter.Visible = true; adapterLabel.Text = Lang.T("VPN-Adapter", "VPN adapter", "VPN adaptörü");
                 PutRow(adapterLabel, vpnAdapter, y); y += 44;
-                if (vpnServer)
+                if (vehicleSide)
                 {
                     lanLabel.Visible = true; lanAdapter.Visible = true; PutRow(lanLabel, lanAdapter, y); y += 44;
                     icomLabel.Visible = true; icomIp.Visible = true; discover.Visible = true;
@@ -491,12 +491,12 @@ namespace VelriNia
             UpdateAutoNetworkStatus();
             // In VPN mode the vehicle side's own VPN address is what the remote side connects to,
             // so it is shown in the server IP box.
-            if (!cloud && vpnServer)
+            if (!cloud && vehicleSide)
             {
                 var a = vpnAdapter.SelectedItem as AdapterInfo;
                 if (a != null) serverIp.Text = a.Address.ToString();
             }
-            else if (!cloud && !vpnServer && string.IsNullOrWhiteSpace(serverIp.Text)) DetectPeer(false);
+            else if (!cloud && !vehicleSide && string.IsNullOrWhiteSpace(serverIp.Text)) DetectPeer(false);
         }
 
         private void DetectPeer(bool show)
@@ -725,17 +725,17 @@ namespace VelriNia
         private void AutoSetup()
         {
             bool cloud = IsCloudMode();
-            bool vpnServer = mode.SelectedIndex == 0;
+            bool vehicleSide = mode.SelectedIndex == 0;
             if (cloud)
             {
                 // On the cloud vehicle side setup is only ICOM discovery; adapters are not
                 // reloaded because discovery picks them on its own.
-                if (vpnServer) { DiscoverIcom(); Log("Cloud-Fahrzeugseite automatisch eingerichtet."); }
+                if (vehicleSide) { DiscoverIcom(); Log("Cloud-Fahrzeugseite automatisch eingerichtet."); }
                 else { UpdateAutoNetworkStatus(); Log("Cloud-Remote-PC ist automatisch eingerichtet."); }
                 return;
             }
             LoadAdapters();
-            if (vpnServer) { DiscoverIcom(); Log("VPN-Server automatisch eingerichtet."); }
+            if (vehicleSide) { DiscoverIcom(); Log("VPN-Server automatisch eingerichtet."); }
             else { DetectPeer(true); Log("VPN-Client automatisch eingerichtet."); }
         }
 
@@ -775,7 +775,7 @@ namespace VelriNia
             // Only one engine may run at a time; a second click while running does nothing.
             if (engine != null) return;
             bool cloud = IsCloudMode();
-            bool vpnServer = mode.SelectedIndex == 0;
+            bool vehicleSide = mode.SelectedIndex == 0;
             try
             {
                 if (cloud)
@@ -789,7 +789,7 @@ namespace VelriNia
                     // The normalized code is written back so the box shows exactly the code sent
                     // to the relay.
                     sessionCode.Text = session;
-                    if (vpnServer)
+                    if (vehicleSide)
                     {
                         // An empty ICOM field starts a blocking discovery first; if it finds
                         // nothing, the parse below fails with a clear message.
@@ -822,7 +822,7 @@ namespace VelriNia
                 {
                     var vpn = vpnAdapter.SelectedItem as AdapterInfo;
                     if (vpn == null) throw new Exception("VPN-Adapter fehlt.");
-                    if (vpnServer)
+                    if (vehicleSide)
                     {
                         var lan = lanAdapter.SelectedItem as AdapterInfo;
                         if (lan == null) throw new Exception("ICOM-Netzwerkadapter fehlt.");

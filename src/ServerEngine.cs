@@ -234,7 +234,7 @@ namespace VelriNia
             return NetUtil.RewriteSlpReply(packet, realIp, vpnIp.ToString());
         }
 
-        private Tuple<byte[], string> QueryLanMulticast(byte[] request)
+        private Tuple<byte[], string> QueryFixedIcom(byte[] request)
         {
             // Only the configured interface is asked, so replies from other LAN devices are never
             // relayed.
@@ -273,7 +273,7 @@ namespace VelriNia
                     // dropped.
                     if (len <= 0 || 4 + len > res.Buffer.Length) continue;
                     byte[] request = new byte[len]; Buffer.BlockCopy(res.Buffer, 4, request, 0, len);
-                    var found = QueryLanMulticast(request);
+                    var found = QueryFixedIcom(request);
                     if (found == null) continue;
                     byte[] reply = RewriteForVpn(found.Item1, found.Item2);
                     // Replies go out from port 427 through the slp socket. The lock keeps this

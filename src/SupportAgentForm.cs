@@ -370,8 +370,8 @@ sessionHead.Text = Lang.T("FAHRZEUG-ID / VIN", "VEHICLE ID / VIN", "ARAÇ ID / V
             identityUsesSessionCode = string.Equals(candidate.ConnectionType, "ICOM", StringComparison.OrdinalIgnoreCase) || !CloudConfig.IsValidVin(activeVehicleVin);
             if (identityUsesSessionCode)
             {
-                bool d = string.Equals(candidate.ConnectionType, "DCAN", StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase);
-sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU") : Lang.T("ICOM-SITZUNG", "ICOM SESSION", "ICOM OTURUMU");
+                bool isDcan = string.Equals(candidate.ConnectionType, "DCAN", StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase);
+sessionHead.Text = isDcan ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU") : Lang.T("ICOM-SITZUNG", "ICOM SESSION", "ICOM OTURUMU");
                 sessionValue.Text = "— — — — —";
                 sessionSub.Text = Lang.T("Sitzungscode wird von VehicleLink erzeugt.", "VehicleLink is creating a session code.", "VehicleLink oturum kodu oluşturuyor.");
                 copy.Text = Lang.T("CODE KOPIEREN", "COPY CODE", "KODU KOPYALA");
@@ -503,8 +503,8 @@ sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU")
                 if (identityUsesSessionCode)
                 {
                     sessionValue.Text = PrettySession(sid);
-                    bool d = selectedIcom != null && (string.Equals(selectedIcom.ConnectionType, "DCAN", StringComparison.OrdinalIgnoreCase) || string.Equals(selectedIcom.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase));
-sessionHead.Text = d ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU") : Lang.T("ICOM-SITZUNG", "ICOM SESSION", "ICOM OTURUMU");
+                    bool isDcan = selectedIcom != null && (string.Equals(selectedIcom.ConnectionType, "DCAN", StringComparison.OrdinalIgnoreCase) || string.Equals(selectedIcom.ConnectionType, "DCAN_USB", StringComparison.OrdinalIgnoreCase));
+sessionHead.Text = isDcan ? Lang.T("D-CAN SITZUNG", "D-CAN SESSION", "D-CAN OTURUMU") : Lang.T("ICOM-SITZUNG", "ICOM SESSION", "ICOM OTURUMU");
                     copy.Text = Lang.T("CODE KOPIEREN", "COPY CODE", "KODU KOPYALA");
                     sessionSub.Text = Lang.T("Diesen Sitzungscode an den Techniker senden.", "Send this session code to the technician.", "Bu oturum kodunu teknisyene gönderin.");
                 }

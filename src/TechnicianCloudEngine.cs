@@ -315,8 +315,8 @@ namespace VelriNia
         {
             VehicleLinkVirtualDcanAdapter.CleanupStale(log);
             VehicleLinkVirtualDcanAdapter.CleanupHuStale(log);
-            bool securevVin = CloudConfig.IsValidVin(vehicleVin);
-            if (!securevVin && !CloudConfig.IsValidSession(sessionId)) throw new Exception("Ungültige VIN/Session-ID.");
+            bool secureVin = CloudConfig.IsValidVin(vehicleVin);
+            if (!secureVin && !CloudConfig.IsValidSession(sessionId)) throw new Exception("Ungültige VIN/Session-ID.");
             CloudPortProxy.EnsureIpHelper();
             activeLicense = LicenseManager.ValidateCurrent();
             if (activeLicense == null || !activeLicense.Valid) throw new Exception("VehicleLink Lizenz ungültig: " + (activeLicense == null ? "unbekannt" : activeLicense.Error));
@@ -330,13 +330,13 @@ namespace VelriNia
             string lic = LicenseManager.GetCurrentLicenseText();
             if (string.IsNullOrWhiteSpace(lic)) throw new Exception("Lizenzdatei nicht gefunden.");
             control = new CloudTlsConnection();
-			log(securevVin ? "Verbinde sicher mit VIN " + vehicleVin + " ..." : "Verbinde Legacy-Session " + sessionId + " ...");
+			log(secureVin ? "Verbinde sicher mit VIN " + vehicleVin + " ..." : "Verbinde Legacy-Session " + sessionId + " ...");
             control.Connect(host, cloudPort);
             string licB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(lic));
             string accountEmailB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(accountEmail));
             string accountPasswordB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(accountPassword));
             string a;
-            if (securevVin)
+            if (secureVin)
             {
                 control.SendLine("V6|TECH_VIN|" + vehicleVin + "|" + licB64 + "|1.7.1.16|" + accountEmailB64 + "|" + accountPasswordB64);
                 a = control.ReadLine();
@@ -356,7 +356,7 @@ namespace VelriNia
             string challenge = a.Substring("CHALLENGE|".Length);
             // The proof transcript includes the lower-case email and the server challenge; the
             // server has to build the same string for the proof to check out.
-            string transcript = securevVin
+            string transcript = secureVin
                 ? "VEHICLELINK-V6VIN|" + vehicleVin + "|" + sessionId + "|" + activeLicense.LicenseId + "|" + accountEmail.ToLowerInvariant() + "|" + challenge
                 : "VEHICLELINK-V6|" + sessionId + "|" + activeLicense.LicenseId + "|" + accountEmail.ToLowerInvariant() + "|" + challenge;
             string proof = VehicleLinkDeviceIdentity.SignProofBase64(transcript);
@@ -372,7 +372,7 @@ namespace VelriNia
                 throw BuildAuthException(a);
             VehicleLinkSessionCleanup.Begin(sessionId, log);
             log("Server-Login OK • " + accountEmail);
-			log(securevVin ? "Techniker verbunden • VIN " + vehicleVin : "Techniker verbunden • Legacy Session " + sessionId);
+			log(secureVin ? "Techniker verbunden • VIN " + vehicleVin : "Techniker verbunden • Legacy Session " + sessionId);
             log("Interne Session: " + sessionId);
             log("Lokale ICOM-Adresse: " + localIp);
             // Listeners and UDP capture start only after a complete login, because every
@@ -613,11 +613,11 @@ namespace VelriNia
 
         public void StopDcanWifiEdiabasBridge()
         {
-            CancellationTokenSource token = dcanWifiEdiabasCts;
+            CancellationTokenSource bridgeCts = dcanWifiEdiabasCts;
             dcanWifiEdiabasCts = null;
             dcanWifiEdiabasBridgePort = "";
-            try { if (token != null) token.Cancel(); } catch { }
-            try { if (token != null) token.Dispose(); } catch { }
+            try { if (bridgeCts != null) bridgeCts.Cancel(); } catch { }
+            try { if (bridgeCts != null) bridgeCts.Dispose(); } catch { }
         }
 
         /// <summary>
@@ -686,11 +686,11 @@ namespace VelriNia
 
         public void StopDcanUsbBridge()
         {
-            CancellationTokenSource token = dcanUsbCts;
+            CancellationTokenSource bridgeCts = dcanUsbCts;
             dcanUsbCts = null;
             dcanUsbBridgePort = "";
-            try { if (token != null) token.Cancel(); } catch { }
-            try { if (token != null) token.Dispose(); } catch { }
+            try { if (bridgeCts != null) bridgeCts.Cancel(); } catch { }
+            try { if (bridgeCts != null) bridgeCts.Dispose(); } catch { }
         }
 
         private async Task DcanUsbBridgeLoop(string bridgePort, CancellationToken token)
@@ -1556,34 +1556,34 @@ namespace VelriNia
                 if (featureInstallerTrace == null) featureInstallerTrace = StartFeatureInstallerTrace();
                 foreach (string ep in endpoints)
                 {
-                    IPAddress localIp;
-                    if (!IPAddress.TryParse(ep, out localIp)) continue;
-                    string localText = localIp.ToString();
+                    IPAddress endpointIp;
+                    if (!IPAddress.TryParse(ep, out endpointIp)) continue;
+                    string endpointText = endpointIp.ToString();
 
                     // Der TAP-Endpunkt ist nicht immer sofort bindbar: bis zu 8 s warten.
-                    if (!WaitUntilBindable(localIp))
+                    if (!WaitUntilBindable(endpointIp))
                     {
-                        FiTraceLog("[FI TRACE] HU-Adresse " + localText + " wurde nicht bindbar.");
+                        FiTraceLog("[FI TRACE] HU-Adresse " + endpointText + " wurde nicht bindbar.");
                         continue;
                     }
 
                     List<CloudLocalListener> boundForEndpoint = new List<CloudLocalListener>();
                     foreach (int originalPort in HeadunitTcpPorts)
                     {
-                        CloudLocalListener listener = new CloudLocalListener(localIp, originalPort, originalPort,
-                            delegate(TcpClient client, int p) { return HandleTargetTcp(client, localText, p); }, log);
+                        CloudLocalListener listener = new CloudLocalListener(endpointIp, originalPort, originalPort,
+                            delegate(TcpClient client, int p) { return HandleTargetTcp(client, endpointText, p); }, log);
                         SocketException bindError;
                         if (listener.TryStart(out bindError)) boundForEndpoint.Add(listener);
                         else
                         {
                             listener.Dispose();
-                            FiTraceLog("[FI TRACE] HU-Port " + localText + ":" + originalPort +
+                            FiTraceLog("[FI TRACE] HU-Port " + endpointText + ":" + originalPort +
                                 " nicht bindbar" + (bindError == null ? "" : " • " + bindError.SocketErrorCode));
                         }
                     }
                     // An address is registered only when at least one of its ports was bound.
                     if (boundForEndpoint.Count > 0)
-                    { remoteEndpointListeners[localText] = boundForEndpoint; FiTraceLog("HU Ziel bereit: " + localText + " • " + boundForEndpoint.Count + " Ports (Socket-Modus)"); }
+                    { remoteEndpointListeners[endpointText] = boundForEndpoint; FiTraceLog("HU Ziel bereit: " + endpointText + " • " + boundForEndpoint.Count + " Ports (Socket-Modus)"); }
                 }
                 if (remoteEndpointListeners.Count == 0)
                 {

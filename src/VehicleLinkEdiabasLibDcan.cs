@@ -595,13 +595,13 @@ namespace VelriNia
         private static string PsQ(string value) { return "'" + (value ?? "").Replace("'", "''") + "'"; }
         private static string Compact(string value)
         {
-            string s = RegexLikeWhitespace(value);
+            string s = CollapseWhitespace(value);
             // The text is cut at 700 characters, so a long tool output does not flood the status
             // line.
             if (s.Length > 700) s = s.Substring(0, 700) + " ...";
             return s;
         }
-        private static string RegexLikeWhitespace(string value)
+        private static string CollapseWhitespace(string value)
         {
             if (String.IsNullOrWhiteSpace(value)) return "";
             return String.Join(" ", (value ?? "").Split(new char[] { '\r', '\n', '\t' }, StringSplitOptions.RemoveEmptyEntries)).Trim();

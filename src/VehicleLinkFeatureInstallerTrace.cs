@@ -99,8 +99,8 @@ namespace VelriNia
                 Directory.CreateDirectory(folder);
                 // Names have one-second resolution, so two sessions started in the same second
                 // share files, and the second one overwrites the internal trace header.
-                string base1 = "FI_TRACE_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
-                string full = Path.Combine(folder, base1);
+                string baseName = "FI_TRACE_" + DateTime.Now.ToString("yyyyMMdd_HHmmss");
+                string full = Path.Combine(folder, baseName);
                 etlPath = full + ".etl";
                 txtPath = full + ".txt";
                 pcapPath = full + ".pcapng";

@@ -17,10 +17,10 @@ namespace VelriNia
             int at = 0;
             while (at < n)
             {
-                int g = await s.ReadAsync(b,at,n-at);
+                int read = await s.ReadAsync(b,at,n-at);
                 // A zero-byte read means the stream ended before n bytes arrived.
-                if (g<=0) return false;
-                at += g;
+                if (read<=0) return false;
+                at += read;
             }
             return true;
         }
@@ -33,10 +33,10 @@ namespace VelriNia
             // bit makes the int negative, which the range check rejects.
             int size=(head[0]<<24)|(head[1]<<16)|(head[2]<<8)|head[3];
             if(size<20||size>65535) throw new IOException("Ungültige HU-Paketlänge: "+size);
-            byte[] pb=new byte[size];
+            byte[] payload=new byte[size];
             // A truncated payload returns null like a missing header.
-            if (!await ReadExact(s,pb,size)) return null;
-            return pb;
+            if (!await ReadExact(s,payload,size)) return null;
+            return payload;
         }
 
         public static async Task WritePacket(Stream s, byte[] p, SemaphoreSlim gate)

@@ -159,10 +159,10 @@ namespace VelriNia
                     await SafeTapWrite(VehicleLinkHuPacketCodec.BuildArpReply(buffer, read, VehicleLinkHuPacketCodec.Hu119, VehicleLinkHuPacketCodec.ProxyMac), "ARP-Antwort 169.254.199.119");
                     continue;
                 }
-                IPAddress entsDst;
-                if (VehicleLinkHuPacketCodec.IsArpRequestInEntryEvo(buffer, read, out entsDst))
+                IPAddress entryEvoTarget;
+                if (VehicleLinkHuPacketCodec.IsArpRequestInEntryEvo(buffer, read, out entryEvoTarget))
                 {
-                    await SafeTapWrite(VehicleLinkHuPacketCodec.BuildArpReply(buffer, read, entsDst, VehicleLinkHuPacketCodec.ProxyMac), "ARP-Antwort " + entsDst);
+                    await SafeTapWrite(VehicleLinkHuPacketCodec.BuildArpReply(buffer, read, entryEvoTarget, VehicleLinkHuPacketCodec.ProxyMac), "ARP-Antwort " + entryEvoTarget);
                     continue;
                 }
                 IPAddress leaseNow = huLeaseIp;

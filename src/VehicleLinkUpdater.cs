@@ -146,31 +146,31 @@ namespace VelriNia
         // the caller has to Application.Exit() so the helper can replace the program.
         public static bool StartupCheckAndApply()
         {
-            string updFailed = null;
+            string failedVersion = null;
             try
             {
-                string postOldVersion = ArgValue("--post-update");
-                updFailed = ArgValue("--update-failed");
+                string postUpdateVersion = ArgValue("--post-update");
+                failedVersion = ArgValue("--update-failed");
                 if (Component.Length == 0) return false;
 
                 EnsureSecureDir(UpdatesDir);
 
-                if (postOldVersion != null)
+                if (postUpdateVersion != null)
                 {
                     // Health is written after EnsureSecureDir. If that call throws, no health file
                     // appears, and the helper rolls back after its 90-second wait.
-                    WriteHealth(postOldVersion); // tells the helper that the new version actually started
-                    Log("Neue Version " + postOldVersion + " gestartet • Health gemeldet.");
+                    WriteHealth(postUpdateVersion); // tells the helper that the new version actually started
+                    Log("Neue Version " + postUpdateVersion + " gestartet • Health gemeldet.");
                 }
-                if (updFailed != null)
+                if (failedVersion != null)
                 {
-                    Log("Update auf " + updFailed + " wurde zurückgerollt.");
+                    Log("Update auf " + failedVersion + " wurde zurückgerollt.");
                     // the user is notified in the finally block below.
                 }
 
                 // Cleanup is skipped right after an update, so the .old backup survives this
                 // start.
-                CleanupStaleFiles(justUpdated: postOldVersion != null);
+                CleanupStaleFiles(justUpdated: postUpdateVersion != null);
 
                 if (!Enabled)
                 {
@@ -194,14 +194,14 @@ namespace VelriNia
             {
                 // This runs on every exit path of the block above, including the early returns, so
                 // a rollback is always reported to the user.
-                if (updFailed != null)
+                if (failedVersion != null)
                 {
                     try
                     {
                         MessageBox.Show(Lang.T(
-                            "Das Update auf Version " + updFailed + " konnte nicht gestartet werden." + "\r\n" + "Die vorherige Version wurde automatisch wiederhergestellt.",
-                            "The update to version " + updFailed + " could not be started." + "\r\n" + "The previous version was restored automatically.",
-                            "Sürüm " + updFailed + " güncellemesi başlatılamadı." + "\r\n" + "Önceki sürüm otomatik olarak geri yüklendi."),
+                            "Das Update auf Version " + failedVersion + " konnte nicht gestartet werden." + "\r\n" + "Die vorherige Version wurde automatisch wiederhergestellt.",
+                            "The update to version " + failedVersion + " could not be started." + "\r\n" + "The previous version was restored automatically.",
+                            "Sürüm " + failedVersion + " güncellemesi başlatılamadı." + "\r\n" + "Önceki sürüm otomatik olarak geri yüklendi."),
                             "VehicleLink", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     }
                     catch { }
@@ -366,7 +366,7 @@ namespace VelriNia
 
         static UpdateInfo ReadComponent(Dictionary<string, string> m, string component)
         {
-            string ver, fileName, size, sha, notes;
+            string ver, fileName, size, sha, mandatory;
             if (!m.TryGetValue(component + ".VERSION", out ver) ||
                 !m.TryGetValue(component + ".FILE", out fileName) ||
                 !m.TryGetValue(component + ".SIZE", out size) ||
@@ -389,7 +389,7 @@ namespace VelriNia
             // Stored in lower case to match the output of Hex. The helper upper-cases this value
             // and compares it with its own upper-case hash.
             info.Sha256 = sha.ToLowerInvariant();
-            info.Mandatory = m.TryGetValue(component + ".MANDATORY", out notes) && notes == "1";
+            info.Mandatory = m.TryGetValue(component + ".MANDATORY", out mandatory) && mandatory == "1";
             info.Notes = "";
             string b64;
             if (m.TryGetValue(component + ".NOTES", out b64) && b64.Length > 0)
@@ -650,11 +650,11 @@ namespace VelriNia
             catch
             {
                 // Setting the owner may fail without the needed privilege; the ACL alone suffices.
-                DirectorySecurity ds2 = new DirectorySecurity();
-                ds2.SetAccessRuleProtection(true, false);
-                ds2.AddAccessRule(new FileSystemAccessRule(admins, FileSystemRights.FullControl, inh, PropagationFlags.None, AccessControlType.Allow));
-                ds2.AddAccessRule(new FileSystemAccessRule(system, FileSystemRights.FullControl, inh, PropagationFlags.None, AccessControlType.Allow));
-                Directory.SetAccessControl(path, ds2);
+                DirectorySecurity aclOnly = new DirectorySecurity();
+                aclOnly.SetAccessRuleProtection(true, false);
+                aclOnly.AddAccessRule(new FileSystemAccessRule(admins, FileSystemRights.FullControl, inh, PropagationFlags.None, AccessControlType.Allow));
+                aclOnly.AddAccessRule(new FileSystemAccessRule(system, FileSystemRights.FullControl, inh, PropagationFlags.None, AccessControlType.Allow));
+                Directory.SetAccessControl(path, aclOnly);
             }
         }
 
