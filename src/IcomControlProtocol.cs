@@ -296,6 +296,8 @@ namespace VelriNia
         }
 
         // True if the form looks like a reboot/restart action.
+        // The result code of an nVm command reply ("0" = accepted).
+        private static readonly Regex NvmResultCode = new Regex(@"<var\s+name=[""']code[""'][^>]*>\s*<number>(-?\d+)</number>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex RebootWord = new Regex(@"reboot|restart|neustart|neu\s*starten", RegexOptions.IgnoreCase);
 
         private static bool TrySubmitRebootForm(string pageUrl, string html, Action<string> log, out string detail)
@@ -382,7 +384,7 @@ namespace VelriNia
                     "<!DOCTYPE wddxPacket SYSTEM 'http://www.openwddx.org/downloads/dtd/wddx_dtd_10.txt'>" +
                     "<wddxPacket version='1.0'><header/><data><struct></struct></data></wddxPacket>";
                 var response = PostNvm(icomIp, "nvmRebootDevice", "com.nubix.nvm.commands.Reboot", xml);
-                var codeMatch = Regex.Match(response ?? "", @"<var\s+name=[""']code[""'][^>]*>\s*<number>(-?\d+)</number>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                var codeMatch = NvmResultCode.Match(response ?? "");
                 // The reply must echo the function name; a missing code is then taken as success,
                 // any code other than "0" as refusal.
                 if (!string.IsNullOrWhiteSpace(response) && response.IndexOf("nvmRebootDevice", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -544,7 +546,7 @@ namespace VelriNia
                     return false;
                 }
                 // As for the reservation: a non-zero code, e.g. another owner, is a refusal.
-                var codeMatch = Regex.Match(response, @"<var\s+name=[""']code[""'][^>]*>\s*<number>(-?\d+)</number>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                var codeMatch = NvmResultCode.Match(response);
                 if (codeMatch.Success && codeMatch.Groups[1].Value != "0")
                 {
                     error = "ICOM Force-Release Fehler " + codeMatch.Groups[1].Value + ".";
@@ -584,7 +586,7 @@ namespace VelriNia
                 }
                 // The echoed function name is required; a missing code counts as success, a
                 // non-zero code as failure.
-                var codeMatch = Regex.Match(response, @"<var\s+name=[""']code[""'][^>]*>\s*<number>(-?\d+)</number>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
+                var codeMatch = NvmResultCode.Match(response);
                 if (codeMatch.Success && codeMatch.Groups[1].Value != "0")
                 {
                     error = "ICOM Legacy-Reservierung Fehler " + codeMatch.Groups[1].Value + ".";
